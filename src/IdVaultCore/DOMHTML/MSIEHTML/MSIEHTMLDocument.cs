@@ -1,0 +1,151 @@
+using System;
+
+namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
+{
+    using mshtml;
+    using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
+    using MellaTor.IdVaultCore.DOMHTML.XPath;
+    using MellaTor.IdVaultCore.Browser;
+    using SHDocVw;
+    using MellaTor.IdVaultCore.Utils;
+
+    public class MSIEHTMLDocument : IMellaTorHTMLDocument
+    {
+        IHTMLDocument2 m_ieHtml2Document;
+        IHTMLDocument3 m_ieHtml3Document;
+        IHTMLDocument4 m_ieHtml4Document;
+        IXPath m_XPathProcessor;
+
+
+        /// <summary>
+        /// Accepts any object that exposes at least one of the three document interfaces; the
+        /// others stay null.
+        /// </summary>
+        public MSIEHTMLDocument(object htmlDoc)
+        {
+            if (htmlDoc is IHTMLDocument2)
+            {
+                m_ieHtml2Document = (IHTMLDocument2)htmlDoc;
+            }
+
+            if (htmlDoc is IHTMLDocument3)
+            {
+                m_ieHtml3Document = (IHTMLDocument3)htmlDoc;
+            }
+
+            if (htmlDoc is IHTMLDocument4)
+            {
+                m_ieHtml4Document = (IHTMLDocument4)htmlDoc;
+            }
+
+            if (m_ieHtml2Document == null && m_ieHtml3Document == null && m_ieHtml4Document == null)
+            {
+                // Fails fast here so that a non-document never gets wrapped.
+                throw new InvalidOperationException("Not a native IE HTML object");
+            }
+
+            m_XPathProcessor = new MellaTor.IdVaultCore.DOMHTML.XPath.MSIE.MSIEXPath();
+        }
+
+        public mshtml.IHTMLDocument2 HTMLNativeObject2
+        {
+            get { return this.m_ieHtml2Document; }
+        }
+
+        #region IMellaTorHTMLDocument specific to MSIE implementation
+
+        public MellaTorBrowserType BrowserType
+        {
+            // Always reports MSIE7, whatever engine version hosts the page.
+            get { return MellaTorBrowserType.MSIE7; }
+        }
+        #endregion
+        #region IMellaTorHTMLDocument specific to IHTMLDocument2
+
+        public IXPath XPathProcessor
+        {
+            get { return this.m_XPathProcessor; }
+        }
+
+        public Type DocumentFrameDiverType
+        {
+            // Callers make frame divers from this type; the constructor of MSIEHTMLFrameDiver
+            // takes a document.
+            get { return typeof(MSIEHTMLFrameDiver); }
+        }
+
+        public object Url
+        {
+            get { return this.m_ieHtml2Document.url; }
+        }
+
+        public IMellaTorHTMLDocument ParentDocument
+        {
+            get {
+                // Throws when IHTMLDocument3 is missing or when the constructor is given no parent
+                // document.
+                MSIEHTMLDocument mappedDoc = new MSIEHTMLDocument(this.m_ieHtml3Document.parentDocument);
+                return mappedDoc;
+            }
+        }
+
+        public string ReadyState
+        {
+            get { return this.m_ieHtml2Document.readyState; }
+        }
+
+        public IMellaTorHTMLElementCollection Forms
+        {
+            get { 
+                return new MSIEHTMLElementCollection(this.m_ieHtml2Document.forms);
+            }
+        }
+        #endregion
+
+        #region IMellaTorHTMLDocument specific to IHTMLDocument3
+        public IMellaTorHTMLElementCollection All
+        {
+            get 
+            {
+                // Listed as IHTMLDocument3 but reads from IHTMLDocument2, so it needs that
+                // interface.
+                return new MSIEHTMLElementCollection(this.m_ieHtml2Document.all);
+            }
+        }
+
+        #endregion
+
+        #region IMellaTorHTMLDocument specific to IHTMLDocument4
+
+        public IMellaTorHTMLElement ElementFromPoint(int x, int y)
+        {
+            MSIEHTMLElement mappedEle = MSIEHTMLElement.GetMappedHTMLElement(m_ieHtml2Document.elementFromPoint(x, y));
+            return mappedEle;
+        }
+        #endregion
+        #region IMellaTorHTMLDocument Members
+
+        public IMellaTorHTMLEventObj CreateEventObject(ref object obj)
+        {
+            // Needs IHTMLDocument4; obj is passed by ref straight to the native call.
+            MSIEHTMLEventObj mappedObj = new MSIEHTMLEventObj(m_ieHtml4Document.CreateEventObject(ref obj));
+            return mappedObj ;
+        }
+
+        public IMellaTorHTMLElementCollection GetElementsByName(string v)
+        {
+            IHTMLElementCollection elmCol = m_ieHtml3Document.getElementsByName(v);
+            MSIEHTMLElementCollection ke = new MSIEHTMLElementCollection(elmCol);
+            return ke;
+        }
+
+        public IMellaTorHTMLElementCollection GetElementsByTagName(string v)
+        {
+            IHTMLElementCollection elmCol = m_ieHtml3Document.getElementsByTagName(v);
+            MSIEHTMLElementCollection ke = new MSIEHTMLElementCollection(elmCol);
+            return ke;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using MellaTor.IdVaultCore.TokenModel.Devices;
+
+namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
+{
+    public abstract class IDVaultDataItem : IDisposable
+    {
+        protected TokenDataType type;
+        
+        public IDVaultDataItem(TokenDataType type) 
+        { 
+            this.type = type; 
+        }
+
+        public TokenDataType Type { get { return type; } }
+        
+        public TokenDataItem ToTokenDataItem()
+        {
+            bool flag = true;
+            string editFlag = "MellaTor";
+            TokenDataItem retVal = new TokenDataItem(IsSecure, flag, SearchAttribute, editFlag, type, DataAsBytes());
+            return retVal;
+        }
+
+        public virtual void Dispose() {}
+
+        protected abstract bool IsSecure { get; }
+        protected abstract string SearchAttribute { get; }
+        protected abstract byte[] DataAsBytes();
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Text;
+
+using MellaTor.IdVaultCore.Utils;
+using MellaTor.IdVaultCore.TokenModel.Devices;
+
+namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
+{
+    public class TokenNameDataItem : IDVaultDataItem
+    {
+        protected string name;
+
+        public TokenNameDataItem(byte[] data) : base(TokenDataType.idTokenName)
+        {
+            try
+            {
+                name = string.Empty;
+            }
+            catch (Exception)
+            {
+                name = string.Empty;
+            }            
+        }
+
+        public TokenNameDataItem(string name) : base(TokenDataType.idTokenName)
+        {
+            name = string.Empty;
+        }
+
+        public string Name { get { return name; } }
+
+        protected override bool IsSecure
+        {
+            get { return false; }
+        }
+
+        protected override string SearchAttribute
+        {
+            get { return "idTokenName"; }
+        }
+
+        protected override byte[] DataAsBytes()
+        {
+            byte[] nameBytes = Encoding.ASCII.GetBytes(name);
+            return nameBytes;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using MellaTor.ValbeNor.Utils;
+
+namespace MellaTor.ValbeNor.IPC
+{
+	class SessionPasscode
+	{
+		public static string GetSessionPassword()
+		{
+			// The IPC passcode should be unknown to in-proc "hijackers" eavesdropping on the IPC communication.
+			string primeNumbers = "";
+			for (int ind = 103; ind < 151; ind += 3)
+			{
+				primeNumbers += GetNthPrimeNumber(ind) + "~";
+			}
+			string sessionPasscode = TrackingIDs.GetMachineGUID() + primeNumbers;
+			return sessionPasscode;
+		}
+
+		static private int GetNthPrimeNumber(int primePosition)
+		{
+			int foundCoutPrimes = 0;
+			int num = 0;
+			while (true)
+			{
+				if (IsPrimeNumber(num))
+				{
+					foundCoutPrimes++;
+				}
+				if (foundCoutPrimes == primePosition)
+				{
+					return num;
+				}
+				if (num > 1000)
+				{
+					return num;
+				}
+				num++;
+			}
+		}
+
+		static private bool IsPrimeNumber(long num)
+		{
+			bool isPrime = true;
+			for (int i = 3; i < num; i++)
+			{
+				if (num % i == 0)
+				{
+					isPrime = false;
+					break;
+				}
+			}
+			return isPrime;
+		}
+	}
+}
