@@ -1,4 +1,3 @@
-using ShellLib;
 using System.Xml.Serialization;
 
 using MellaTor.CommonDotNET.CreditCard;

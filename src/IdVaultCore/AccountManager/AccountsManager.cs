@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Security;
 using System.Text;
 
-using MellaTor.IdVaultCore.MessageBox;
 using MellaTor.IdVaultCore.Security;
 using MellaTor.IdVaultCore.TokenModel.Devices;
 using MellaTor.IdVaultCore.TokenModel.TokenDataFormatter;
@@ -16,57 +15,10 @@ using MellaTor.IdVaultCore.PhishingManager;
 using MellaTor.IdVaultCore.DataStore;
 using MellaTor.IdVaultCore.Utils;
 
-using CommonDotNET.Crypto;
-using CommonDotNET.RoboForm;
-using CommonDotNET.NativeCrypto;
-using CommonDotNET.Log;
-
 #endregion
 
 namespace MellaTor.IdVaultCore.AccountManager
 {
-    #region AccountsManager Exceptions
-
-    /// <summary>
-    /// Exception generated when the AccountsManager cannot be constructed.
-    /// </summary>
-    public class AccountManagerCreateFailedException : System.Exception
-    {
-        /// <summary>
-        /// AccountManagerCreateFailedException constructor.
-        /// </summary>
-        /// <param name="message">
-        /// The Exception Message.
-        /// </param>
-        /// <param name="exception">
-        /// The Exception that was thrown and reported here.
-        /// </param>
-        /// <returns>
-        /// void
-        /// </returns>
-        public AccountManagerCreateFailedException(string message, System.Exception exception)
-            : base(message, exception)
-        {
-            // Intentionally blank
-        }
-        /// <summary>
-        /// AccountManagerCreateFailedException constructor.
-        /// </summary>
-        /// <param name="message">
-        /// The Exception message.
-        /// </param>
-        /// <returns>
-        /// void
-        /// </returns>
-        public AccountManagerCreateFailedException(string message)
-            : base(message)
-        {
-            // Intentionally blank
-        }
-    }
-
-    #endregion
-
     /// <summary>
     /// Provides functionality for creating Financial data in the Token.  Also provides
     /// correlation between financial display names and the actual metadata used to retrieve

@@ -35,14 +35,14 @@ namespace MellaTor.ValbeNor.HTTPServiceOperation
             switch (productType)
             {
                 case IDServiceProductType.NONE:
-                    return Properties.Resources.S_IDGNoneProductType;
+                    return IdVaultCore.Properties.Resources.S_IDGNoneProductType;
                 case IDServiceProductType.IDG1:
                 case IDServiceProductType.LOCKBOX:
-					return Properties.Resources.S_IDGEssentialsProductType;
+					return IdVaultCore.Properties.Resources.S_IDGEssentialsProductType;
                 case IDServiceProductType.IDGEP:
-                    return Properties.Resources.S_IDGPreferredProductType;
+                    return IdVaultCore.Properties.Resources.S_IDGPreferredProductType;
                 case IDServiceProductType.IDGP:
-                    return Properties.Resources.S_IDGPremierProductType;
+                    return IdVaultCore.Properties.Resources.S_IDGPremierProductType;
                 default:
                     throw new ArgumentOutOfRangeException("productType");
             }
