@@ -7,6 +7,16 @@ namespace IdVaultCore.Tests
     public class IPCTests
     {
         [Fact]
+        public void SessionPasscodeIsTheSameForTheSameMachineAndSession()
+        {
+            string passcode = SessionPasscode.GetSessionPassword();
+
+            Assert.Equal(passcode, SessionPasscode.GetSessionPassword());
+            Assert.StartsWith(MellaTor.IdVaultCore.Utils.TrackingIDs.GetMachineGUID(), passcode);
+            Assert.Equal(16, passcode.Split('~').Length - 1);
+        }
+
+        [Fact]
         public void AuthenticationPacketRoundTripsThroughItsTabSeparatedForm()
         {
             var packet = new IPCAuthenticationPacket { ProcessId = 42, ProcessName = "iexplore", SessionId = "s-1" };

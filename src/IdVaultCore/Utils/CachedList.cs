@@ -166,6 +166,8 @@ namespace MellaTor.IdVaultCore.Utils
 			Stream s;
 			if (useFileSystemStorage)
             {
+				if (forCreate)
+					Directory.CreateDirectory(Path.GetDirectoryName(CachePathname));
 				s = new FileStream(CachePathname, fileMode);
             }
 			else

@@ -13,28 +13,23 @@ using System.Threading;
 using System.Globalization;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using MellaTor.IdVaultCore.Encryption;
 using MellaTor.IdVaultCore.WebServiceWrappers;
 using MellaTor.IdVaultCore.Tracking;
 using MellaTor.IdVaultCore.Tracking.Trackers;
 using System.Xml.Serialization;
-using MellaTor.IdVaultCore.Settings;
 using MellaTor.IdVaultCore.Browser;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.IO.Compression;
 using System.Net.Sockets;
 
-using MellaTor.IdVaultCore.Compliance;
-using MellaTor.Integrations.RDP;
 using MellaTor.IdVaultCore.PInvoke;
 using MellaTor.CommonDotNET.WebClientServices;
 using MellaTor.WebServiceProxies;
-using WebServiceProxies;
-using ICSharpCode.SharpZipLib.Zip;
 using MellaTor.PluginCore.PluginManager;
 using MellaTor.IdVaultCore.PluginManager;
 using MellaTor.PluginCore.EventDelegates.Utils;
+using Registry = Microsoft.Win32.Registry;
 
 #endregion
 

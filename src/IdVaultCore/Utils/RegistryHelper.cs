@@ -6,7 +6,6 @@ using System.ServiceProcess;
 using System.Text;
 
 using MellaTor.IdVaultCore.PInvoke;
-using MellaTor.PluginCore.Enums;
 using MellaTor.PluginCore.EventDelegates;
 
 namespace MellaTor.IdVaultCore.Utils

@@ -1,4 +1,4 @@
-using MellaTor.ValbeNor.Utils;
+using MellaTor.IdVaultCore.Utils;
 
 namespace MellaTor.ValbeNor.IPC
 {
