@@ -3,10 +3,10 @@ using System.Xml.Serialization;
 using System.Security.Cryptography;
 
 using MellaTor.CommonDotNET;
-using MellaTor.CommonDotNET.Interfaces;
 using MellaTor.CommonDotNET.WebClientServices;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
 using MellaTor.CommonDotNET.Utils;
+using MellaTor.ValbeNor.HTTPServiceOperation;
 
 namespace MellaTor.IdVaultCore.HTTPServiceOperation
 {

@@ -3,6 +3,7 @@ namespace MellaTor.IdVaultCore.HTTPServiceOperation
     using MellaTor.CommonDotNET;
     using MellaTor.CommonDotNET.HTTPServiceOperation;
     using MellaTor.CommonDotNET.WebClientServices;
+    using MellaTor.ValbeNor.HTTPServiceOperation;
 
     /// <summary>
     /// Operation used to request the subscription status for a token from the server.

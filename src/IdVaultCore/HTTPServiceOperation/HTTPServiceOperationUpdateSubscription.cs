@@ -3,10 +3,9 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using MellaTor.CommonDotNET;
-using MellaTor.CommonDotNET.Logger;
-using MellaTor.CommonDotNET.Interfaces;
 using MellaTor.CommonDotNET.WebClientServices;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
+using MellaTor.ValbeNor.HTTPServiceOperation;
 
 using MellaTor.IdVaultCore.TokenModel;
 using MellaTor.IdVaultCore;

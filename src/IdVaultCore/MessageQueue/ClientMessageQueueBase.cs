@@ -225,7 +225,8 @@ namespace MellaTor.IdVaultCore.MessageQueue
                             lock (queueAccessSynch)
                             {
                                 ClientMessageQueueItemBase item = Dequeue();
-                                EnqueueInternal(item);
+                                if (ignoreExceptions || item.CurrentDeliveryAttempts != item.MaxDeliveryAttempts)
+                                    EnqueueInternal(item);
                             }
                             throw e;
                         }
@@ -244,7 +245,7 @@ namespace MellaTor.IdVaultCore.MessageQueue
                             if (message.CurrentDeliveryAttempts == message.MaxDeliveryAttempts)
                             {
                                 ItemMaxDeliveryAttemptsReachedEventArgs eventArgs =
-                                    new ItemMaxDeliveryAttemptsReachedEventArgs(Dequeue(), e);
+                                    new ItemMaxDeliveryAttemptsReachedEventArgs(message, e);
                                 OnItemMaxDeliveryAttemptsReached(eventArgs);
                             }
                         }
@@ -338,6 +339,7 @@ namespace MellaTor.IdVaultCore.MessageQueue
             dequeueingInvervalMilisec = Properties.Settings.Default.MessageQueueDequeueingInvervalMilisec;
 
             // Do this on deserialization as well
+            cycleTimeoutSignaler = new AutoResetEvent(false);
             deliverMessagesSynch = new object();
             queueAccessSynch = new object();
             dequeuerThreadAccessSynch = new object();           

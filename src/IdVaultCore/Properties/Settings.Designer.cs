@@ -313,6 +313,24 @@ namespace MellaTor.IdVaultCore.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ProblemSite/Report")]
+        public string ProblemSiteReportServiceUrl {
+            get {
+                return ((string)(this["ProblemSiteReportServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8731/")]
+        public string ServiceURIRootPath {
+            get {
+                return ((string)(this["ServiceURIRootPath"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("TrackingCategoryId")]
         public string TrackingCategoryIdPropertyName {
             get {

@@ -34,14 +34,14 @@ namespace MellaTor.ValbeNor.HTTPServiceOperation
         {
             switch (productType)
             {
-                case IDServiceProductType.NONE:
+                case CommonDotNET.ClientServerComponents.IDServiceProductType.NONE:
                     return IdVaultCore.Properties.Resources.S_IDGNoneProductType;
-                case IDServiceProductType.IDG1:
-                case IDServiceProductType.LOCKBOX:
+                case CommonDotNET.ClientServerComponents.IDServiceProductType.IDG1:
+                case CommonDotNET.ClientServerComponents.IDServiceProductType.LOCKBOX:
 					return IdVaultCore.Properties.Resources.S_IDGEssentialsProductType;
-                case IDServiceProductType.IDGEP:
+                case CommonDotNET.ClientServerComponents.IDServiceProductType.IDGEP:
                     return IdVaultCore.Properties.Resources.S_IDGPreferredProductType;
-                case IDServiceProductType.IDGP:
+                case CommonDotNET.ClientServerComponents.IDServiceProductType.IDGP:
                     return IdVaultCore.Properties.Resources.S_IDGPremierProductType;
                 default:
                     throw new ArgumentOutOfRangeException("productType");

@@ -21,7 +21,7 @@ namespace MellaTor.ValbeNor.HTTPServiceOperation
 			get
 			{
 				var response = CallService();
-				return (Boolean)response.DigestedResponseObject;
+				return response.DigestedResponseObject as Boolean? == true;
 			}
 		}
 

@@ -4,6 +4,7 @@ using MellaTor.CommonDotNET;
 using MellaTor.CommonDotNET.Utils;
 using MellaTor.CommonDotNET.WebClientServices;
 using System.Xml.Serialization;
+using MellaTor.ValbeNor.MessageQueue.PlainHTTP;
 
 namespace MellaTor.IdVaultCore.MessageQueue.PlainHTTP
 {
@@ -69,7 +70,7 @@ namespace MellaTor.IdVaultCore.MessageQueue.PlainHTTP
             
             LoggingParametersBag loggingBag = (LoggingParametersBag)encryptedBag;
 
-            if (loggingBag[ParameterType.Payload].Length > 6000)
+            if (loggingBag[ParameterType.Payload] != null && loggingBag[ParameterType.Payload].Length > 6000)
             {
                // Truncate to 6000 chars
                loggingBag[ParameterType.Payload] = loggingBag[ParameterType.Payload].Substring(0, 6000);

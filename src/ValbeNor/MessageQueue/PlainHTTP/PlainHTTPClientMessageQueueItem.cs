@@ -4,6 +4,7 @@ using System.Net;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
 using MellaTor.CommonDotNET.Utils;
 using MellaTor.CommonDotNET.WebClientServices;
+using MellaTor.IdVaultCore.MessageQueue;
 
 namespace MellaTor.ValbeNor.MessageQueue.PlainHTTP
 {

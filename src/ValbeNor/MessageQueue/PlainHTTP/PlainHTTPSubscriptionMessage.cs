@@ -4,6 +4,7 @@ using MellaTor.ValbeNor.Properties;
 
 namespace MellaTor.ValbeNor.MessageQueue.PlainHTTP
 {
+	[Serializable]
 	public class PlainHTTPSubscriptionMessage : PlainHTTPClientMessageQueueItem
 	{
 		public enum ServiceEndpointName
