@@ -57,9 +57,7 @@ namespace MellaTor.IdVaultCore.Features
 
         public static void CreateTrustedNetworkSubscription(DateTime? localTokenInitDate, bool useMinimumAsDefault)
         {
-            // This always passes true, so the useMinimumAsDefault argument has no effect on the
-            // result.
-            DateTime subscriptionExpirationDate = GenerateExpirationDate(localTokenInitDate, true);
+            DateTime subscriptionExpirationDate = GenerateExpirationDate(localTokenInitDate, useMinimumAsDefault);
             TrustedNetworkSubscription tns = (TrustedNetworkSubscription)FeatureManager.GetFeature(IdVaultProductFeature.TrustedNetworkSubscription);
 
             tns.ExpirationDateUtc = subscriptionExpirationDate;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using MellaTor.IdVaultCore.TokenModel.Devices;
 using MellaTor.IdVaultCore.TokenModel.TokenDataFormatter;
-using MellaTor.IdVaultCore.Events;
 using MellaTor.IdVaultCore.Utils;
 using MellaTor.CommonDotNET.CreditCard;
 using MellaTor.IdVaultCore.TokenModel.TokenManager;

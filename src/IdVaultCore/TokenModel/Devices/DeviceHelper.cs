@@ -23,6 +23,10 @@ namespace MellaTor.IdVaultCore.TokenModel.Devices
             // Create a SO PIN
             Guid SOPINGuid = Guid.NewGuid();
             SecureString soPIN = new SecureString();
+            foreach (char c in SOPINGuid.ToString())
+            {
+                soPIN.AppendChar(c);
+            }
 
             // The SO PIN and user PIN must be set before any sign-in, so this and InitUserPIN come
             // first; their exceptions are not caught and reach the caller.

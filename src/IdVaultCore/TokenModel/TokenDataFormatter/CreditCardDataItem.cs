@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 
-using MellaTor.IdVaultCore.Events;
 using MellaTor.CommonDotNET.CreditCard;
 using MellaTor.IdVaultCore.TokenModel.Devices;
 using MellaTor.IdVaultCore.Utils;

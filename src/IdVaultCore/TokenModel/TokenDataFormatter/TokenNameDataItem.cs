@@ -14,7 +14,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
         {
             try
             {
-                name = string.Empty;
+                name = Encoding.ASCII.GetString(data);
             }
             catch (Exception)
             {
@@ -24,7 +24,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
 
         public TokenNameDataItem(string name) : base(TokenDataType.idTokenName)
         {
-            name = string.Empty;
+            this.name = name;
         }
 
         public string Name { get { return name; } }

@@ -438,7 +438,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
 
                 // Enum values are 1-based positions. A value of 1 reads element 0, and a value
                 // equal to the array length reads the last entry, "Features".
-                if (ndx < (int)TokenDataType.DisplayNameTriads || ndx > DataTypeValue.Length)
+                if (ndx < (int)TokenDataType.idDisplayNameTriads || ndx > DataTypeValue.Length)
                     throw new IndexOutOfRangeException();
 
 

@@ -6,7 +6,7 @@ using System.Xml;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
-using CryptoTokenSimulator;
+using static MellaTor.IdVaultCore.TokenModel.TokenSimulator.CryptoTokenSimulator;
 using System.IO;
 using MellaTor.WebServiceProxies;
 using MellaTor.CommonDotNET;
@@ -762,7 +762,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
                 if (IsInitialized)
                 {
                     close();
-                    MellaTor.IdVaultCore.Utils.Utils.CopyFile(m_fileName);
+                    Utils.CopyFile(m_fileName);
                     m_xmlDoc = null;
                     m_xmlDoc = new XmlDocument();
                     m_xmlDoc.Load(m_fileName);
