@@ -460,6 +460,15 @@ namespace MellaTor.IdVaultCore.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("Tracking/Submit")]
+        public string TrackingServiceUrl {
+            get {
+                return ((string)(this["TrackingServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("Tracker")]
         public string TrackingServiceTrackerTypeNameSuffix {
             get {

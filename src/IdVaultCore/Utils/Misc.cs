@@ -91,7 +91,7 @@ namespace MellaTor.IdVaultCore.Utils
         {
             var canInitializeAtLeastOnePlugin = false;
             IPluginManager pluginManager = new PluginManager.PluginManager();
-            IEnumerable<IPluginInitializationResult> pluginInitializationResults = pluginManager.InitializeAvailablePlugins(PluginLocationType.Local);
+            IEnumerable<IPluginInitializationResult> pluginInitializationResults = pluginManager.InitializeAvailablePlugins(PluginLocationType.FileSystem);
 
             // Every failed plugin is reported. The result is true if at least one plugin started
             // without an exception, and false for an empty list.

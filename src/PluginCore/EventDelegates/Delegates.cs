@@ -9,5 +9,7 @@ namespace MellaTor.PluginCore.EventDelegates
         public delegate TResult Func<T, TResult>(T arg);
         public delegate TResult Func<T1, T2, TResult>(T1 arg1, T2 arg2);
         public delegate TResult Func<T1, T2, T3, TResult>(T1 arg1, T2 arg2, T3 arg3);
+        public delegate void Action();
+        public delegate void Action<T>(T arg);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using MellaTor.PluginCore.Tracking;
 
 namespace MellaTor.PluginCore.EventDelegates.Utils
 {
@@ -50,6 +51,36 @@ namespace MellaTor.PluginCore.EventDelegates.Utils
         public static string FireGet()
         {
             return Get == null ? string.Empty : Get();
+        }
+    }
+
+    /// <summary>
+    /// Tracking requests between the plug-ins and the core's tracking service.
+    /// </summary>
+    public static class Tracking
+    {
+        public static event Delegates.Action SetToUseOriginalTrackingService;
+        public static event Delegates.Action<ITracker> Submit;
+        public static event Delegates.Func<string, bool> CheckWhetherTrackingCategoryIsAllowed;
+
+        public static void FireSetToUseOriginalTrackingService()
+        {
+            if (SetToUseOriginalTrackingService != null)
+                SetToUseOriginalTrackingService();
+        }
+
+        public static void FireSubmit(ITracker tracker)
+        {
+            if (Submit != null)
+                Submit(tracker);
+        }
+
+        /// <summary>
+        /// A category is tracked unless the plug-in that decides says otherwise.
+        /// </summary>
+        public static bool FireCheckWhetherTrackingCategoryIsAllowed(string trackingCategoryName)
+        {
+            return CheckWhetherTrackingCategoryIsAllowed == null || CheckWhetherTrackingCategoryIsAllowed(trackingCategoryName);
         }
     }
 }
