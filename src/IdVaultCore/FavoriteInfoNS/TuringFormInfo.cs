@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
-using MellaTor.IdVaultCore.LogNS;
 using MellaTor.IdVaultCore.SignOn;
 using MellaTor.Web.IfacesEnumsStructsClasses;
 

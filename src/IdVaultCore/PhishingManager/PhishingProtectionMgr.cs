@@ -4,11 +4,9 @@ using MellaTor.IdVaultCore.TokenModel.Devices;
 using MellaTor.IdVaultCore.TokenModel.TokenDataFormatter;
 using MellaTor.CommonDotNET.Encryption;
 
-using MellaTor.IdVaultCore.Database;
 using System.Security;
 
 using MellaTor.IdVaultCore.DataStore;
-using MellaTor.IdVaultCore.DataEngine;
 using System.Net;
 
 

@@ -1,15 +1,19 @@
-namespace MellaTor.PluginCore.EventDelegates.Partners
+namespace MellaTor.PluginCore.EventDelegates
 {
-    /// <summary>
-    /// The partner id of this installation, answered by the plug-in that knows it; 0 when none does.
-    /// </summary>
-    public static class PartnerId
+    public static class Partners
     {
-        public static event Delegates.Func<int> Get;
-
-        public static int FireGet()
+        /// <summary>
+        /// The partner id of this installation, answered by the plug-in that knows it; 0 when none
+        /// does.
+        /// </summary>
+        public static class PartnerId
         {
-            return Get == null ? 0 : Get();
+            public static event Delegates.Func<int> Get;
+
+            public static int FireGet()
+            {
+                return Get == null ? 0 : Get();
+            }
         }
     }
 }

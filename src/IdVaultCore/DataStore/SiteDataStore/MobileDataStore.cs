@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using MellaTor.CommonDotNET.Logging;
 using MellaTor.IdVaultCore.Utils;
-using MellaTor.PluginCore.Logging;
 using MellaTor.CommonDotNET.Encryption;
 
 namespace MellaTor.IdVaultCore.DataStore.SiteDataStore

@@ -159,7 +159,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
                 {
                     return (Instance == null || Instance.IDVaultToken == null)
                         ? string.Empty
-                        : MellaTor.IdVaultCore.HTTPServiceOperation.HTTPServiceOperationGetIDServiceProductType.TranslateProductType(
+                        : MellaTor.ValbeNor.HTTPServiceOperation.HTTPServiceOperationGetIDServiceProductType.TranslateProductType(
                             Instance.IDVaultToken.IDServiceProductType);
                 };
 
