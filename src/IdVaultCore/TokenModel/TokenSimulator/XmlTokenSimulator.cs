@@ -67,10 +67,11 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
 
         /// <summary>
         /// Opens the vault file, making a new one when there is none, and raises TokenSimuInserted.
-        /// A file restored from its backup is opened again.
+        /// A file restored from its backup is opened again; a vault already open is closed first.
         /// </summary>
         public void Start()
         {
+            Stop();
             if (!File.Exists(tokenFile))
             {
                 CreateTokenFile();
