@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Security;
+using MellaTor.IdVaultCore.AccountManager;
+using MellaTor.IdVaultCore.PhishingManager;
 using MellaTor.IdVaultCore.PInvoke;
+using MellaTor.IdVaultCore.TokenModel;
 using MellaTor.IdVaultCore.TokenModel.Devices;
 using MellaTor.IdVaultCore.TokenModel.TokenManager;
 using MellaTor.IdVaultCore.TokenModel.TokenSimulator;
@@ -23,8 +26,13 @@ namespace IdVaultCore.Tests
             Assert.True(CppUtils.CreateCertificate(Utils.GetVirtualIDVaultCertificateName(), Utils.GetCertificateIssuerName(), 12));
             TokenManager.Instance.ClearDataStore();
 
+            AccountsManager.Initialize(false);
             bool? inserted = null;
-            TokenManager.Instance.TokenInsertedEvent += (initialized, token) => inserted = initialized;
+            TokenManager.Instance.TokenInsertedEvent += (initialized, token) =>
+            {
+                inserted = initialized;
+                AccountsManager.Instance.AttachToken(token);
+            };
             TokenManager.Instance.StartEvents();
             Assert.False(inserted);
 
@@ -32,6 +40,8 @@ namespace IdVaultCore.Tests
             Assert.True(DeviceHelper.InitializeToken(Token, "Test Vault", Secure(Pin), out tokenGuid));
             TokenManager.Instance.TokenGuid = tokenGuid;
             TokenGuid = tokenGuid;
+            TokenHelper.CreatePhishingProtectionData(Token);
+            PhishingProtectionMgr.Instance.AttachToken(Token);
         }
 
         public Guid TokenGuid { get; private set; }

@@ -571,7 +571,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                         {
                             // The delete can fail if the element was never written. That case is
                             // expected and ignored.
-                            cryptoToken.DeleteSecureData(TokenDataType.idSiteElements, m_lastDatabaseIdCreated.ID.ToString(), true);
+                            cryptoToken.DeleteSecureData(TokenDataType.idSiteElements, m_lastDatabaseIdCreated.ToString(), true);
                         }
                         // Ignore what might be a normal failure in the above if we're not in the sweet spot
                         catch (Exception) { }
@@ -703,8 +703,8 @@ namespace MellaTor.IdVaultCore.AccountManager
             {
                 try
                 {
-                    // The token element is deleted before the list entry. If the id is missing
-                    // from the list, RemoveAt(-1) throws after the token delete.
+                    // The token element is deleted before the list entry. An id missing from
+                    // the list leaves the list as it is.
                     cryptoToken.DeleteSecureData(TokenDataType.idSiteElements, did.ToString(), false);
 
                     int favoriteIndex = favorites.FavoriteTriads.FindIndex(delegate(AccountTriad triad)
@@ -712,7 +712,8 @@ namespace MellaTor.IdVaultCore.AccountManager
                         return triad.databaseId == did;
                     });
 
-                    favorites.FavoriteTriads.RemoveAt(favoriteIndex);
+                    if (favoriteIndex != -1)
+                        favorites.FavoriteTriads.RemoveAt(favoriteIndex);
 
                     UpdateTokenIdTriads(fireFavoritesChangedEvent);
                 }
@@ -885,10 +886,11 @@ namespace MellaTor.IdVaultCore.AccountManager
         /// When restoring to a token, indicate whether or not it's OK to erase the
         /// data in the token.  It's OK to erase data when we call this function from
         /// Auxilliary, since the user explicitly asked to restore the backup.</param>
+        /// <param name="backupData">The backup to restore, as an earlier backup returned it.</param>
         /// <returns>
         /// void
         /// </returns>
-        public byte[] TransferAllData(bool fromToken, bool eraseData)
+        public byte[] TransferAllData(bool fromToken, bool eraseData, byte[] backupData = null)
         {
             lock (this)
             {
@@ -896,7 +898,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                 if (cryptoToken == null)
                     throw new TokenModel.Devices.TokenNotPresentException("Token Not Present");
 
-                byte[] source = null;
+                byte[] source = fromToken ? null : backupData;
 
                 if (fromToken)
                 {
