@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using MellaTor.IdVaultCore.Utils;
 using Microsoft.Win32;
@@ -94,6 +95,58 @@ namespace IdVaultCore.Tests
         public void DnsHelperWmiPathAnswersFalseWithoutWmi()
         {
             Assert.False(DnsHelper.SetDnsServersViaWmi("00:11:22:33:44:55", "{nic}", new[] { "9.9.9.9" }));
+        }
+
+        [Fact]
+        public void VersionsDescribeThisMachineAsTheWindowsApiStandInAnswers()
+        {
+            Version version = Environment.OSVersion.Version;
+            Assert.Equal("Windows 8  [" + version + "]", Versions.GetOSVersion());
+            Assert.Equal("Win8  64B", Versions.GetShortOSVersion());
+            Assert.Equal(0u, Versions.GetWindows7Version());
+            Assert.True(Misc.Is64BitOperatingSystem);
+            Assert.Equal(96, Misc.DPI);
+            Assert.Equal(Environment.UserName, Misc.GetActiveUserName());
+            Assert.Equal(Environment.UserName + "IDVaultMutex", Misc.GetMutexName());
+            Assert.Equal("N/A", Misc.GetTotalMemory());
+            Assert.Equal(string.Empty, NetVersion.GetLatestDotNetVersion());
+        }
+
+        [Fact]
+        public void MiscHelpersNameSitesCompareVersionsAndUnzip()
+        {
+            Assert.Equal("Site", Misc.DisplayNameFromUri(new Uri("https://mail.site.org/x")));
+            Assert.Equal("My bank", Misc.DisplayNameFromUriHost("my_bank.co"));
+            Assert.Equal(-1, Misc.CompareFileVersions("2.3.45", "1.4.0.31"));
+            Assert.Equal(1, Misc.CompareFileVersions("1.4", "1.5.0.0"));
+            Assert.Equal(3, Misc.CountSetBits(11));
+            Assert.Equal("Ann Lee", Misc.GetFullName(" Ann ", "", "Lee"));
+            Assert.True(Misc.ByteArraysMatch(new byte[] { 1, 2 }, new byte[] { 1, 2 }));
+            Assert.False(Misc.ByteArraysMatch(new byte[] { 1 }, null));
+            Assert.True(Misc.IsNewOptionsFormat("g\\HTML\\BODY"));
+
+            string file = Path.GetTempFileName();
+            using (var gzip = new System.IO.Compression.GZipStream(File.Create(file), System.IO.Compression.CompressionMode.Compress))
+            {
+                byte[] text = System.Text.Encoding.UTF8.GetBytes("unzipped text");
+                gzip.Write(text, 0, text.Length);
+            }
+            Misc.UncompressFile(file);
+            Assert.Equal("unzipped text", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void MiscAnswersThePluginToolbarQueryFromTheRegistry()
+        {
+            Misc.Initialize();
+            Guid toolbar = Guid.NewGuid();
+            Assert.False(MellaTor.PluginCore.EventDelegates.Utils.Toolbar.FireCheckWhetherToolbarIsInstalled(toolbar));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Toolbar"))
+            {
+                key.SetValue(toolbar.ToString("B"), "");
+            }
+            Assert.True(MellaTor.PluginCore.EventDelegates.Utils.Toolbar.FireCheckWhetherToolbarIsInstalled(toolbar));
+            Assert.False(Misc.CanInitializeAtLeastOnePlugin());
         }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IdVaultCore.Tests
 {
-    [Collection("Server")]
+    [Collection("Vault")]
     public class MessageQueueTests
     {
         private readonly ServerFixture server;

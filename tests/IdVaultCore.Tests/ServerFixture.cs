@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading;
+using MellaTor.IdVaultCore.WebServiceWrappers;
 using MellaTor.Stubs.Server;
 using Xunit;
 
@@ -20,6 +21,9 @@ namespace IdVaultCore.Tests
             DataFolder = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             server = new WebServicesServer(new Uri(Root).Port, DataFolder);
+
+            File.Delete(LoggingHelper.HttpMessageQueueFilePath);
+            LoggingHelper.HttpMessageQueue(LoggingHelper.HttpMessageQueueFilePath).Start();
         }
 
         public string DataFolder { get; private set; }
@@ -61,8 +65,4 @@ namespace IdVaultCore.Tests
         }
     }
 
-    [CollectionDefinition("Server")]
-    public class ServerCollection : ICollectionFixture<ServerFixture>
-    {
-    }
 }

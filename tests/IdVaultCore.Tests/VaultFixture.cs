@@ -83,8 +83,12 @@ namespace IdVaultCore.Tests
         }
     }
 
+    /// <summary>
+    /// The tests that use the vault or the web-services stand-in, which are one of each for the
+    /// whole run.
+    /// </summary>
     [CollectionDefinition("Vault")]
-    public class VaultCollection : ICollectionFixture<VaultFixture>
+    public class VaultCollection : ICollectionFixture<VaultFixture>, ICollectionFixture<ServerFixture>
     {
     }
 }

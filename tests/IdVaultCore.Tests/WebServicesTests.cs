@@ -10,7 +10,7 @@ using Xunit;
 
 namespace IdVaultCore.Tests
 {
-    [Collection("Server")]
+    [Collection("Vault")]
     public class WebServicesTests
     {
         private readonly ServerFixture server;
