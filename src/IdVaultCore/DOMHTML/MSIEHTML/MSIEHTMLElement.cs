@@ -78,6 +78,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             {
                 mappedElement = new MSIEHTMLButtonElement(element);
             }
+            else if (element is mshtml.IHTMLSelectElement)
+            {
+                mappedElement = new MSIEHTMLSelectElement(element);
+            }
             else
             {
                 mappedElement = new MSIEHTMLElement(element);

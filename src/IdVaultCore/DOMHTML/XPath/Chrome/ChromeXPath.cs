@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
 using System.Windows.Forms;
-using MellaTor.IdVaultCore.DOMHTML.DOM;
 
 namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 {
