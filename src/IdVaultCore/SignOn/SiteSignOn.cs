@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using MellaTor.Common;
-using MellaTor.Common.Utils;
 using MellaTor.IdVaultCore;
 using MellaTor.IdVaultCore.Utils;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
@@ -14,10 +13,8 @@ using mshtml;
 using MellaTor.IdVaultCore.PInvoke;
 using System.Windows.Forms;
 using MellaTor.IdVaultCore.Security;
-using MellaTor.IdVaultCore.Exceptions;
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
 using MellaTor.IdVaultCore.DOMHTML;
-using MellaTor.IdVaultCore.Localization;
 
 namespace MellaTor.IdVaultCore.SignOn
 {

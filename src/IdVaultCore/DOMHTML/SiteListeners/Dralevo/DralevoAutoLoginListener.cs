@@ -4,9 +4,6 @@ using System.Linq;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
 using MellaTor.IdVaultCore.Browser;
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
-using MellaTor.IdVaultCore.Processes;
-using MellaTor.IdVaultCore.DOMHTML.XPathProcessor;
-using MellaTor.IdVaultCore.DOMHTML.MellaTorHTMLFactory;
 using MellaTor.IdVaultCore.DOMHTML.SiteListeners;
 
 namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo

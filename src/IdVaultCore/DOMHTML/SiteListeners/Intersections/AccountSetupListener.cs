@@ -4,9 +4,7 @@ using System.Linq;
 using MellaTor.IdVaultCore.Browser;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
 using MellaTor.IdVaultCore.DOMHTML.SiteListeners;
-using MellaTor.HTTPS.HTTPServiceOperation;
 using MellaTor.IdVaultCore.HTTPServiceOperation;
-using MellaTor.IdVaultCore.DataContracts;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
 
 namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections

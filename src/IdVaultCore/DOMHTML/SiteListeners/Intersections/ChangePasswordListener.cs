@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MellaTor.IdVaultCore.Browser;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
-using MellaTor.HTTPS.HTTPServiceOperation;
 using MellaTor.IdVaultCore.HTTPServiceOperation;
-using MellaTor.IdVaultCore.DataContracts;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
 

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using MellaTor.IdVaultCore.Browser;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
-using MellaTor.HTTPS.HTTPServiceOperation;
 using MellaTor.IdVaultCore.HTTPServiceOperation;
-using MellaTor.IdVaultCore.DataContracts;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
-using MellaTor.IdVaultCore.DOMHTML.MellaTorHTML;
 
 namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
 {
