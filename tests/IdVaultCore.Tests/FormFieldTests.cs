@@ -113,6 +113,44 @@ namespace IdVaultCore.Tests
         }
 
         [Fact]
+        public void AnImagePinPadIsRecordedAsPadPositionsAndReplayedAsClicks()
+        {
+            string keys = "<form id='p' action='x'><input type='password' name='pin' value='73'>";
+            for (int i = 0; i < 10; i++)
+                keys += "<img id='k" + i + "' onmouseup='press(\"" + (i * 3 + 1) % 10 + "\")'>";
+            IMellaTorHTMLDocument pad = Pages.Show(Pages.Write("pad.html", keys + "</form>")).HTMLDocument;
+            IXPath xpath = pad.XPathProcessor;
+            string form = xpath.GetXPathFromElement(pad.Forms.item(0, 0) as IMellaTorHTMLElement);
+            List<IMellaTorHTMLElement> images = new List<IMellaTorHTMLElement>();
+            foreach (IMellaTorHTMLElement element in pad.All)
+                if (element.Id != null && element.Id.StartsWith("k"))
+                    images.Add(element);
+            IMellaTorHTMLElement pin = null;
+            foreach (IMellaTorHTMLElement element in pad.GetElementsByName("pin"))
+                pin = element;
+
+            INGImagePinPadFormInfo info = new INGImagePinPadFormInfo(xpath.GetXPathFromElement(images[0], true).Replace("k0", "k{num}"), null, null);
+            Assert.Equal("24", info.GetPassword(pad, xpath, form, pin));
+
+            List<string> clicked = new List<string>();
+            foreach (IMellaTorHTMLElement image in images)
+            {
+                string id = image.Id;
+                image.SetAttribute("onmouseup", (Action)(() => clicked.Add(id)));
+            }
+            info.ElementValue = "24";
+            Exception fault = null;
+            info.Apply(pad, form, true, ref fault);
+            Assert.Null(fault);
+            Assert.Equal(new[] { "k2", "k4" }, clicked);
+
+            INGImagePinPadFormInfo missing = new INGImagePinPadFormInfo(info.ElementXPath.Replace("'k{num}'", "'x{num}'"), null, null);
+            missing.ElementValue = "1";
+            missing.Apply(pad, form, true, ref fault);
+            Assert.IsType<SignOnOptionNotOnFormException>(fault);
+        }
+
+        [Fact]
         public void AFavoritesFieldsAreWrittenToItsOptionsAndReadBack()
         {
             string options = string.Join("\n", new[]
