@@ -511,7 +511,7 @@ namespace mshtml
 
         /// <summary>
         /// Hidden inputs, and elements that are or sit in display:none or visibility:hidden, take
-        /// no room; every other element is 100 wide and 20 high, stacked in page order.
+        /// no room; every other element is 100 wide and 20 high, below the earlier ones in its parent.
         /// </summary>
         private bool TakesRoom
         {
@@ -541,7 +541,16 @@ namespace mshtml
 
         public int offsetTop
         {
-            get { return TakesRoom ? 20 : 0; }
+            get
+            {
+                int top = 0;
+                for (HtmlNode sibling = node.PreviousSibling; TakesRoom && sibling != null; sibling = sibling.PreviousSibling)
+                {
+                    if (sibling.NodeType == HtmlNodeType.Element && Create(owner, sibling).TakesRoom)
+                        top += 20;
+                }
+                return top;
+            }
         }
 
         public int offsetLeft

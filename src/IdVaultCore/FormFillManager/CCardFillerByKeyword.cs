@@ -56,15 +56,15 @@ namespace MellaTor.IdVaultCore.FormFillManager
     	private static readonly Object synchLock = new Object();
     	private static List<string> _creditcardExcludedSitesList;
         private static readonly string [][] AmazonElementNames = {
-                  new []{"cardTypeElemName", "CardNumberElemName", "FullElemName", 
-                        "FirstElemName", "MiddleElemName", "LastElemName", 
-                        "ExpMonthElemName", "ExpYearElemName", "SecCodeElemName"}
+                  new []{"cardTypeElemName"}, new []{"CardNumberElemName"}, new []{"FullElemName"}, 
+                        new []{"FirstElemName"}, new []{"MiddleElemName"}, new []{"LastElemName"}, 
+                        new []{"ExpMonthElemName"}, new []{"ExpYearElemName"}, new []{"SecCodeElemName"}
                   };
 
         private static readonly string [][] AmazonElementIds = {
-                  new []{"cardTypeId", "CardNumberId", "FullId", 
-                        "FirstId", "MiddleId", "LastId", 
-                        "ExpMonthId", "ExpYearId", "SecCodeId"}
+                  new []{"cardTypeId"}, new []{"CardNumberId"}, new []{"FullId"}, 
+                        new []{"FirstId"}, new []{"MiddleId"}, new []{"LastId"}, 
+                        new []{"ExpMonthId"}, new []{"ExpYearId"}, new []{"SecCodeId"}
                   };
 
         private static IDictionary<String, string[][]> _elementNamesFromDomain = new Dictionary<string, string[][]>
@@ -197,31 +197,31 @@ namespace MellaTor.IdVaultCore.FormFillManager
 
         private static void ResetMatchObjects()
         {
-            _cardTypeMatch.ElementList = null;
+            _cardTypeMatch.ElementList = new List<IMellaTorHTMLElement>();
             _cardTypeMatch.DataForFillingForm = null;
             
-            _cardNumberMatch.ElementList = null;
+            _cardNumberMatch.ElementList = new List<IMellaTorHTMLElement>();
             _cardNumberMatch.DataForFillingForm = null;
             
-            _cardCodeMatch.ElementList = null;
+            _cardCodeMatch.ElementList = new List<IMellaTorHTMLElement>();
             _cardCodeMatch.DataForFillingForm = null;
 
-            _fullNameMatch.ElementList = null;
+            _fullNameMatch.ElementList = new List<IMellaTorHTMLElement>();
             _fullNameMatch.DataForFillingForm = null;
 
-            _firstNameMatch.ElementList = null;
+            _firstNameMatch.ElementList = new List<IMellaTorHTMLElement>();
             _firstNameMatch.DataForFillingForm = null;
 
-            _middleNameMatch.ElementList = null;
+            _middleNameMatch.ElementList = new List<IMellaTorHTMLElement>();
             _middleNameMatch.DataForFillingForm = null;
 
-            _lastNameMatch.ElementList = null;
+            _lastNameMatch.ElementList = new List<IMellaTorHTMLElement>();
             _lastNameMatch.DataForFillingForm = null;
 
-            _expMonthMatch.ElementList = null;
+            _expMonthMatch.ElementList = new List<IMellaTorHTMLElement>();
             _expMonthMatch.DataForFillingForm = null;
 
-            _expYearMatch.ElementList = null;
+            _expYearMatch.ElementList = new List<IMellaTorHTMLElement>();
             _expYearMatch.DataForFillingForm = null;
         }
 
@@ -659,7 +659,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
             }
         }
 
-        private static string GetCardTypeOptions(string cardtype)
+        internal static string GetCardTypeOptions(string cardtype)
         {
             cardtype = cardtype.ToLower();
             string ret = cardtype;
@@ -674,7 +674,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
                     // filler, longest spellings first so a full name is preferred over a single
                     // letter; unknown types fall through as their own lower-case name.
                     break;
-                case "amex":
+                case "americanexpress":
                     ret = "amex,americanexpress,american express, american exp,ax,a";
                     break;
                 case "discover":

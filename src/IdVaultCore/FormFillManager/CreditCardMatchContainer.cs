@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MellaTor.IdVaultCore.DOMHTML;
 using MellaTor.CommonDotNET.Utils;
-using MellaTor.IdVaultCore.DOMHTML.Creators;
 using MellaTor.IdVaultCore.Browser;
-using MellaTor.IdVaultCore.DOMHTML.CustomEventElements;
 using MellaTor.CommonDotNET;
 
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;

@@ -27,7 +27,7 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
 
     public delegate void CreditCardFilloutCB(CreditCardFilloutProgress progress);
 
-    static public void PromptAndFillSelection(IdVaultIPC idVault, IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB)
+    static public void PromptAndFillSelection(IdVaultIPC idVault, DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB)
     {
         PromptAndFillSelection(idVault, htmlDoc, progressCB, true);
     }
@@ -146,7 +146,7 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
         return timeout;
     }
 
-    static private void DoCreditCard(IPageFiller<CreditCardData> cc, EventWaitHandle ccSelected, int secondsWaitingOnCreditCard, IdVaultIPC idVault, IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB, bool waitWhilePumping)
+    static private void DoCreditCard(IPageFiller<CreditCardData> cc, EventWaitHandle ccSelected, int secondsWaitingOnCreditCard, IdVaultIPC idVault, DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB, bool waitWhilePumping)
     {
         try
         {

@@ -25,7 +25,7 @@ namespace MellaTor.IdVaultCore.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("paypal.com,google.com")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.paypal.com/,https://www.google.com/")]
         public string CreditCardPromptExceptionSiteList {
             get {
                 return ((string)(this["CreditCardPromptExceptionSiteList"]));

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace MellaTor.ValbeNor.FormFillManager
+namespace MellaTor.IdVaultCore.FormFillManager
 {
 	public class FormFillMatch
 	{
