@@ -543,10 +543,12 @@ namespace mshtml
         {
             get
             {
+                if (!TakesRoom)
+                    return 0;
                 int top = 0;
-                for (HtmlNode sibling = node.PreviousSibling; TakesRoom && sibling != null; sibling = sibling.PreviousSibling)
+                for (HtmlNode sibling = node.PreviousSibling; sibling != null; sibling = sibling.PreviousSibling)
                 {
-                    if (sibling.NodeType == HtmlNodeType.Element && Create(owner, sibling).TakesRoom)
+                    if (sibling.NodeType == HtmlNodeType.Element && owner.Wrap(sibling).TakesRoom)
                         top += 20;
                 }
                 return top;
