@@ -467,17 +467,8 @@ namespace MellaTor.IdVaultCore.FormFillManager
             {
                 expmonth="0" + expmonth;
             }
-            // Year candidates are comma-separated, e.g. year "2025" and month "03" give
-            // "2025,03/2025," and then "2025,03/2025,25" once the two-digit suffix is added below.
-            String expdataExtended = _ccData.ExpiryYear + "," + expmonth + "/" + _ccData.ExpiryYear + ",";
-            // UInt16.Parse throws on a year that is not a plain number; the short suffix is only
-            // added for years above 2000.
-            if (UInt16.Parse(_ccData.ExpiryYear) > 2000)
-            {
-                expdataExtended += _ccData.ExpiryYear.Substring(2);
-            }
             _expMonthMatch.DataForFillingForm = expmonth;
-            _expYearMatch.DataForFillingForm = expdataExtended ;
+            _expYearMatch.DataForFillingForm = GetExpiryYearOptions(_ccData.ExpiryYear, expmonth);
             
             //Save away browser type for browser-specific filling
             CurrentBrowserType= htmlDocument.BrowserType;
@@ -685,6 +676,20 @@ namespace MellaTor.IdVaultCore.FormFillManager
                     break;
             }
             return ret;
+        }
+
+        internal static string GetExpiryYearOptions(string expiryYear, string expmonth)
+        {
+            // Year candidates are comma-separated, e.g. year "2025" and month "03" give
+            // "2025,03/2025," and then "2025,03/2025,25" once the two-digit suffix is added below.
+            String expdataExtended = expiryYear + "," + expmonth + "/" + expiryYear + ",";
+            // UInt16.Parse throws on a year that is not a plain number; the short suffix is only
+            // added for years above 2000.
+            if (UInt16.Parse(expiryYear) > 2000)
+            {
+                expdataExtended += expiryYear.Substring(2);
+            }
+            return expdataExtended;
         }
 
         private void Fill()

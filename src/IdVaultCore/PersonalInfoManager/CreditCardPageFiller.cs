@@ -25,7 +25,6 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
         public void FilloutPage(IMellaTorHTMLDocument htmlDoc, CreditCardData data)
         {
             string month = data.ExpiryMonth.Trim().PadLeft(2, '0');
-            string year = data.ExpiryYear.Trim();
 
             PICreditCardMatchContainer container = new PICreditCardMatchContainer();
             container.CurrentDocument = htmlDoc;
@@ -41,9 +40,8 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
                 PICreditCardMatchContainer.LastNameElementKeywordMatch, data.LastName.Trim());
             AddMatch(container, PICreditCardMatchContainer.MatchContainerType.CARD_EXP_MONTH_MATCH_LIST, "select,input", new[] { "text" },
                 PICreditCardMatchContainer.ExpirationMonthElementKeywordMatch, month);
-            // Years are offered as "2027", "03/2027" and "27".
             AddMatch(container, PICreditCardMatchContainer.MatchContainerType.CARD_EXP_YEAR_MATCH_LIST, "select,input", new[] { "text" },
-                PICreditCardMatchContainer.ExpirationYearElementKeywordMatch, year + "," + month + "/" + year + "," + year.Substring(year.Length - 2));
+                PICreditCardMatchContainer.ExpirationYearElementKeywordMatch, CCardFillerByKeyword.GetExpiryYearOptions(data.ExpiryYear.Trim(), month));
             AddMatch(container, PICreditCardMatchContainer.MatchContainerType.CARD_TYPE_MATCH_LIST, "select,input", new[] { "radio" },
                 PICreditCardMatchContainer.CardTypeElementKeywordMatch, CCardFillerByKeyword.GetCardTypeOptions(data.TypeOfCard.ToString()));
             AddMatch(container, PICreditCardMatchContainer.MatchContainerType.CARD_CODE_MATCH_LIST, "input", new[] { "text", "password" },
