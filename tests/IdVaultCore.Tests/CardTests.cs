@@ -36,17 +36,7 @@ namespace IdVaultCore.Tests
 
         private static string Value(IMellaTorHTMLDocument doc, string name)
         {
-            foreach (IMellaTorHTMLElement element in doc.GetElementsByName(name))
-                return HtmlUtil.GetAttribute(element, "value");
-            return null;
-        }
-
-        private static IMellaTorHTMLElement ById(IMellaTorHTMLDocument doc, string id)
-        {
-            foreach (IMellaTorHTMLElement element in doc.All)
-                if (element.Id == id)
-                    return element;
-            return null;
+            return HtmlUtil.GetAttribute(Pages.ByName(doc, name), "value");
         }
 
         /// <summary>
@@ -139,7 +129,7 @@ namespace IdVaultCore.Tests
             Assert.False(filler.IsCandidateForFormFill(new System.Uri("http://www.amazon.com/checkout")));
             Assert.False(filler.IsCandidateForFormFill(new System.Uri("https://www.paypal.com/")));
             Assert.True(filler.FindMatchesForDocument(doc));
-            IMellaTorHTMLElement number = ById(doc, "CardNumberId");
+            IMellaTorHTMLElement number = Pages.ById(doc, "CardNumberId");
             Assert.Same(filler.MatchObjects[(int)CCardFillerByKeyword.CCardFieldType.CardNumber], filler.FindMatchForElement(number));
 
             FormFillMatch[] filled = null;
@@ -150,7 +140,7 @@ namespace IdVaultCore.Tests
             Assert.Equal("Ann Lee", Value(doc, "FullElemName"));
             Assert.Equal("03", Value(doc, "ExpMonthElemName"));
             Assert.Equal("2027", Value(doc, "ExpYearElemName"));
-            Assert.Equal("1234", HtmlUtil.GetAttribute(ById(doc, "SecCodeId"), "value"));
+            Assert.Equal("1234", HtmlUtil.GetAttribute(Pages.ById(doc, "SecCodeId"), "value"));
         }
 
         [Fact]

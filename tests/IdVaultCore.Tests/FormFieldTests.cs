@@ -24,12 +24,7 @@ namespace IdVaultCore.Tests
 
         private IMellaTorHTMLElement Element(string name)
         {
-            foreach (IMellaTorHTMLElement element in doc.GetElementsByName(name))
-                return element;
-            foreach (IMellaTorHTMLElement element in doc.All)
-                if (element.Id == name)
-                    return element;
-            return null;
+            return Pages.ByName(doc, name) ?? Pages.ById(doc, name);
         }
 
         private string Path(string name)
@@ -125,9 +120,7 @@ namespace IdVaultCore.Tests
             foreach (IMellaTorHTMLElement element in pad.All)
                 if (element.Id != null && element.Id.StartsWith("k"))
                     images.Add(element);
-            IMellaTorHTMLElement pin = null;
-            foreach (IMellaTorHTMLElement element in pad.GetElementsByName("pin"))
-                pin = element;
+            IMellaTorHTMLElement pin = Pages.ByName(pad, "pin");
 
             INGImagePinPadFormInfo info = new INGImagePinPadFormInfo(xpath.GetXPathFromElement(images[0], true).Replace("k0", "k{num}"), null, null);
             Assert.Equal("24", info.GetPassword(pad, xpath, form, pin));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
 using MellaTor.Stubs.IEBrowser;
 using Xunit;
 
@@ -24,6 +25,21 @@ namespace IdVaultCore.Tests
             string file = Path.Combine(folder, name);
             File.WriteAllText(file, "<html><head><title>" + name + "</title></head><body>" + body + "</body></html>");
             return new Uri(file).AbsoluteUri;
+        }
+
+        public static IMellaTorHTMLElement ByName(IMellaTorHTMLDocument doc, string name)
+        {
+            foreach (IMellaTorHTMLElement element in doc.GetElementsByName(name))
+                return element;
+            return null;
+        }
+
+        public static IMellaTorHTMLElement ById(IMellaTorHTMLDocument doc, string id)
+        {
+            foreach (IMellaTorHTMLElement element in doc.All)
+                if (element.Id == id)
+                    return element;
+            return null;
         }
 
         public static IEBrowser Show(string url)

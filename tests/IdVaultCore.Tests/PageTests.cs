@@ -26,19 +26,12 @@ namespace IdVaultCore.Tests
             "<img src='logo.png' alt='Logo'><a href='help.html'>Help</a><button type='submit'>Go</button></form>" +
             "<iframe src='" + Pages.Write("frame.html", "<form name='inner'><input name='code'></form>") + "'></iframe>");
 
-        private static IMellaTorHTMLElement ByName(IMellaTorHTMLDocument doc, string name)
-        {
-            foreach (IMellaTorHTMLElement element in doc.GetElementsByName(name))
-                return element;
-            return null;
-        }
-
         [Fact]
         public void EachXPathCreatorMakesAndFollowsPathsInFormsTablesAndFrames()
         {
             IMellaTorHTMLDocument doc = Pages.Show(LoginPage).HTMLDocument;
-            IMellaTorHTMLElement user = ByName(doc, "user");
-            IMellaTorHTMLElement pass = ByName(doc, "pass");
+            IMellaTorHTMLElement user = Pages.ByName(doc, "user");
+            IMellaTorHTMLElement pass = Pages.ByName(doc, "pass");
 
             foreach (IXPath xpath in new[] { MSIEXPathCreator.Create(), ChromeXPathCreator.Create(), FirefoxXPathCreator.Create() })
             {
@@ -68,8 +61,8 @@ namespace IdVaultCore.Tests
             IMellaTorHTMLDocument doc = Pages.Show(LoginPage).HTMLDocument;
 
             Assert.Equal(MellaTorBrowserType.INTERNETEXPLORER, doc.BrowserType);
-            Assert.IsAssignableFrom<IMellaTorHTMLInputElement>(ByName(doc, "user"));
-            IMellaTorHTMLSelectElement state = Assert.IsAssignableFrom<IMellaTorHTMLSelectElement>(ByName(doc, "state"));
+            Assert.IsAssignableFrom<IMellaTorHTMLInputElement>(Pages.ByName(doc, "user"));
+            IMellaTorHTMLSelectElement state = Assert.IsAssignableFrom<IMellaTorHTMLSelectElement>(Pages.ByName(doc, "state"));
             Assert.Equal(new[] { "California", "New York" }, state.Options);
             state.Value = "ny";
             Assert.Equal("ny", HtmlUtil.GetAttribute(state, "value"));
@@ -80,7 +73,7 @@ namespace IdVaultCore.Tests
             Assert.Equal(4, ((IMellaTorHTMLElementCollection)form.Elements).length);
             Assert.Single(new MSIEHTMLFrameDiver(doc).GetDocumentFrames());
 
-            IMellaTorHTMLElement user = ByName(doc, "user");
+            IMellaTorHTMLElement user = Pages.ByName(doc, "user");
             Assert.Equal("INPUT", user.TagName);
             Assert.Equal(form.SourceIndex, HtmlUtil2.GetElementForm(user, doc).SourceIndex);
             Assert.Equal(DBNull.Value, user.OnClick);
