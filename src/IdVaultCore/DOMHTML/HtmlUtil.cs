@@ -55,12 +55,12 @@ namespace MellaTor.IdVaultCore.DOMHTML
                 return hasMorePages && text >= 0 ? new[] { fields[text] } : null;
             }
 
-            IMellaTorHTMLElement before = fields.FindLast(f => fields.IndexOf(f) < password && HtmlUtil2.IsInputTypeText(GetAttribute(f, "type")));
+            int before = password > 0 ? fields.FindLastIndex(password - 1, f => HtmlUtil2.IsInputTypeText(GetAttribute(f, "type"))) : -1;
             IMellaTorHTMLElement after = password + 1 < fields.Count ? fields[password + 1] : null;
             List<IMellaTorHTMLElement> result = new List<IMellaTorHTMLElement> { fields[password] };
-            if (before != null)
+            if (before >= 0)
             {
-                result.Add(before);
+                result.Add(fields[before]);
                 if (after != null)
                     result.Add(after);
             }
