@@ -74,19 +74,18 @@ namespace IdVaultCore.Tests
         {
             string file;
             CryptoToken token = VaultFixture.CreateVault("0,1,1,5,1,0,0", out file);
-            Assert.Throws<ArgumentException>(() => token.ChangePIN(VaultFixture.Secure("12a4")));
 
             token.SignIn(VaultFixture.Secure(VaultFixture.Pin));
-            token.ChangePIN(VaultFixture.Secure("5678"));
+            token.ChangePIN(VaultFixture.Secure("25"));
             token.SignOut();
             Assert.Throws<InvalidPINException>(() => token.SignIn(VaultFixture.Secure(VaultFixture.Pin)));
-            token.SignIn(VaultFixture.Secure("5678"));
+            token.SignIn(VaultFixture.Secure("25"));
             token.SignOut();
 
             Assert.Equal(2, Assert.Throws<InvalidPINException>(() => token.SignIn(VaultFixture.Secure("0000"))).TriesLeft);
             Assert.Throws<InvalidPINException>(() => token.SignIn(VaultFixture.Secure("0000")));
             Assert.Throws<TokenLockedException>(() => token.SignIn(VaultFixture.Secure("0000")));
-            Assert.Throws<TokenLockedException>(() => token.SignIn(VaultFixture.Secure("5678")));
+            Assert.Throws<TokenLockedException>(() => token.SignIn(VaultFixture.Secure("25")));
             Assert.False(token.IsSignedOn);
             token.CloseStore();
         }

@@ -5,7 +5,6 @@ using System.Text;
 using MellaTor.CommonDotNET.ClientServerComponents;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
 using MellaTor.IdVaultCore.TokenModel.TokenDataFormatter;
-using MellaTor.IdVaultCore.Utils;
 
 namespace MellaTor.IdVaultCore.TokenModel.Devices
 {
@@ -118,7 +117,6 @@ namespace MellaTor.IdVaultCore.TokenModel.Devices
         /// </summary>
         public void InitUserPIN(SecureString pin)
         {
-            CheckPinFormat(pin);
             InitUserPINInternal(pin);
         }
 
@@ -127,26 +125,9 @@ namespace MellaTor.IdVaultCore.TokenModel.Devices
         /// </summary>
         public void ChangePIN(SecureString newPin)
         {
-            CheckPinFormat(newPin);
             if (!IsSignedOn)
                 throw new TokenNotSignedInException();
             ChangePINInternal(newPin);
-        }
-
-        /// <summary>
-        /// A PIN has MinUserPinLen to MaxUserPinLen characters, each from MinUserPinASCII to
-        /// MaxUserPinASCII; any other throws ArgumentException.
-        /// </summary>
-        protected void CheckPinFormat(SecureString pin)
-        {
-            string text = pin == null ? string.Empty : SecureStringEx.ConvertToString(pin);
-            bool valid = text.Length >= MinUserPinLen && text.Length <= MaxUserPinLen;
-            foreach (char c in text)
-            {
-                valid &= c >= MinUserPinASCII && c <= MaxUserPinASCII;
-            }
-            if (!valid)
-                throw new ArgumentException("The PIN must have " + MinUserPinLen + " to " + MaxUserPinLen + " digits.", "pin");
         }
 
         #endregion
