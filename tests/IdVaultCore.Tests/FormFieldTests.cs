@@ -105,6 +105,16 @@ namespace IdVaultCore.Tests
             TextFormInfo recorded = new TextFormInfo(Path("user"), string.Empty);
             Assert.True(recorded.ProcessRecordingInfo(doc, page, doc.XPathProcessor));
             Assert.Equal("bob", recorded.ElementValue);
+
+            ((IMellaTorHTMLElement)doc.GetElementsByName("kind").item(1, 0)).Click();
+            CheckboxFormInfo box = new CheckboxFormInfo(Path("remember"), null);
+            RadioFormInfo kind = new RadioFormInfo(Path("kind"), null);
+            Assert.True(box.ProcessRecordingInfo(doc, page, doc.XPathProcessor) && kind.ProcessRecordingInfo(doc, page, doc.XPathProcessor));
+            Assert.Equal(string.Empty, box.ElementValue);
+            Assert.Equal("b", kind.ElementValue);
+            Element("remember").Click();
+            Assert.True(box.ProcessRecordingInfo(doc, page, doc.XPathProcessor));
+            Assert.Equal("on", box.ElementValue);
         }
 
         [Fact]

@@ -37,6 +37,14 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
             }
         }
 
+        /// <summary>
+        /// A ticked box records its value, an unticked one an empty value.
+        /// </summary>
+        protected override string GetRecordedValue(IMellaTorHTMLElement element)
+        {
+            return Equals(element.GetAttribute("checked"), true) ? base.GetRecordedValue(element) : string.Empty;
+        }
+
         public override string EmptyElementNameDisplayText
         {
             get
@@ -284,6 +292,19 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
                     c.SetAttribute("CHECKED", "");
                 PostFireEvent(doc, ele, eventNames);
             }
+        }
+
+        /// <summary>
+        /// Records the value of the checked button of the element's group.
+        /// </summary>
+        protected override string GetRecordedValue(IMellaTorHTMLElement element)
+        {
+            foreach (IMellaTorHTMLElement c in ((IMellaTorHTMLDocument)element.Document).GetElementsByName(HtmlUtil.GetAttribute(element, "name")))
+            {
+                if (Equals(c.GetAttribute("checked"), true))
+                    return HtmlUtil.GetAttribute(c, "value");
+            }
+            return string.Empty;
         }
 
         public override string EmptyElementNameDisplayText

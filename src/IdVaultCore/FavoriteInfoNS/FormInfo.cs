@@ -143,9 +143,17 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
             if (element == null)
                 return false;
 
-            ElementValue = element.GetAttribute("value") as string;
+            ElementValue = GetRecordedValue(element);
             IsElementFoundByXPath = true;
             return true;
+        }
+
+        /// <summary>
+        /// The value that Apply reads back from the field: its value attribute.
+        /// </summary>
+        protected virtual string GetRecordedValue(IMellaTorHTMLElement element)
+        {
+            return element.GetAttribute("value") as string;
         }
 
         /// <summary>
