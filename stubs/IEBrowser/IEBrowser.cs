@@ -38,7 +38,7 @@ namespace MellaTor.Stubs.IEBrowser
         {
             document = new HTMLDocumentClass(null);
             document.Loader = uri => Fetch(uri, "GET", null);
-            document.Navigate = (url, method, data) => Enqueue(() => Load(url, method, data));
+            document.Navigate = StartNavigation;
             document.Load("about:blank", "<html><body></body></html>");
             htmlDocument = new MSIEHTMLDocument(document);
             browserThread = new Thread(() =>
@@ -94,7 +94,7 @@ namespace MellaTor.Stubs.IEBrowser
 
         public void Navigate(string url)
         {
-            Enqueue(() => Load(url, "GET", null));
+            StartNavigation(url, "GET", null);
         }
 
         /// <summary>
@@ -123,13 +123,25 @@ namespace MellaTor.Stubs.IEBrowser
             work.Add(action);
         }
 
+        /// <summary>
+        /// The document is loading, as in IE, from the moment a navigation or a form's submit starts.
+        /// </summary>
+        private void StartNavigation(string url, string method, string data)
+        {
+            document.readyState = "loading";
+            Enqueue(() => Load(url, method, data));
+        }
+
         private void Load(string url, string method, string data)
         {
             string target = method == "GET" && !string.IsNullOrEmpty(data) ? url.Split('?')[0] + "?" + data : url;
             BeforeNavigateEventArgs before = new BeforeNavigateEventArgs(target);
             Raise(BeforeNavigate, before);
             if (before.Cancel)
+            {
+                document.readyState = "complete";
                 return;
+            }
 
             string content;
             try
@@ -138,6 +150,7 @@ namespace MellaTor.Stubs.IEBrowser
             }
             catch (Exception ex)
             {
+                document.readyState = "complete";
                 Raise(NavigationError, new NavigationErrorEventArgs(target, ex is WebException ? 404 : 0));
                 Raise(DocumentCompleted, new DocumentCompletedEventArgs(target, DocumentCompletedResult.FAILURE, ex));
                 return;

@@ -173,7 +173,10 @@ namespace mshtml
         public Action<string, string, string> Navigate { get; set; }
 
         public string url { get; private set; }
-        public string readyState { get; private set; }
+        /// <summary>
+        /// "loading" from the moment its browser starts a navigation, "complete" once the page is in.
+        /// </summary>
+        public string readyState { get; set; }
         public object parentDocument { get; private set; }
 
         public IHTMLWindow2 parentWindow

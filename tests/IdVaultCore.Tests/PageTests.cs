@@ -98,8 +98,13 @@ namespace IdVaultCore.Tests
             action.Dispose();
 
             var polled = new ManualResetEvent(false);
-            new DocumentCompleteAction(new MellaTorWebControl(browser), (s, e) => polled.Set());
+            object polledUrl = null;
+            string slowPage = Pages.Write("slow.html", "<p>Slow</p>");
+            browser.BeforeNavigate += (s, e) => Thread.Sleep(1000);
+            browser.Navigate(slowPage);
+            new DocumentCompleteAction(new MellaTorWebControl(browser), (s, e) => { polledUrl = browser.HTMLDocument.Url; polled.Set(); });
             Assert.True(polled.WaitOne(5000));
+            Assert.Equal(slowPage, polledUrl);
         }
 
         [Fact]
