@@ -26,7 +26,7 @@ namespace MellaTor.IdVaultCore.PInvoke
                 return true;
             }
 
-            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048))
+            using (RSACryptoServiceProvider rsa = CreateKey())
             {
                 X509CertificateBuilder builder = new X509CertificateBuilder(3);
                 builder.SerialNumber = Guid.NewGuid().ToByteArray();
@@ -57,6 +57,25 @@ namespace MellaTor.IdVaultCore.PInvoke
             }
 
             return FindBySubjectName(subjectName);
+        }
+
+        /// <summary>
+        /// A new 2048-bit key whose private values have no leading zero byte: Mono's store hands
+        /// the key to its native (BTLS) certificate as DER, which refuses such a padded integer,
+        /// and the certificate then reads back without its private key.
+        /// </summary>
+        private static RSACryptoServiceProvider CreateKey()
+        {
+            while (true)
+            {
+                RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
+                RSAParameters key = rsa.ExportParameters(true);
+                if (key.D[0] != 0 && key.P[0] != 0 && key.Q[0] != 0 && key.DP[0] != 0 && key.DQ[0] != 0 && key.InverseQ[0] != 0)
+                {
+                    return rsa;
+                }
+                rsa.Clear();
+            }
         }
 
         private static bool FindBySubjectName(string subjectName)
