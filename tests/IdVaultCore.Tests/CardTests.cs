@@ -128,6 +128,9 @@ namespace IdVaultCore.Tests
             Assert.True(filler.IsCandidateForFormFill(new System.Uri("https://www.amazon.com/checkout")));
             Assert.False(filler.IsCandidateForFormFill(new System.Uri("http://www.amazon.com/checkout")));
             Assert.False(filler.IsCandidateForFormFill(new System.Uri("https://www.paypal.com/")));
+            mshtml.HTMLDocumentClass question = new mshtml.HTMLDocumentClass(null);
+            question.Load("https://www.amazon.com/help", "<html><body><form><input type='text' name='question'></form></body></html>");
+            Assert.False(filler.FindMatchesForDocument(new MSIEHTMLDocument(question)));
             Assert.True(filler.FindMatchesForDocument(doc));
             IMellaTorHTMLElement number = Pages.ById(doc, "CardNumberId");
             Assert.Same(filler.MatchObjects[(int)CCardFillerByKeyword.CCardFieldType.CardNumber], filler.FindMatchForElement(number));

@@ -355,7 +355,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
                     foreach (string element in cardElementNames)
                     {
                         mshtml.IHTMLElementCollection nativeElem = nativeDoc.getElementsByName(element);
-                        if (nativeElem != null)
+                        if (nativeElem != null && nativeElem.length > 0)
                         {
                             return true;                                
                         }
@@ -366,7 +366,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
                     foreach (string element in cardExtElementNames)
                     {
                         mshtml.IHTMLElementCollection nativeElem = nativeDoc.getElementsByName(element);
-                        if (nativeElem != null)
+                        if (nativeElem != null && nativeElem.length > 0)
                         {
                             return true;
                         }
