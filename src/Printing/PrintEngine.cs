@@ -107,11 +107,11 @@ namespace MellaTor.Printing
                     return true;
                 }                
             }
-            catch (Exception)
+            catch (Exception ex)
             {
 
                 string errorMsg = String.Format("An error occurred while printing.  Please retry.\n\n" +
-                    Misc.GetCGSupportString());
+                    Misc.GetCGSupportString(), ex.Message);
                 MessageBox.Show(errorMsg, "Printing Error");
             }
             finally
