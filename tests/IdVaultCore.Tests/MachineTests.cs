@@ -57,10 +57,15 @@ namespace IdVaultCore.Tests
         }
 
         [Fact]
-        public void RegistryHelperSetsTheBrowserEmulationOnlyWhereTheMainKeyExists()
+        public void RegistryHelperWritesTheVaultsBrowserEmulationUnderTheMainKey()
         {
             const string main = @"Software\Microsoft\Internet Explorer\Main";
             Registry.CurrentUser.CreateSubKey(main).Close();
+            using (RegistryKey earlier = Registry.CurrentUser.OpenSubKey(main + @"\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+            {
+                if (earlier != null)
+                    earlier.DeleteValue("IDVault.exe", false);
+            }
 
             RegistryHelper.SetRegistryFeatureBrowserEmulation();
 

@@ -205,8 +205,9 @@ namespace IdVaultCore.Tests
             FeaturesDataItem stored = Assert.Single(TokenHelper.GetPublicDataItems(token).FeaturesDataItemList);
             Assert.Equal(second.ObjectKey, stored.ObjectKey);
             Assert.True(stored.IsValidHash());
-            Assert.False(new FeaturesDataItem(stored.ObjectKey, Guid.NewGuid(), stored.Features).IsValidHash() &&
-                         new FeaturesDataItem(stored.ObjectKey, stored.TokenGuid, new byte[] { 1 }).Features == stored.Features);
+            byte[] changed = stored.ToTokenDataItem().DataValue;
+            changed[changed.Length - 1] ^= 1;
+            Assert.False(new FeaturesDataItem(stored.ObjectKey, changed).IsValidHash());
 
             DateTime expiry = DateTime.UtcNow.AddDays(30);
             TokenHelper.UpdateTNSubscriptionOnToken(expiry);
