@@ -148,6 +148,27 @@ namespace IdVaultCore.Tests
         }
 
         [Fact]
+        public void WithoutAConfigurationTheListenersRecordNothingAndFinish()
+        {
+            WriteConfig(new AldeVioServiceConfig());
+            FavoriteInfo favorite = Favorite("alice", "s3cret");
+            using (IEBrowser browser = new IEBrowser())
+            {
+                AccountSetupListener setup = new AccountSetupListener();
+                setup.Start(favorite, browser, 21, "token-10", true);
+                setup.Finish();
+                IntersectionSignOnListner signOn = new IntersectionSignOnListner();
+                signOn.Start(favorite, browser, 21, "token-10", true);
+                signOn.Finish();
+                ChangePasswordListener change = new ChangePasswordListener();
+                change.Start(favorite, browser, 21, "token-10");
+                change.Finish();
+            }
+
+            Assert.Equal(new[] { "alice", "s3cret" }, Values(favorite));
+        }
+
+        [Fact]
         public void DralevoLoginsAreRecordedButFilledOnlyOnDralevoHosts()
         {
             FavoriteInfo stored = Favorite("alice", "s3cret");

@@ -24,6 +24,7 @@ namespace IdVaultCore.Tests
             "<table><tr><td><input type='password' name='pass'></td></tr></table>" +
             "<select name='state'><option value='ca'>California</option><option value='ny'>New York</option></select>" +
             "<img src='logo.png' alt='Logo'><a href='help.html'>Help</a><button type='submit'>Go</button></form>" +
+            "<div id='box'><span>a</span><div>b</div><div>c</div></div>" +
             "<iframe src='" + Pages.Write("frame.html", "<form name='inner'><input name='code'></form>") + "'></iframe>");
 
         [Fact]
@@ -52,6 +53,13 @@ namespace IdVaultCore.Tests
                 Assert.NotNull(code);
                 Assert.EndsWith("frame.html", frame.Url.ToString());
                 Assert.Null(xpath.GetElementByAbsoluteXPath(doc, @"\HTML\BODY\FORM[@id='gone']\INPUT[@name='nobody']"));
+
+                // A leaf DIV outside any form: its position among the box's children, and no form.
+                IMellaTorHTMLElement leaf = doc.GetElementsByTagName("div").item(2, 2) as IMellaTorHTMLElement;
+                string leafPath = xpath.GetXPathFromElement(leaf);
+                Assert.EndsWith(@"\DIV[@id='box']\DIV[DIV='2']", leafPath);
+                Assert.Equal(leafPath, xpath.GetXPathFromElement(leaf, true));
+                Assert.Equal(leaf.SourceIndex, xpath.GetElementByAbsoluteXPath(doc, leafPath).SourceIndex);
             }
         }
 

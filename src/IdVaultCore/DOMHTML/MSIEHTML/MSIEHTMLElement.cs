@@ -290,8 +290,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         }
 
         /// <summary>
-        /// Cached page offset; zero means not yet computed, so an element sitting at zero is
-        /// recomputed on every read.
+        /// Cached page offset; only a positive value is kept, so an element sitting at zero or
+        /// above is recomputed on every read.
         /// </summary>
         int top;
         public int Top
@@ -302,14 +302,13 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
                 // up.
                 if (top > 0) return top;
 
+                top = 0;
                 IHTMLElement curElem = m_ieHTMLElement;
                 // Sums offsetTop up the offsetParent chain, stopping before the element with no
                 // offsetParent, so that last element's own offset is left out. For example,
                 // offsets 10 and 30 below a body give 40.
                 for (; curElem != null && curElem.offsetParent != null; curElem = curElem.offsetParent)
                 {
-                    // Adds into the field itself, so a zero or negative result is added onto again
-                    // on the next read.
                     top += curElem.offsetTop;
                 }
                 return top;
@@ -328,6 +327,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
                 // Same caching rule as Top: only a positive value is reused.
                 if (left > 0) return left;
 
+                left = 0;
                 IHTMLElement curElem = m_ieHTMLElement;
                 // Same walk as Top, using offsetLeft.
                 for (; curElem != null && curElem.offsetParent != null; curElem = curElem.offsetParent)

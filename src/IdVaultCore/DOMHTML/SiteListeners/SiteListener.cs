@@ -29,8 +29,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
         public void StartListening(SiteListenerInfo siteListenerInfo)
         {
             m_siteListenerInfo = siteListenerInfo;
-            // The document is taken only here, and every later XPath lookup goes through this
-            // reference.
+            // The document is taken here and again at each page load, and every XPath lookup goes
+            // through this reference.
             m_HtmlDocument = m_Browser.HTMLDocument;
             WireEvents();
         }
@@ -86,6 +86,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
 
         private void Browser_PostDocumentCompletedPollingDone(IMellaTorBrowserNavigation eventSource, PostDocumentCompletedPollingEventArgs eventArgs)
         {
+            m_HtmlDocument = m_Browser.HTMLDocument;
             // Initialized is included so each new page load re-attaches the click handler to the
             // freshly loaded document.
             if (listenerState == States.NotStarted || listenerState == States.Initialized)

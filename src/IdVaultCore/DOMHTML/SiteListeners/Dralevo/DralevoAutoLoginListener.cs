@@ -10,7 +10,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
 {
     /// <summary>
     /// Fills the stored login into the provider's page once a document has finished loading and
-    /// clicks submit.
+    /// clicks submit, once per Start.
     /// </summary>
     class DralevoAutoLoginListener : BrowserEventAdapter
     {
@@ -86,6 +86,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                 {
                     IMellaTorHTMLDocument fieldDocument;
                     IMellaTorHTMLElement element = document.XPathProcessor.GetElementByAbsoluteXPathWithContainingDocument(document, info.ElementXPath, out fieldDocument);
+                    // A field in a frame of another host counts as missing.
+                    if (element != null && !IsDralevoUrl(fieldDocument.Url.ToString()))
+                    {
+                        element = null;
+                    }
                     // A missing optional field is kept as a null entry in the map and skipped when
                     // filling.
                     if (element == null && !info.IsOptional())
@@ -100,7 +105,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                     IMellaTorHTMLDocument submitDocument;
                     IMellaTorHTMLElement submitElement = document.XPathProcessor.
                         GetElementByAbsoluteXPathWithContainingDocument(document, this.fav.CurrentPage.SubmitFormInfo.ElementXPath, out submitDocument);
-                    if (submitElement != null)
+                    if (submitElement != null && IsDralevoUrl(submitDocument.Url.ToString()))
                     {
                         SubmitButton = submitElement;
                     }
@@ -114,9 +119,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                         child.SetAttribute("value", info.ElementValue, 0);
                     }
                 }
-                // Submission is clicked only after all values are set.
+                // Submission is clicked only after all values are set, and only once, so a sign-on
+                // form shown again after wrong credentials is not submitted over and over.
                 if (SubmitButton != null)
                 {
+                    ReleaseHook();
                     SubmitButton.Click();
                 }
             }

@@ -68,7 +68,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
 
         public void Finish()
         {
-            m_siteListner.EndListening();
+            // Start creates no listener when the configuration is missing or incomplete.
+            if (m_siteListner != null)
+            {
+                m_siteListner.EndListening();
+            }
         }
     }
 }

@@ -27,8 +27,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             HTTPServiceOperationAldeVioConfig oper = new HTTPServiceOperationAldeVioConfig(partnerID, tokenID);
             AldeVioServiceConfig config = oper.GetConfig();
            
-            // Without a configuration, an end element and at least two XPaths, nothing is recorded
-            // and Finish would fail because no listener exists.
+            // Without a configuration, an end element and at least two XPaths, nothing is recorded.
             if (null == config || null == config.PasswordPageEndRecordingElementXPath || config.PasswordPageXPathElements == null || config.PasswordPageXPathElements.Count < 2)
             {
                 return;
@@ -68,7 +67,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
 
         public void Finish()
         {
-            m_siteListner.EndListening();
+            // Start creates no listener when the configuration is missing or incomplete.
+            if (m_siteListner != null)
+            {
+                m_siteListner.EndListening();
+            }
         }
 
         #region IDisposable Members

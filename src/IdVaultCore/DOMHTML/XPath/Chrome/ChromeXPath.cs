@@ -286,7 +286,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
             }
 
             // Asking for a relative path when there is no enclosing form falls through and returns
-            // html_xPath.
+            // the absolute path.
             if (bFormRelative)
             {
                 if (formSet)
@@ -305,7 +305,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                 }
                 return html_xPath;
             }
-            return html_xPath;
+            return "\\HTML" + form_xPath;
         }
 
         /// <summary>
@@ -603,9 +603,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 
         /// <summary>
         /// Checks a single element against a single token. The tag comparison ignores case, and
-        /// hidden elements never match. Attribute entries separated by "|" must all match, and
-        /// positional entries are judged as in CheckBrokenHTML. A null element or an empty tag
-        /// gives false.
+        /// hidden elements never match. Attribute entries separated by "|" must all match, and a
+        /// positional entry by the element's index among its parent's children, as
+        /// GetXPathFromElement writes it. A null element or an empty tag gives false.
         /// </summary>
         private bool VerifyElement(IMellaTorHTMLElement currentElement, string Node)
         {
@@ -660,6 +660,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                         if (attrs[j][0] == '@')
                         {
                             blnGood = GetAttributeMatches(currentElement, attrs[j]);
+                        }
+                        else
+                        {
+                            blnGood = GetNodeMatches(currentElement, attrs[j], GetLeafElementIndex(currentElement));
                         }
 
                         if (!blnGood)
@@ -861,6 +865,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                     if (subxpath.ToUpper().IndexOf("FORM[") != -1)
                     {
                         xpath += subxpath.Substring(0, subxpath.IndexOf(']') + 1);
+                    }
+                    else
+                    {
+                        xpath += "FORM";
                     }
                 }
                 else

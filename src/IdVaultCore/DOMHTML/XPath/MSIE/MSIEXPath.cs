@@ -311,8 +311,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 				}
 			}
 
-			// If no form was found, a form-relative request falls through and returns strRetVal,
-			// which in that case holds only "\HTML" or is empty.
+			// If no form was found, a form-relative request falls through and returns the absolute
+			// path.
 			if (bFormRelative)
 			{
 				if (bFormFound)
@@ -332,7 +332,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 				return strRetVal;
 			}
 
-			return strRetVal;
+			return _sbXFormPath.Insert(0, @"\HTML").ToString();
 		}
 
 		public List<IMellaTorHTMLDocument> GetFramesList(object theHtmlDoc)
@@ -738,7 +738,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 		/// Zero-based position among the parent's child elements, matched by SourceIndex. If no
 		/// child matches, the result equals the number of children.
 		/// </summary>
-		private int GetLeafElementIndex(IMellaTorHTMLElement e)
+		private static int GetLeafElementIndex(IMellaTorHTMLElement e)
 		{
 			int retVal = 0;
 			IMellaTorHTMLElement parentElement = e.ParentElement;
@@ -816,6 +816,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 							{
 								snippet = snippet
 											+ RepeatingFormValue.Substring(0, RepeatingFormValue.IndexOf("]") + 1);
+							}
+							else
+							{
+								snippet = snippet
+											+ "FORM";
 							}
 						}
 						else
@@ -918,9 +923,6 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 
             List<IMellaTorHTMLElement> retVal = new List<IMellaTorHTMLElement>();
 
-            // The index runs over all matches of every candidate and is never reset for each
-            // parent, so a TD='n' test counts across all of them.
-            int matchIndex = 0;
 			try
 			{
 				int pos = Node.IndexOf("[");
@@ -969,7 +971,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
                             }
                             else
                             {
-                                bMatch = GetNodeMatches(match, matchNodes[i], matchIndex);
+                                // A TD='n' test compares the element's index among its parent's
+                                // children, as GetXPathFromElement writes it.
+                                bMatch = GetNodeMatches(match, matchNodes[i], GetLeafElementIndex(match));
                             }
 
                             if (!bMatch)
@@ -983,8 +987,6 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
                             retVal.Add(match);
                         }
                     }
-
-                    matchIndex++;
                 }
             }
 
