@@ -221,6 +221,7 @@ namespace IdVaultCore.Tests
 
             bank.CheckValidSignOnUri(new[] { System.Net.IPAddress.Parse("10.0.0.5") });
             Assert.Throws<SiteInfo.InvalidSignOnUriException>(() => bank.CheckValidSignOnUri(new[] { System.Net.IPAddress.Parse("10.0.1.5") }));
+            Assert.Throws<SiteInfo.InvalidSignOnUriException>(() => bank.CheckValidSignOnUri(new[] { System.Net.IPAddress.Parse("::1"), System.Net.IPAddress.Parse("10.0.1.5") }));
 
             byte[] data = File.ReadAllBytes(file);
             data[40] ^= 1;

@@ -30,7 +30,7 @@ namespace IdVaultCore.Tests
             string file;
             CryptoToken token = VaultFixture.CreateVault("0,1,1,5,1,0,0", out file);
             token.SignIn(VaultFixture.Secure(VaultFixture.Pin));
-            token.CreateData(new CreditCardDataItem(5, 2, CardType.AmericanExpress, "Ann", "", "Lee", "378282246310005", 3, 2027, "1234").ToTokenDataItem());
+            token.CreateData(new CreditCardDataItem(5, 2, CardType.AmericanExpress, "Ann", null, "Lee", "378282246310005", 3, 2027, "1234").ToTokenDataItem());
             return token;
         }
 

@@ -168,7 +168,7 @@ namespace MellaTor.IdVaultCore.DataStore {
             foreach (IPAddress ip in ips) {
                 if (ip.ToString().Contains(":"))
                 {
-                    return; // Skip ipv6 address
+                    continue; // Skip ipv6 address
                 }
                 bool isMatched = false;
                 foreach (string goodstr in goodstrs) {

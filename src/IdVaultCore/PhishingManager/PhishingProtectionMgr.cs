@@ -90,7 +90,7 @@ namespace MellaTor.IdVaultCore.PhishingManager
                 {
                     throw;
                 }
-                catch (DataItemIncompatibleFormatException)
+                catch (PhishingProtectionDataFormatException)
                 {
                     throw;
                 }

@@ -71,8 +71,8 @@ namespace MellaTor.IdVaultCore.DataStore.SiteDataStore
             {
                 var decryptHelper = new RSADecryptionHelper(EncryptionUtil.HashType.SHA2_256, decryptionKey);
                 storeInstance = new MobileDataStore(decryptHelper);
+                return storeInstance;
             }
-            return storeInstance;
         }
 
         public override void Validate()

@@ -256,9 +256,11 @@ namespace MellaTor.IdVaultCore.TokenModel.Devices
                 ms.Write(sattriblen, 0, sattriblen.Length);
                 ms.Write(sattrib, 0, sattrib.Length);
 
-                byte[] data = BitConverter.GetBytes(dataValue.Length);
+                // An item whose value was never set is written with an empty value.
+                byte[] value = dataValue ?? new byte[0];
+                byte[] data = BitConverter.GetBytes(value.Length);
                 ms.Write(data, 0, data.Length);
-                ms.Write(dataValue, 0, dataValue.Length);
+                ms.Write(value, 0, value.Length);
 
                 return ms.ToArray();
             }

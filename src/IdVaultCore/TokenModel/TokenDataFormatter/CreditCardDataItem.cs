@@ -80,19 +80,19 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
             bytes = BitConverter.GetBytes((int)_card.TypeOfCard);
             stream.Write(bytes, 0, bytes.Length);
 
-            bytes = System.Text.Encoding.ASCII.GetBytes(_card.FirstName);
+            bytes = System.Text.Encoding.ASCII.GetBytes(_card.FirstName ?? string.Empty);
             stream.WriteByte((byte)bytes.Length);
             stream.Write(bytes, 0, bytes.Length);
             
-            bytes = System.Text.Encoding.ASCII.GetBytes(_card.MiddleName);
+            bytes = System.Text.Encoding.ASCII.GetBytes(_card.MiddleName ?? string.Empty);
             stream.WriteByte((byte)bytes.Length);
             stream.Write(bytes, 0, bytes.Length);
 
-            bytes = System.Text.Encoding.ASCII.GetBytes(_card.LastName);
+            bytes = System.Text.Encoding.ASCII.GetBytes(_card.LastName ?? string.Empty);
             stream.WriteByte((byte)bytes.Length);
             stream.Write(bytes, 0, bytes.Length);
 
-            bytes = System.Text.Encoding.ASCII.GetBytes(_card.CardNumber);
+            bytes = System.Text.Encoding.ASCII.GetBytes(_card.CardNumber ?? string.Empty);
             stream.WriteByte((byte)bytes.Length);
             stream.Write(bytes, 0, bytes.Length);
 
@@ -100,7 +100,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
             bytes = BitConverter.GetBytes(_card.ExpiryYear);
             stream.Write(bytes, 0, bytes.Length);
 
-            bytes = System.Text.Encoding.ASCII.GetBytes(_card.SecurityCode);
+            bytes = System.Text.Encoding.ASCII.GetBytes(_card.SecurityCode ?? string.Empty);
             stream.WriteByte((byte)bytes.Length);
             stream.Write(bytes, 0, bytes.Length);
 

@@ -136,8 +136,8 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
 
         /// <summary>
         /// Connects plugin queries to this manager. The handlers are kept in static fields so
-        /// Dispose can detach exactly these delegates. The last two assume a token is present and
-        /// throw when IDVaultToken is null.
+        /// Dispose can detach exactly these delegates. Without a token each query answers false,
+        /// null or an empty string.
         /// </summary>
         public static void Initialize()
         {
@@ -165,12 +165,14 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
 
             MellaTor.PluginCore.EventDelegates.TokenModel.TokenManager.CheckWhetherIdentityProductTypeIsComplete += _checkWhetherIdentityProductTypeIsCompleteHandler = delegate
                 {
-                    return (Instance.IDVaultToken.IDServiceProductType == IDServiceProductType.Complete);
+                    return (Instance != null && Instance.IDVaultToken != null
+                        && Instance.IDVaultToken.IDServiceProductType == IDServiceProductType.Complete);
                 };
 
             MellaTor.PluginCore.EventDelegates.TokenModel.TokenManager.CheckWhetherIdentityProductTypeIsNone += _checkWhetherIdentityProductTypeIsNoneHandler = delegate
                 {
-                    return (Instance.IDVaultToken.IDServiceProductType == IDServiceProductType.None);
+                    return (Instance != null && Instance.IDVaultToken != null
+                        && Instance.IDVaultToken.IDServiceProductType == IDServiceProductType.None);
                 };
         }
 
@@ -380,9 +382,8 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
         {
             get
             {
-                // Returns -1 for Immediate, 0 for ExplicitLogout, or the token's duration; this
-                // reads m_cryptoToken without the lock and throws when no token is present under
-                // Duration.
+                // Returns -1 for Immediate, 0 for ExplicitLogout, or the duration: the token's, or
+                // the one kept for a token inserted later. m_cryptoToken is read without the lock.
                 switch (m_timeoutPolicyType)
                 {
                     case TimeoutPolicyType.Immediate:
@@ -392,7 +393,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
                         return 0;
 
                     case TimeoutPolicyType.Duration:
-                        return m_cryptoToken.Duration;
+                        return m_cryptoToken != null ? m_cryptoToken.Duration : m_duration;
 
                     default:
                         return -1;

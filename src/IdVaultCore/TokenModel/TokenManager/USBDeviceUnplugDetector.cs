@@ -28,15 +28,19 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
         /// </summary>
         public void Start()
         {
-            // Stop any currently running checks
-            Stop();
+            // The timer callback may call Stop on a pool thread at the same time.
+            lock (this)
+            {
+                // Stop any currently running checks
+                Stop();
 
-            // Configure timer to check whether the flash is attached,
-            // running the first check after the number of milliseconds
-            // defined by checkFrequencyMillisecs, repeating subsequent checks
-            // every checkFrequencyMillisecs milliseconds.
-            usbFlashUnplugCheckTimer =
-                new System.Threading.Timer(USBFlashUnplugChecker, null, checkFrequencyMillisecs, checkFrequencyMillisecs);
+                // Configure timer to check whether the flash is attached,
+                // running the first check after the number of milliseconds
+                // defined by checkFrequencyMillisecs, repeating subsequent checks
+                // every checkFrequencyMillisecs milliseconds.
+                usbFlashUnplugCheckTimer =
+                    new System.Threading.Timer(USBFlashUnplugChecker, null, checkFrequencyMillisecs, checkFrequencyMillisecs);
+            }
         }
 
         /// <summary>
@@ -44,13 +48,16 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
         /// </summary>
         public void Stop()
         {
-            if (null != usbFlashUnplugCheckTimer)
+            lock (this)
             {
-                // Disabling the timer first stops it from scheduling more callbacks before it is
-                // disposed.
-                usbFlashUnplugCheckTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-                usbFlashUnplugCheckTimer.Dispose();
-                usbFlashUnplugCheckTimer = null;
+                if (null != usbFlashUnplugCheckTimer)
+                {
+                    // Disabling the timer first stops it from scheduling more callbacks before it
+                    // is disposed.
+                    usbFlashUnplugCheckTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                    usbFlashUnplugCheckTimer.Dispose();
+                    usbFlashUnplugCheckTimer = null;
+                }
             }
         }
 

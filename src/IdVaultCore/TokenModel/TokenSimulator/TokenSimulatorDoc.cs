@@ -592,12 +592,13 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
             string xPath = string.Format("descendant::TokenData/TokenDataItem[@Id='{0}']", TokenDataTypeHelper.ToString(type));
             XmlNodeList tokenDataItems = m_xmlDoc.SelectNodes(xPath);
 
-            foreach (XmlNode node in tokenDataItems)
+            // A copy of the list, since removing nodes from the live list would skip some.
+            foreach (XmlNode node in tokenDataItems.Cast<XmlNode>().ToList())
             {
                 bool b = Boolean.Parse(node.Attributes[Attribute.Private].Value);
-                CheckSecureDataAvailable(b);
                 if (b.ToString() == secure.ToString())
                 {
+                    CheckSecureDataAvailable(b);
                     node.ParentNode.RemoveChild(node);
                 }
             }
