@@ -78,9 +78,11 @@ namespace MellaTor.Printing
 
         public void ShowPreview()
         {
-            PrintPreviewDialog dialog = new PrintPreviewDialog();
-            dialog.Document = this;
-            dialog.ShowDialog();
+            using (PrintPreviewDialog dialog = new PrintPreviewDialog())
+            {
+                dialog.Document = this;
+                dialog.ShowDialog();
+            }
         }
 
         public bool ShowPrintDialog()
@@ -133,7 +135,14 @@ namespace MellaTor.Printing
         protected override void OnBeginPrint(PrintEventArgs e)
         {
             // Counters reset here so a preview followed by a real print restarts at page 1 and the
-            // first element.
+            // first element. The elements of the earlier job are disposed first.
+            if (printElements != null)
+            {
+                foreach (PrintElement element in printElements)
+                {
+                    element.Dispose();
+                }
+            }
             printElements = new List<PrintElement>();
             pageNum = 0;
             printIndex = 0;

@@ -32,9 +32,12 @@ namespace MellaTor.Printing
         /// <param name="elementBounds">Element bounds</param>
         public void Draw(PrintEngine engine, float yPos, Graphics graphics, Rectangle elementBounds)
         {
-            Pen pen = new Pen(engine.PrintBrush, 1.0F);
-            // The 1-unit line is drawn 2 units into its 5-unit band, across the full bounds width.
-            graphics.DrawLine(pen, elementBounds.Left, yPos + 2, elementBounds.Right, yPos + 2);
+            using (Pen pen = new Pen(engine.PrintBrush, 1.0F))
+            {
+                // The 1-unit line is drawn 2 units into its 5-unit band, across the full bounds
+                // width.
+                graphics.DrawLine(pen, elementBounds.Left, yPos + 2, elementBounds.Right, yPos + 2);
+            }
         }
 
         #endregion

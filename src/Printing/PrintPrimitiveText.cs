@@ -86,7 +86,7 @@ namespace MellaTor.Printing
 
                 if (end >= text.Length)
                 {
-                    if (beg <= text.Length)
+                    if (beg < text.Length)
                     {
                         linesOfText.Add(text.Substring(beg));
                     }
@@ -128,12 +128,15 @@ namespace MellaTor.Printing
             }
 
             int pos = (int)yPos;
-            foreach (string line in linesOfText)
+            using (StringFormat format = new StringFormat())
             {
-                graphics.DrawString(line, font, engine.PrintBrush, elementBounds.Left,
-                    pos, new StringFormat());
-                // Each step is truncated, e.g. a line height of 14.7 advances by 14.
-                pos += (int)font.GetHeight(graphics);
+                foreach (string line in linesOfText)
+                {
+                    graphics.DrawString(line, font, engine.PrintBrush, elementBounds.Left,
+                        pos, format);
+                    // Each step is truncated, e.g. a line height of 14.7 advances by 14.
+                    pos += (int)font.GetHeight(graphics);
+                }
             }
         }
 

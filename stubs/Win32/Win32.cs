@@ -231,6 +231,18 @@ namespace MellaTor.IdVaultCore.PInvoke
             return ERROR_SUCCESS;
         }
 
+        /// <summary>
+        /// Takes the handle out of the table. The key itself is left open: Mono shares one key
+        /// object between every open key of a path, and closing it would close the other handles.
+        /// </summary>
+        public static int RegCloseKey(IntPtr hKey)
+        {
+            lock (openKeys)
+            {
+                return openKeys.Remove(hKey) ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
+            }
+        }
+
         public static uint RegQueryInfoKey(IntPtr hKey, StringBuilder lpClass, IntPtr lpcbClass, IntPtr lpReserved, out uint lpcSubKeys, IntPtr lpcbMaxSubKeyLen, IntPtr lpcbMaxClassLen, out uint lpcValues, IntPtr lpcbMaxValueNameLen, IntPtr lpcbMaxValueLen, IntPtr lpcbSecurityDescriptor, IntPtr lpftLastWriteTime)
         {
             lpcSubKeys = lpcValues = 0;

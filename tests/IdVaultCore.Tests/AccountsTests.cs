@@ -116,7 +116,12 @@ namespace IdVaultCore.Tests
 
             Assert.True(accounts.ShouldIgnore(new Uri("https://news.example.com/other")));
             Assert.False(accounts.ShouldIgnore(new Uri("https://mail.example.com/")));
-            AccountsManager.IgnoredSite kept = Assert.Single(new CachedList<AccountsManager.IgnoredSite>("da.dat").List);
+            AccountsManager.IgnoredSite kept;
+            // Another reader holding the file open does not keep the list from loading.
+            using (new FileStream(Path.Combine(Misc.GetAppDataDirectory(), "da.dat"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                kept = Assert.Single(new CachedList<AccountsManager.IgnoredSite>("da.dat").List);
+            }
             Assert.Equal("news.example.com", kept.Site);
             Assert.True(kept.WithinScope(site));
 

@@ -38,7 +38,8 @@ namespace IdVaultCore.Tests
 
             Assert.NotEqual(IntPtr.Zero, handle);
             Assert.Equal(new[] { "first", "second" }, PluginRegistry.FireGetSubKeyNames(handle).Select(n => n.ToLowerInvariant()).OrderBy(n => n));
-            Assert.Equal("Ten", ((string)PluginRegistry.FireGetValue(path, "Name", "none")).TrimEnd('\0'));
+            Assert.Equal("Ten", (string)PluginRegistry.FireGetValue(path, "Name", "none"));
+            Assert.Equal("Ten", (string)RegistryHelper.GetValue(handle, "Name", "none"));
             Assert.Equal(10, RegistryHelper.GetValue(handle, "Count", -1));
             Assert.True(PluginRegistry.FireDoesValueExist(handle, "Name", "Ten"));
             Assert.False(PluginRegistry.FireDoesValueExist(handle, "Count", "10"));

@@ -48,6 +48,7 @@ namespace MellaTor.IdVaultCore.Printing
             // Clear empties the same SecureString object that was taken from the data item, so
             // that item's serial number is cleared too.
             serialNumber.Clear();
+            font.Dispose();
         }
     }
     
@@ -80,6 +81,7 @@ namespace MellaTor.IdVaultCore.Printing
         public void Dispose()
         {
             msg = string.Empty;
+            font.Dispose();
         }
     }
 

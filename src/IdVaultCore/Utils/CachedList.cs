@@ -168,7 +168,7 @@ namespace MellaTor.IdVaultCore.Utils
             {
 				if (forCreate)
 					Directory.CreateDirectory(Path.GetDirectoryName(CachePathname));
-				s = new FileStream(CachePathname, fileMode);
+				s = new FileStream(CachePathname, fileMode, fileAccess, fileShare);
             }
 			else
             {

@@ -355,10 +355,10 @@ namespace MellaTor.IdVaultCore.Utils
 						object objKey = regKeyBase.GetValue("NameServer");
 						string strServers = (null == objKey) ? null : objKey.ToString();
 
-						// are both these dns servers listed?
+						// are both these dns servers listed? The list is comma separated.
 						if (!string.IsNullOrEmpty(strServers) &&
-								strServers.Contains(strDnssecServer1) &&
-								strServers.Contains(strDnssecServer2))
+								Array.IndexOf(strServers.Split(','), strDnssecServer1) >= 0 &&
+								Array.IndexOf(strServers.Split(','), strDnssecServer2) >= 0)
 						{
 							return true;
 						}
@@ -412,13 +412,15 @@ namespace MellaTor.IdVaultCore.Utils
                 // longer, both commands run at once. /registerdns is not awaited, so the method
                 // returns while it may still be running.
                 ProcFlushDns.WaitForExit(1000*2);
+                ProcFlushDns.Dispose();
 
                 Process ProcRegDns = new Process();
                 ProcRegDns.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-				ProcFlushDns.StartInfo.UseShellExecute = false;
+				ProcRegDns.StartInfo.UseShellExecute = false;
                 ProcRegDns.StartInfo.FileName = "ipconfig.exe";
                 ProcRegDns.StartInfo.Arguments = "/registerdns";
                 ProcRegDns.Start();
+                ProcRegDns.Dispose();
             }
             catch (Exception ex)
             {

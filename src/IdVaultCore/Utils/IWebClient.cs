@@ -124,7 +124,6 @@ namespace MellaTor.IdVaultCore.Utils
             // Calling assembly
             System.Reflection.Assembly caller = System.Reflection.Assembly.GetCallingAssembly();
             System.Reflection.AssemblyName callerName = caller.GetName();
-            System.Reflection.ProcessorArchitecture callingProcArch = callerName.ProcessorArchitecture;
 
             string ret;
             int minor = Environment.OSVersion.Version.Minor;
@@ -241,11 +240,11 @@ namespace MellaTor.IdVaultCore.Utils
                             {
                                 ret = "Windows Server 2003 R2";
                             }
-                            else if (osv.wSuiteMask == VER_SUITE_STORAGE_SERVER)
+                            else if ((osv.wSuiteMask & VER_SUITE_STORAGE_SERVER) != 0)
                             {
                                 ret = "Windows Storage Server 2003";
                             }
-                            else if (osv.wProductType == VER_NT_WORKSTATION && callingProcArch == System.Reflection.ProcessorArchitecture.Amd64)
+                            else if (osv.wProductType == VER_NT_WORKSTATION && Environment.Is64BitOperatingSystem)
                             {
                                 ret = "Windows XP Professional";
                             }
@@ -347,11 +346,6 @@ namespace MellaTor.IdVaultCore.Utils
         {
             IdVaultCore.PInvoke.Win32.OSVERSIONINFOEX osv = new IdVaultCore.PInvoke.Win32.OSVERSIONINFOEX();
             osv.dwOSVersionInfoSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(osv);
-
-            // Calling assembly
-            System.Reflection.Assembly caller = System.Reflection.Assembly.GetCallingAssembly();
-            System.Reflection.AssemblyName callerName = caller.GetName();
-            System.Reflection.ProcessorArchitecture callingProcArch = callerName.ProcessorArchitecture;
 
             string ret;
             int minor = Environment.OSVersion.Version.Minor;
@@ -455,15 +449,15 @@ namespace MellaTor.IdVaultCore.Utils
                             if (IdVaultCore.PInvoke.Win32.GetSystemMetrics(SM_SERVERR2) != 0)
                             {
                                 // Same decision order as GetOSVersion: the R2 metric first, then
-                                // an exact storage mask, then workstation on Amd64, then plain
-                                // 2003.
+                                // the storage suite bit, then a workstation on a 64-bit system,
+                                // then plain 2003.
                                 ret = "Ws2003R2";
                             }
-                            else if (osv.wSuiteMask == VER_SUITE_STORAGE_SERVER)
+                            else if ((osv.wSuiteMask & VER_SUITE_STORAGE_SERVER) != 0)
                             {
                                 ret = "Wss2003";
                             }
-                            else if (osv.wProductType == VER_NT_WORKSTATION && callingProcArch == System.Reflection.ProcessorArchitecture.Amd64)
+                            else if (osv.wProductType == VER_NT_WORKSTATION && Environment.Is64BitOperatingSystem)
                             {
                                 ret = "WinXPPro";
                             }

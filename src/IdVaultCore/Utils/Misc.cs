@@ -648,10 +648,10 @@ namespace MellaTor.IdVaultCore.Utils
 
             try
             {
-                // Only the first Read is kept. The file is then overwritten with just those bytes,
-                // so the output is whatever one Read returns, at most 5000000 bytes. If opening
-                // the source file fails, the exception reaches the caller. Failures after that
-                // leave the file as it was, or partly rewritten.
+                // Reads until the stream ends or the buffer is full. The file is then overwritten
+                // with those bytes, at most 5000000. If opening the source file fails, the
+                // exception reaches the caller. Failures after that leave the file as it was, or
+                // partly rewritten.
                 byte[] decompressedBuffer = new byte[5000000]; // Allocate large decompression buffer
 
                 using (GZipStream decompressor = new GZipStream(sourceFile, CompressionMode.Decompress, false))
@@ -661,7 +661,13 @@ namespace MellaTor.IdVaultCore.Utils
                     // of read bytes. (But only when the end of the stream is reached, we know for
                     // sure that the entire content has been decompressed).
 
-                    int decompressedByteCount = decompressor.Read(decompressedBuffer, 0, decompressedBuffer.Length);
+                    int decompressedByteCount = 0;
+                    int readCount;
+                    while (decompressedByteCount < decompressedBuffer.Length &&
+                        (readCount = decompressor.Read(decompressedBuffer, decompressedByteCount, decompressedBuffer.Length - decompressedByteCount)) > 0)
+                    {
+                        decompressedByteCount += readCount;
+                    }
 
                     // The source must be closed before File.Create can reopen the same path for
                     // writing.
@@ -1191,7 +1197,7 @@ namespace MellaTor.IdVaultCore.Utils
                         // Falls back to the registry version only when no usable file was found
                         // and the version is still 0.0. An unparsable defVersion throws, the catch
                         // logs it, and "0.0" is returned.
-                        if (normalizedVersion.Major == 0 && normalizedVersion.MajorRevision == 0 && !string.IsNullOrEmpty(defVersion))
+                        if (normalizedVersion.Major == 0 && normalizedVersion.Minor == 0 && !string.IsNullOrEmpty(defVersion))
                         {
                             normalizedVersion = new Version(defVersion);
                         }

@@ -248,9 +248,8 @@ namespace MellaTor.IdVaultCore.Utils
                     {
                         data = new byte[size];
                         result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, data, ref size);
-                        // The terminator is not trimmed here, so the returned string can end in
-                        // '\0'.
-                        val = Encoding.Unicode.GetString(data);
+                        // The stored string includes its null terminator, which is trimmed.
+                        val = Encoding.Unicode.GetString(data).TrimEnd('\0');
                         
                     }
                     else if (valueKind == RegistryValueKind.DWord)
@@ -271,8 +270,7 @@ namespace MellaTor.IdVaultCore.Utils
         }
 
         /// <summary>
-        /// Same as the handle overload, but it opens the key by path. The handle opened here is
-        /// never closed.
+        /// Same as the handle overload, but it opens the key by path, and closes it again.
         /// </summary>
         public static object GetValue(string keyName, string valueName, object defaultValue)
         {
@@ -289,7 +287,10 @@ namespace MellaTor.IdVaultCore.Utils
                 {
                     int result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, IntPtr.Zero, ref size);
                     if (result != 0)
+                    {
+                        Win32.RegCloseKey(hKey);
                         return defaultValue;
+                    }
 
                     // https://learn.microsoft.com/en-us/windows/win32/sysinfo/registry-value-types
                     // REG_SZ: 1 => A null-terminated string.
@@ -304,7 +305,7 @@ namespace MellaTor.IdVaultCore.Utils
                     {
                         data = new byte[size];
                         result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, data, ref size);
-                        val = Encoding.Unicode.GetString(data);
+                        val = Encoding.Unicode.GetString(data).TrimEnd('\0');
                     }
                     else if (valueKind == RegistryValueKind.DWord)
                     {
@@ -313,6 +314,7 @@ namespace MellaTor.IdVaultCore.Utils
                         result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, ref data32, ref size);
                         val = data32;
                     }
+                    Win32.RegCloseKey(hKey);
                 }
             }
             catch (Exception)

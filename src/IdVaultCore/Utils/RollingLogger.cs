@@ -71,6 +71,12 @@ namespace MellaTor.IdVaultCore.Utils
             catch (Exception e)
             {
                 Console.WriteLine("Failed to rollover log files (" + e.Message + ")");
+                // A rollover that failed after closing the file opens it again, so the message
+                // is still written.
+                if (mClosed)
+                {
+                    open();
+                }
             }
         }
 

@@ -22,11 +22,13 @@ namespace MellaTor.IdVaultCore.Utils
                 // matching either one is changed.
                 if (sc.ServiceName == serviceName || sc.DisplayName == serviceName)
                 {
-                    // The raw handle is borrowed from the ServiceController, which keeps ownership
-                    // of it; it isn't released here.
-                    var handle = sc.ServiceHandle.DangerousGetHandle();
-                    ChangeDelayedAutoStart(handle);
+                    // Each read of ServiceHandle opens a new handle, which the caller releases.
+                    using (SafeHandle serviceHandle = sc.ServiceHandle)
+                    {
+                        ChangeDelayedAutoStart(serviceHandle.DangerousGetHandle());
+                    }
                 }
+                sc.Dispose();
             }
         }
 
