@@ -16,7 +16,7 @@ namespace IdVaultCore.Tests
             "<form id='f' action='done.html'><input type='text' name='user'><input type='password' name='pass'>" +
             "<input type='checkbox' name='remember'><input type='radio' name='kind' value='a' checked><input type='radio' name='kind' value='b'>" +
             "<select name='state'><option>Alabama</option><option>Texas</option></select>" +
-            "<p id='which'>Enter letters 1 and 3 of your word</p><input type='text' name='letters'>" +
+            "<p id='which'>Enter letters 1 and 3 of your word</p><p id='ninth'>Enter the first and ninth letters</p><input type='text' name='letters'>" +
             "<span id='question'>Name of your first pet?</span><input type='text' name='answer'>" +
             "<input type='text' name='captcha'><input type='submit' id='go' value='Go'></form>");
 
@@ -69,6 +69,8 @@ namespace IdVaultCore.Tests
 
             Apply(new CheckboxFormInfo(Path("remember"), ""));
             Assert.Equal("False", HtmlUtil.GetAttribute(Element("remember"), "checked"));
+            Apply(new RandomLettersFormInfo(Path("ninth"), "memorable", Path("letters"), null, null));
+            Assert.Equal("me", HtmlUtil.GetAttribute(Element("letters"), "value"));
         }
 
         [Fact]
@@ -88,6 +90,14 @@ namespace IdVaultCore.Tests
             fault = null;
             new SelectFormInfo(Path("state"), "Utah").Apply(doc, Form, false, ref fault);
             Assert.IsType<SignOnOptionNotOnFormException>(fault);
+
+            fault = null;
+            new RadioFormInfo(@"..\FORM[@id='f']\INPUT[@name='nobody'|@type='radio']", "a").Apply(doc, Form, false, ref fault);
+            Assert.IsType<SignOnOptionNotOnFormException>(fault);
+
+            fault = null;
+            new RandomLettersFormInfo(@"..\FORM[@id='f']\P[@id='nobody']", "secret", Path("letters"), null, null).Apply(doc, Form, false, ref fault);
+            Assert.IsType<SignOnOptionNotOnFormException>(fault);
         }
 
         [Fact]
@@ -97,6 +107,7 @@ namespace IdVaultCore.Tests
             RemoteElementUI ui = (type, owner, favorite, prompt) => type == typeof(RandomQuestionFormInfo) && prompt == "Name of your first pet?" ? "Rex" : null;
             Assert.True(question.Request(doc, Form, ui, null, "Bank"));
             Assert.Equal("Rex", question.ElementValue);
+            Assert.Throws<SignOnOptionNotOnFormException>(() => new RandomQuestionFormInfo(Path("answer"), null, @"..\FORM[@id='f']\SPAN[@id='nobody']").Request(doc, Form, ui, null, "Bank"));
             Assert.False(new TextFormInfo(Path("user"), null).Request(doc, Form, ui, null, "Bank"));
             Assert.Throws<HTMLDocumentRequiredException>(() => new SelectFormInfo(Path("state"), null).Request(null, Form, ui, null, "Bank"));
 
@@ -150,6 +161,9 @@ namespace IdVaultCore.Tests
             INGImagePinPadFormInfo missing = new INGImagePinPadFormInfo(info.ElementXPath.Replace("'k{num}'", "'x{num}'"), null, null);
             missing.ElementValue = "1";
             missing.Apply(pad, form, true, ref fault);
+            Assert.IsType<SignOnOptionNotOnFormException>(fault);
+            fault = null;
+            missing.Apply(pad, form, false, ref fault);
             Assert.IsType<SignOnOptionNotOnFormException>(fault);
         }
 

@@ -66,6 +66,18 @@ namespace IdVaultCore.Tests
                 Assert.IsType<SignOnOptionNotOnFormException>(SiteSignOn.SignOnException);
                 Assert.True(SiteSignOn.m_bSignOnFaulted);
 
+                // A pass that stops early without a fault does not keep the earlier pass's fault.
+                FavoriteInfo optional = new FavoriteInfo(LoginPage, "g" + Form + @"\INPUT[@id='go'|@type='submit'|@__optional='true']" + "\n\nt" + User + "\nalice\n", SiteInfo.SignOnNeeds.none, "Bank", new DatabaseId("150"));
+                SiteSignOn.SecureViewLogonSubmit(browser.HTMLDocument, optional, null);
+                Assert.Null(SiteSignOn.SignOnException);
+                Assert.False(SiteSignOn.m_bSignOnFaulted);
+
+                FavoriteInfo nothing = new FavoriteInfo(LoginPage, "g\n\n", SiteInfo.SignOnNeeds.none, "Bank", new DatabaseId("150"));
+                nothing.CurrentPage.SubmitFormInfo = null;
+                SiteSignOn.SecureViewLogonSubmit(browser.HTMLDocument, nothing, null);
+                Assert.IsType<SignOnOptionNotOnFormException>(SiteSignOn.SignOnException);
+                Assert.True(SiteSignOn.m_bSignOnFaulted);
+
                 FavoriteInfo needed = new FavoriteInfo(LoginPage, "g" + Form + "\n\nt" + User + "\n\n", SiteInfo.SignOnNeeds.none, "Bank", new DatabaseId("150"));
                 SiteSignOn.SecureViewLogonSubmit(browser.HTMLDocument, needed, null);
                 Assert.IsType<SignOnOptionNeededException>(SiteSignOn.SignOnException);
@@ -74,6 +86,8 @@ namespace IdVaultCore.Tests
                 SiteSignOn.SecureViewLogonSubmit(browser.HTMLDocument, noForm, null);
                 Assert.IsType<MissingSignOnFormException>(SiteSignOn.SignOnException);
             }
+
+            Assert.IsType<SignOnOptionNotOnFormException>(SignOn(new FavoriteInfo(LoginPage, "g" + Form + "\n\nt" + Pass + "\nx\n", SiteInfo.SignOnNeeds.none, "Bank", new DatabaseId("150"))));
 
             FavoriteInfo declined = new FavoriteInfo(LoginPage, "g" + Form + "\n\nt" + User + "\n\n", SiteInfo.SignOnNeeds.none, "Bank", new DatabaseId("150"));
             declined.RemoteElementUI = (type, owner, favorite, prompt) => null;

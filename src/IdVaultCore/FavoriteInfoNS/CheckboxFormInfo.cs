@@ -173,9 +173,9 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
                     // for 4, 0 and 6 in that order.
                     string elementIndexXPath = ElementXPath.Replace("{num}", c.ToString());
                     var ele = doc.XPathProcessor.GetElementByXPath(doc, submitFormXPath, elementIndexXPath);
-                    // On a secure site a missing image stops the replay; the error is reported
-                    // through bw unless the XPath marks the element as optional.
-                    if (isSecureSite && ele == null)
+                    // A missing image stops the replay; the error is reported through bw unless
+                    // the XPath marks the element as optional.
+                    if (ele == null)
                     {
                         // Do not break on option property not found on site.
                         // Instead report it through bw so the caller can handle it.
@@ -276,6 +276,12 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
         public override void Apply(IMellaTorHTMLDocument doc, string submitFormXPath, bool isSecureSite, ref System.Exception bw)
         {
             var ele = doc.XPathProcessor.GetElementByXPath(doc, submitFormXPath, ElementXPath);
+            if (ele == null)
+            {
+                if (!IsOptional())
+                    bw = new SignOn.SignOnOptionNotOnFormException("Could not find element: " + ElementXPath);
+                return;
+            }
             // All elements sharing the matched radio button's name form the group, so exactly the
             // one whose value equals ElementValue ends up checked.
             var radioGroup = ((IMellaTorHTMLDocument)ele.Document).GetElementsByName(HtmlUtil.GetAttribute(ele, "name"));

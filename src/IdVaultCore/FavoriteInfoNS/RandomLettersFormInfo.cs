@@ -37,6 +37,12 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
         public override void Apply(IMellaTorHTMLDocument doc, string submitFormXPath, bool isSecureSite, ref Exception bw)
         {
             IMellaTorHTMLElement whichLettersElement = doc.XPathProcessor.GetElementByXPath(doc, submitFormXPath, ElementXPath);
+            if (whichLettersElement == null)
+            {
+                if (!ElementXPath.ToLower().Contains("@__optional='true'"))
+                    bw = new SignOnOptionNotOnFormException("Could not find element: " + ElementXPath);
+                return;
+            }
 
             // Positions are 1-based. Passing the word length lets "last" turn into the final
             // position.
@@ -165,7 +171,7 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
             string ordinalRegEx = "(\\d+)|(";
             // "last" must stay at index 0 because a result of 0 is what marks it; the other words'
             // indexes are their positions. Matching is case-sensitive, so "First" is not found.
-            List<string> ordinals = new List<string>(new string[] { "last", "first", "second", "third", "fourth", "fifth", "sixth", "seventh", "eighth", "nineth", "tenth" });
+            List<string> ordinals = new List<string>(new string[] { "last", "first", "second", "third", "fourth", "fifth", "sixth", "seventh", "eighth", "ninth", "tenth" });
             foreach (string ordinal in ordinals)
                 ordinalRegEx = ordinalRegEx + @"\b" + ordinal + @"\b|";
             // Builds "(\d+)|(\blast\b|\bfirst\b|...)" after dropping the trailing "|".

@@ -30,8 +30,10 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
         public override bool Request(IMellaTorHTMLDocument doc, string submitFormXPath, RemoteElementUI remoteUI, 
                                     IWin32Window remoteUIOwner, string  favoriteDisplayName)
         {
-            // A missing question element throws a null reference at InnerText.
+            // A missing question element is reported as a field the site lacks.
             IMellaTorHTMLElement questionElement = doc.XPathProcessor.GetElementByXPath(doc, submitFormXPath, questionElementXPath);
+            if (questionElement == null)
+                throw new SignOn.SignOnOptionNotOnFormException("Could not find element: " + questionElementXPath);
             object retVal = remoteUI(GetType(), remoteUIOwner, favoriteDisplayName, questionElement.InnerText);
             if (retVal == null)
                 return false;

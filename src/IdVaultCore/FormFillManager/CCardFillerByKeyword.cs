@@ -1012,11 +1012,13 @@ namespace MellaTor.IdVaultCore.FormFillManager
                             var htmlSelectElement = element as IMellaTorHTMLSelectElement;
                             if (htmlSelectElement != null)
                             {
-                                // Each candidate is assigned in turn, so the last one in the list,
-                                // e.g. "25" for 2025, is the value left by this loop.
+                                // Each candidate is assigned in turn until the select keeps one,
+                                // e.g. "2025" before "25"; a value no option has is not kept.
                                 foreach (var value in yearExtended)
                                 {
                                     htmlSelectElement.Value = value;                                                                  
+                                    if (htmlSelectElement.Value == value)
+                                        break;
                                 }
                             }
                         }

@@ -220,8 +220,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
                 if (this.CurrentDocument.BrowserType == MellaTorBrowserType.IE)
                 {
                     // In IE the option itself is marked. In other browsers the select's value is
-                    // set to the token, which selects only an option whose value attribute equals
-                    // the lowercased token.
+                    // set to the matched option's value, or its text when it has none.
                     optionElementMatch.SetAttribute("Selected", "true");
                 }
                 else
@@ -229,7 +228,8 @@ namespace MellaTor.IdVaultCore.FormFillManager
                     IMellaTorHTMLSelectElement domSelect = comboBoxElement as IMellaTorHTMLSelectElement;
                     if (domSelect != null)
                     {
-                        domSelect.Value = optionSelected;
+                        string optionValue = HtmlUtil.GetAttribute(optionElementMatch, "value");
+                        domSelect.Value = string.IsNullOrEmpty(optionValue) ? optionElementMatch.InnerText : optionValue;
                     }
                 }
             }
@@ -658,7 +658,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
             
             string[] IDKeywordList = new string[] { "expirationyear", "card expiration year", "cardyear", "cardexpiryyear" };
 
-            string[] badIDAndNameKeywordList = new string[] { "x3", "ccy", "s_anneecarte", "exp_year", "cryear", "mv_credit_card_exp_month",
+            string[] badIDAndNameKeywordList = new string[] { "x3", "ccy", "s_anneecarte", "exp_year", "cryear", "mv_credit_card_exp_year",
                                                                 "selCreditCardExpYear", "cc_exp_y", "ExpYY", "new_cc_expyear", "expyear",
                                                                 "PaymentExpYear0" };
             

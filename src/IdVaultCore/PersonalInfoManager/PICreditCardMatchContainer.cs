@@ -496,8 +496,8 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
 
         private void FillCardExpYearMatchList(PICreditCardMatch ccMatch)
         {
-            // Fill data may hold several year forms. Each value is tried on the select in turn, so
-            // the last value that an option accepts decides the result.
+            // Fill data may hold several year forms. Each value is tried on the select in turn, and
+            // the first value that an option accepts is kept.
             string[] values = ccMatch.FillData.Trim().ToLower().Split(",".ToCharArray());
             foreach (IMellaTorHTMLElement element in ccMatch.ElementList)
             {
@@ -537,6 +537,8 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
                                 foreach (string value in values)
                                 {
                                     selectElement.Value = value;
+                                    if (selectElement.Value == value)
+                                        break;
                                 }
                             }
                         }
@@ -549,6 +551,8 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
                                 foreach (string value in values)
                                 {
                                     selectElement.Value = value;
+                                    if (selectElement.Value == value)
+                                        break;
                                 }
                             }
                         }

@@ -56,9 +56,10 @@ namespace MellaTor.IdVaultCore.SignOn
 
         public static void SecureViewLogonSubmitInternal(IMellaTorHTMLDocument doc, FavoriteInfo fi, IWin32Window remoteUIOwner)
         {
-            // Clear the exception left by a previous page or site before this pass starts checking
-            // it.
+            // Clear the exception and the fault left by a previous page or site before this pass
+            // starts checking them.
             SignOnException = null;
+            m_bSignOnFaulted = false;
             PageInfo page = fi.CurrentPage;
             IMellaTorHTMLElement submitElement = null;
             IMellaTorHTMLFormElement submitForm = null;
@@ -111,7 +112,7 @@ namespace MellaTor.IdVaultCore.SignOn
 
             // This check is only a valid check when we expect a submitElement and actually find one, 
             // if we don't find one or don't expect one (signonoption does not need fields to sign on) then this check generates false flags
-            if (page.SubmitFormInfo.IsOptional() && (submitElement == null || !page.IsOptionalFieldValueExists()))
+            if (page.SubmitFormInfo != null && page.SubmitFormInfo.IsOptional() && (submitElement == null || !page.IsOptionalFieldValueExists()))
                 return;
 
             // logic to find element of a div
@@ -279,14 +280,18 @@ namespace MellaTor.IdVaultCore.SignOn
                     }
 
                     // The onsubmit handler is fired explicitly because Submit() on its own does
-                    // not raise it, and some pages build hidden values there.
-                    if (form.OnSubmit != DBNull.Value)
+                    // not raise it, and some pages build hidden values there. Without a form the
+                    // fault is recorded below.
+                    if (form != null)
                     {
-                        IMellaTorHTMLEventObj eventObject = doc.CreateEventObject(ref dummy);
-                        form.FireEvent("onsubmit", ref eventObject);
-                    }
+                        if (form.OnSubmit != DBNull.Value)
+                        {
+                            IMellaTorHTMLEventObj eventObject = doc.CreateEventObject(ref dummy);
+                            form.FireEvent("onsubmit", ref eventObject);
+                        }
 
-                    form.Submit();
+                        form.Submit();
+                    }
                 }
             }
             else if (submitElement is IMellaTorHTMLFormElement)
@@ -797,9 +802,13 @@ namespace MellaTor.IdVaultCore.SignOn
 				// released afterwards.
 				using (ManagedNativeWindow parent = new ManagedNativeWindow(mellaTorBrowser.HWND))
 					SecureViewLogonSubmit(mellaTorBrowser.HTMLDocument, fi, parent.Window);
-				// A fault stops the sequence without sending a completion notification from here.
+				// A fault stops the sequence and reports the recorded exception.
 				if (m_bSignOnFaulted)
+				{
+					mellaTorBrowser.PostDocumentCompletedPollingDone -= MellaTorBrowser_PostDocumentCompletedPollingDone;
+					SendCompletionNotification(SignOnException);
 					return;
+				}
 				// Multi-page sign-ins advance to the next page and wait for its load. The last
 				// page instead waits for the finish handler.
 				if (fi.HasMorePages)
