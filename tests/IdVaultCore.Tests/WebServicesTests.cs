@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Serialization;
 using MellaTor.CommonDotNET.ClientServerComponents;
 using MellaTor.CommonDotNET.HTTPServiceOperation;
@@ -88,6 +91,22 @@ namespace IdVaultCore.Tests
                 Assert.Equal(AldeVioServiceConfig.SubscriptionStatus.None, new HTTPServiceOperationAldeVioSubscriptionStatus("token-4").Status);
                 Assert.False(new HTTPServiceOperationGetSubscriberCodeUsage("code-4").WasSubscriberIDUsedBefore);
                 Assert.False(new HTTPServiceOperationUpdateSubscription("serial-4", "code-4").UpdateSubscription());
+
+                // A server that takes the connection and never answers: the product type query
+                // gives up after its time limit.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                try
+                {
+                    Settings.Default["ServiceURIRootPath"] = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/";
+                    Stopwatch watch = Stopwatch.StartNew();
+                    Assert.Null(new HTTPServiceOperationGetIDServiceProductType("token-4").IDServiceProductType);
+                    Assert.InRange(watch.Elapsed.TotalSeconds, 0, 20);
+                }
+                finally
+                {
+                    silent.Stop();
+                }
             }
             finally
             {

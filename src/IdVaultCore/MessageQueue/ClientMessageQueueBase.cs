@@ -311,8 +311,8 @@ namespace MellaTor.IdVaultCore.MessageQueue
         {
             try
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(ClientMessageQueueBase));
-                serializer.Serialize(new StreamWriter(filePath), this);
+                // The binary form keeps the queued messages, and is the one a queue is loaded from.
+                IO.BinarySerialize(this, filePath);
             }
             catch (Exception)
             { }           

@@ -163,6 +163,14 @@ namespace MellaTor.IdVaultCore.PluginManager
                 {
                     AddFailedPluginInitializationResult(pluginInitializationResults, ex, unableToGetAssemblyExportedTypesMessage);
                 }
+                catch (FileNotFoundException ex)
+                {
+                    AddFailedPluginInitializationResult(pluginInitializationResults, ex, unableToGetAssemblyExportedTypesMessage);
+                }
+                catch (FileLoadException ex)
+                {
+                    AddFailedPluginInitializationResult(pluginInitializationResults, ex, unableToGetAssemblyExportedTypesMessage);
+                }
 
                 // An assembly whose types could not be listed gets two results: the scan failure
                 // and this one.

@@ -113,10 +113,24 @@ namespace MellaTor.ValbeNor.MessageQueue.PlainHTTP
 			asyncResult.AsyncWaitHandle.WaitOne(timeoutSec * 1000);
 			if (asyncResult.IsCompleted)
 			{
-				return GetResponseString(request);
+				// The request has no body, so its stream is closed at once; the response is waited
+				// for within the same time limit.
+				request.EndGetRequestStream(asyncResult).Close();
+				var responseResult = request.BeginGetResponse(null, request);
+				if (responseResult.AsyncWaitHandle.WaitOne(timeoutSec * 1000))
+				{
+					using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(responseResult))
+					using (var streamreader = new StreamReader(response.GetResponseStream()))
+					{
+						return streamreader.ReadToEnd();
+					}
+				}
+				request.Abort();
+				return string.Empty;
 			}
 			else                          // if did not complete, i.e. not response by the web server within the timeout interval, then return an empty string as indication,
 			{
+				request.Abort();
 				return string.Empty;
 			}
 		}
