@@ -10,7 +10,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE
         {
             public static IXPath Create()
             {
-                return (new MSIEXPath());
+                return new MSIEXPath();
             }
 
             public static string GetShortenedRelativeXPathUtil(string theFormRelativeXPath)
