@@ -27,8 +27,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML
         IMellaTorHTMLElementCollection All { get; }
         IMellaTorHTMLElement ElementFromPoint(int x, int y);
         IMellaTorHTMLEventObj CreateEventObject(ref object obj);
-        IMellaTorHTMLElementCollection GetElementsByName(string v);
-        IMellaTorHTMLElementCollection GetElementsByTagName(string v);
+        IMellaTorHTMLElementCollection GetElementsByName(string name);
+        IMellaTorHTMLElementCollection GetElementsByTagName(string tagName);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML
         void Click();
         void Focus();
         string GetAdjacentText(string where);
-        IMellaTorHTMLElementCollection GetElementsByTagName(string v);
+        IMellaTorHTMLElementCollection GetElementsByTagName(string tagName);
         void FireEvent(string eventStr, ref IMellaTorHTMLEventObj eventObj);
     }
 

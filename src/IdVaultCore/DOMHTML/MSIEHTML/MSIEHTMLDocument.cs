@@ -23,20 +23,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         /// </summary>
         public MSIEHTMLDocument(object htmlDoc)
         {
-            if (htmlDoc is IHTMLDocument2)
-            {
-                m_ieHtml2Document = (IHTMLDocument2)htmlDoc;
-            }
-
-            if (htmlDoc is IHTMLDocument3)
-            {
-                m_ieHtml3Document = (IHTMLDocument3)htmlDoc;
-            }
-
-            if (htmlDoc is IHTMLDocument4)
-            {
-                m_ieHtml4Document = (IHTMLDocument4)htmlDoc;
-            }
+            m_ieHtml2Document = htmlDoc as IHTMLDocument2;
+            m_ieHtml3Document = htmlDoc as IHTMLDocument3;
+            m_ieHtml4Document = htmlDoc as IHTMLDocument4;
 
             if (m_ieHtml2Document == null && m_ieHtml3Document == null && m_ieHtml4Document == null)
             {
@@ -84,8 +73,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             get {
                 // Throws when IHTMLDocument3 is missing or when the constructor is given no parent
                 // document.
-                MSIEHTMLDocument mappedDoc = new MSIEHTMLDocument(this.m_ieHtml3Document.parentDocument);
-                return mappedDoc;
+                return new MSIEHTMLDocument(this.m_ieHtml3Document.parentDocument);
             }
         }
 
@@ -119,8 +107,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
 
         public IMellaTorHTMLElement ElementFromPoint(int x, int y)
         {
-            MSIEHTMLElement mappedEle = MSIEHTMLElement.GetMappedHTMLElement(m_ieHtml2Document.elementFromPoint(x, y));
-            return mappedEle;
+            return MSIEHTMLElement.GetMappedHTMLElement(m_ieHtml2Document.elementFromPoint(x, y));
         }
         #endregion
         #region IMellaTorHTMLDocument Members
@@ -128,22 +115,17 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         public IMellaTorHTMLEventObj CreateEventObject(ref object obj)
         {
             // Needs IHTMLDocument4; obj is passed by ref straight to the native call.
-            MSIEHTMLEventObj mappedObj = new MSIEHTMLEventObj(m_ieHtml4Document.CreateEventObject(ref obj));
-            return mappedObj ;
+            return new MSIEHTMLEventObj(m_ieHtml4Document.CreateEventObject(ref obj));
         }
 
-        public IMellaTorHTMLElementCollection GetElementsByName(string v)
+        public IMellaTorHTMLElementCollection GetElementsByName(string name)
         {
-            IHTMLElementCollection elmCol = m_ieHtml3Document.getElementsByName(v);
-            MSIEHTMLElementCollection ke = new MSIEHTMLElementCollection(elmCol);
-            return ke;
+            return new MSIEHTMLElementCollection(m_ieHtml3Document.getElementsByName(name));
         }
 
-        public IMellaTorHTMLElementCollection GetElementsByTagName(string v)
+        public IMellaTorHTMLElementCollection GetElementsByTagName(string tagName)
         {
-            IHTMLElementCollection elmCol = m_ieHtml3Document.getElementsByTagName(v);
-            MSIEHTMLElementCollection ke = new MSIEHTMLElementCollection(elmCol);
-            return ke;
+            return new MSIEHTMLElementCollection(m_ieHtml3Document.getElementsByTagName(tagName));
         }
 
         #endregion

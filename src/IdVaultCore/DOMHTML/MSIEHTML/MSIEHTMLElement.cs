@@ -28,20 +28,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         /// </summary>
         protected MSIEHTMLElement(Object element)
         {
-            if (element is IHTMLElement)
-            {
-                this.m_ieHTMLElement = (IHTMLElement)element;
-            }
-
-            if (element is IHTMLElement2)
-            {
-                this.m_ieHTMLElement2 = (IHTMLElement2)element;
-            }
-
-            if (element is IHTMLElement3)
-            {
-                this.m_ieHTMLElement3 = (IHTMLElement3)element;
-            }
+            this.m_ieHTMLElement = element as IHTMLElement;
+            this.m_ieHTMLElement2 = element as IHTMLElement2;
+            this.m_ieHTMLElement3 = element as IHTMLElement3;
         }
 
 
@@ -95,7 +84,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         /// This is created here so that browser specific interface methods that are non-IMellaTorHTMLElement specific can be used on objects
         /// that are encapsulated within IMellaTorHTMLElements
         /// </summary>
-        public mshtml.IHTMLElement NativeEkementIface1
+        public mshtml.IHTMLElement NativeElement
         {
             get
             {
@@ -108,8 +97,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             MSIEHTMLElement ieElem = inputElem as MSIEHTMLElement;
             // Only wrappers from this library carry a native element; any other
             // IMellaTorHTMLElement is silently ignored.
-            IHTMLElement htmlElem = ieElem == null ? null : ieElem.NativeEkementIface1;
-            if (ieElem == null || htmlElem == null) return;
+            IHTMLElement htmlElem = ieElem == null ? null : ieElem.NativeElement;
+            if (htmlElem == null) return;
             // Writes the CSS background shorthand, so an image or other background set by the page
             // is replaced too.
             htmlElem.style.background = color;
@@ -118,10 +107,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         public static string GetBackgroundForSignOnElement(IMellaTorHTMLElement inputElem)
         {
             MSIEHTMLElement ieElem = inputElem as MSIEHTMLElement;
-            IHTMLElement htmlElem = ieElem == null ? null : ieElem.NativeEkementIface1;
+            IHTMLElement htmlElem = ieElem == null ? null : ieElem.NativeElement;
             // Returns null rather than throwing when the element is foreign or has no style
             // object.
-            if (ieElem == null || htmlElem == null || htmlElem.style == null) return null;
+            if (htmlElem == null || htmlElem.style == null) return null;
             return htmlElem.style.background;
         }
         #endregion
@@ -249,8 +238,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             get {
                 if (m_ieHTMLElement != null)
                 {
-                    MSIEHTMLElement val = GetMappedHTMLElement(m_ieHTMLElement.offsetParent);
-                    return val;
+                    return GetMappedHTMLElement(m_ieHTMLElement.offsetParent);
                 }
                 return null;
             }
@@ -424,11 +412,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             return m_ieHTMLElement2.getAdjacentText(where);
         }
 
-        public IMellaTorHTMLElementCollection GetElementsByTagName(string v)
+        public IMellaTorHTMLElementCollection GetElementsByTagName(string tagName)
         {
-            IHTMLElementCollection elmCol = m_ieHTMLElement2.getElementsByTagName(v);
-            MSIEHTMLElementCollection ke = new MSIEHTMLElementCollection(elmCol);
-            return ke;
+            return new MSIEHTMLElementCollection(m_ieHTMLElement2.getElementsByTagName(tagName));
         }
         #endregion
         #region IHTMLElement3
@@ -436,8 +422,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         {
             // The call takes its event object by ref, so it goes through a local copy, and any
             // change made to it is not written back to eventObj.
-            object eventObj1 = eventObj.EventObject;
-            m_ieHTMLElement3.FireEvent(eventStr, ref eventObj1);
+            object nativeEventObj = eventObj.EventObject;
+            m_ieHTMLElement3.FireEvent(eventStr, ref nativeEventObj);
         }
         #endregion
     }

@@ -21,22 +21,14 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
 
         public static object GetMellaTorHTMLMappedElement(object element)
         {
-            object mappedEle = null;
-
             // A lookup by name can return a collection of matches instead of one element, so
             // collections are wrapped as collections.
-            if (element is IHTMLElementCollection)
+            IHTMLElementCollection collection = element as IHTMLElementCollection;
+            if (collection != null)
             {
-                mappedEle = new MSIEHTMLElementCollection((IHTMLElementCollection)element);
+                return new MSIEHTMLElementCollection(collection);
             }
-            else
-            {
-                MSIEHTMLElement dispEle = null;
-                dispEle = MSIEHTMLElement.GetMappedHTMLElement(element) ;
-                mappedEle = dispEle;
-            }
-
-            return mappedEle;
+            return MSIEHTMLElement.GetMappedHTMLElement(element);
         }
 
         #region IMellaTorHTMLElementCollection Members
@@ -50,8 +42,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
         {
             // Returns null when the native call returns nothing, through the null check in
             // GetMappedHTMLElement.
-            Object origElem = m_elementCollection.item(name, index);
-            return MSIEHTMLElementCollection.GetMellaTorHTMLMappedElement(origElem) ;
+            return GetMellaTorHTMLMappedElement(m_elementCollection.item(name, index));
         }
 
         public int length

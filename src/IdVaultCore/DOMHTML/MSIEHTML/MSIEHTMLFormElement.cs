@@ -45,13 +45,13 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
 
         public  object OnSubmit
         {
-            get { return ((IHTMLFormElement)m_ieFormElement).onsubmit; }
-            set { ((IHTMLFormElement)m_ieFormElement).onsubmit = value; }
+            get { return m_ieFormElement.onsubmit; }
+            set { m_ieFormElement.onsubmit = value; }
         }
 
         public  void Submit()
         {
-            ((IHTMLFormElement)m_ieFormElement).submit();
+            m_ieFormElement.submit();
         }
 
         #endregion

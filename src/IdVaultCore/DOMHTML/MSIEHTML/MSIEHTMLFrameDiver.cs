@@ -41,7 +41,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
             // Fetches one object at a time until Next stops returning S_OK.
             while (enumDocFrames.Next(1, out item, out fetchedItemCount) == 0)
             {
-                SHDocVw.IWebBrowser2 webBrowser2 = item as IWebBrowser2;
+                IWebBrowser2 webBrowser2 = item as IWebBrowser2;
 
                 // Skips embedded objects that are not browsers, and frames whose document is not
                 // HTML.
@@ -49,9 +49,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.MSIEHTML
                 IHTMLDocument2 rawDoc = webBrowser2.Document as IHTMLDocument2;
                 if (rawDoc == null) continue;
 
-                IMellaTorHTMLDocument docw = new MSIEHTMLDocument(rawDoc);
-                docs.Add(docw);
-                    
+                docs.Add(new MSIEHTMLDocument(rawDoc));
             }
 
             return docs;

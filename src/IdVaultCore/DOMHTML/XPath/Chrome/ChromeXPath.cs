@@ -19,8 +19,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
             // can be.
             if (tokens.Length > 3)
             {
-                string shortenedXPath = "";
-                shortenedXPath = tokens[0] + "\\" + tokens[1] + "\\" + tokens[tokens.Length - 1];
+                string shortenedXPath = tokens[0] + "\\" + tokens[1] + "\\" + tokens[tokens.Length - 1];
 
                 return shortenedXPath;
             }
@@ -77,9 +76,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 
             /// first try the document the element is on
             IMellaTorHTMLElementCollection htmls = theHTMLDoc.GetElementsByTagName("html");
-            foreach (var ele in htmls)
+            foreach (IMellaTorHTMLElement oHTML in htmls)
             {
-                IMellaTorHTMLElement oHTML = (IMellaTorHTMLElement)ele;
                 result = GetElementByXPath(oHTML, theElementXPath);
                 if (result != null)
                 {
@@ -106,9 +104,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                             // behind.
                             result = null;
                             htmls = frameFrame.GetElementsByTagName("html");
-                            foreach (var ele in htmls)
+                            foreach (IMellaTorHTMLElement oHTML in htmls)
                             {
-                                IMellaTorHTMLElement oHTML = (IMellaTorHTMLElement)ele;
                                 result = GetElementByXPath(oHTML, theElementXPath);
                                 if (result != null)
                                 {
@@ -122,9 +119,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                     // and try the outer frame
                     result = null;
                     htmls = frame.GetElementsByTagName("html");
-                    foreach (var ele in htmls)
+                    foreach (IMellaTorHTMLElement oHTML in htmls)
                     {
-                        IMellaTorHTMLElement oHTML = (IMellaTorHTMLElement)ele;
                         result = GetElementByXPath(oHTML, theElementXPath);
                         if (result != null)
                         {
@@ -142,14 +138,13 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 
         public IMellaTorHTMLElement GetElementByRelativeXPath(IMellaTorHTMLDocument theHTMLDoc, string theFormElementXPath, string theElementXPath)
         {
-            IMellaTorHTMLElement elementForm = null;
-            elementForm = GetElementFormByXPath(theHTMLDoc, theFormElementXPath);
+            IMellaTorHTMLElement elementForm = GetElementFormByXPath(theHTMLDoc, theFormElementXPath);
             if (elementForm != null)
             {
-                IMellaTorHTMLElement ele = GetElementByXPath(elementForm, theElementXPath);
-                if (ele != null)
+                IMellaTorHTMLElement element = GetElementByXPath(elementForm, theElementXPath);
+                if (element != null)
                 {
-                    return ele;
+                    return element;
                 }
             }
             return null;
@@ -208,18 +203,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
                     // like any other ancestor.
                     if (theElement.TagName.ToLower() != "form" && !formSet)
                     {
-                        string temp = "";
-                        temp = PreparePathAttributes(theElement, out bHasAttributes, isLeafElement);
-                        if (bHasAttributes)
-                        {
-                            form_xPath = temp + form_xPath;
-                            theElement = theElement.ParentElement;
-                        }
-                        else
-                        {
-                            form_xPath = temp + form_xPath;
-                            theElement = theElement.ParentElement;
-                        }
+                        form_xPath = PreparePathAttributes(theElement, out bHasAttributes, isLeafElement) + form_xPath;
+                        theElement = theElement.ParentElement;
                         bHasAttributes = false;
                     }
                     else
@@ -260,18 +245,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 
                         // The form's parent is consumed in the same pass as the form itself, so
                         // the loop resumes one level higher.
-                        string temp2 = "";
-                        temp2 = PreparePathAttributes(theElement, out bHasAttributes, isLeafElement);
-                        if (bHasAttributes)
-                        {
-                            html_xPath = temp2 + html_xPath;
-                            theElement = theElement.ParentElement;
-                        }
-                        else
-                        {
-                            html_xPath = temp2 + html_xPath;
-                            theElement = theElement.ParentElement;
-                        }
+                        html_xPath = PreparePathAttributes(theElement, out bHasAttributes, isLeafElement) + html_xPath;
+                        theElement = theElement.ParentElement;
                         bHasAttributes = false;
                     }
                     // Only the starting element is a leaf. Positional TD, DIV and SPAN indexes are
@@ -315,8 +290,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
         public List<IMellaTorHTMLDocument> GetFramesList(object theHtmlDoc)
         {
             IMellaTorHTMLDocument theDocument = theHtmlDoc as IMellaTorHTMLDocument;
-            IMellaTorHTMLFrameDiver oXDoc = (IMellaTorHTMLFrameDiver) Activator.CreateInstance(theDocument.DocumentFrameDiverType, theHtmlDoc);
-            return oXDoc.GetDocumentFrames();
+            IMellaTorHTMLFrameDiver frameDiver = (IMellaTorHTMLFrameDiver) Activator.CreateInstance(theDocument.DocumentFrameDiverType, theHtmlDoc);
+            return frameDiver.GetDocumentFrames();
         }
 
         public List<IMellaTorHTMLElement> GetElementsByNode(IMellaTorHTMLElement currentElement, string Node)
@@ -345,14 +320,13 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
 
             if (strElementType != "")
             {
-                IMellaTorHTMLElementCollection IMellaTorHTMLElementCollection= currentElement.GetElementsByTagName(strElementType);
-                if (IMellaTorHTMLElementCollection != null && IMellaTorHTMLElementCollection.length > 0)
+                IMellaTorHTMLElementCollection elements = currentElement.GetElementsByTagName(strElementType);
+                if (elements != null && elements.length > 0)
                 {
                     returnedList = new List<IMellaTorHTMLElement>();
-                    foreach (IMellaTorHTMLElement element in IMellaTorHTMLElementCollection)
+                    foreach (IMellaTorHTMLElement element in elements)
                     {
-                        bool blnGood = VerifyElement(element, Node);
-                        if (blnGood)
+                        if (VerifyElement(element, Node))
                             returnedList.Add(element);
                     }
                 }
@@ -387,7 +361,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
             // Substring(3) drops the "..\\" of the relative path, leaving "FORM..." to follow the
             // prefix. Example: "\\HTML\\BODY\\FORM[@id='a']" with "..\\FORM[@id='a']\\INPUT" gives
             // "\\HTML\\BODY\\FORM[@id='a']\\INPUT".
-            return absFormXpath.Substring(0, absFormXpath.Length) + relElementXPath.Substring(3);
+            return absFormXpath + relElementXPath.Substring(3);
         }
 
         /// <summary>
@@ -686,8 +660,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
         /// <returns>formatted xPath for the current element</returns>
         private string PreparePathAttributes(IMellaTorHTMLElement e, out bool hasAttributes, bool IsLeafElement)
         {
-            IMellaTorHTMLElement currentElement = (IMellaTorHTMLElement)e;
-            string thisPath = "\\" + currentElement.TagName.ToString();
+            IMellaTorHTMLElement currentElement = e;
+            string thisPath = "\\" + currentElement.TagName;
             string elemOuterHTML = currentElement.OuterHTML.ToLower();
             string id = currentElement.GetAttribute("id", 0) as string;
             id = id ?? "";
@@ -887,14 +861,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
             }
 
 
-            if (elementForm != null)
-            {
-                return elementForm;
-            }
-            else
-            {
-                return null;
-            }
+            return elementForm;
         }
 
         /// <summary>
@@ -998,7 +965,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.Chrome
             IMellaTorHTMLElementCollection results = null;
             for (int i = 0; i < ElementArray.Count; i++)
             {
-                startElement = (IMellaTorHTMLElement)ElementArray[i];
+                startElement = ElementArray[i];
                 results = startElement.GetElementsByTagName(strElementType);
                 foreach (IMellaTorHTMLElement thisElement in results)
                 {

@@ -34,7 +34,6 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
             // present, so there is nothing to drop.
             if (strArray.Length > 3)
             {
-                shortenedRelativeXPath = "";
                 shortenedRelativeXPath = strArray[0] + @"\" + strArray[1] + @"\" + strArray[strArray.Length - 1];
 
                 return shortenedRelativeXPath;
@@ -88,8 +87,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
             {
                 return string.Empty;
             }
-            string tempStr = absFormElementXPath.Substring(0, formNodePosition).Trim();
-            return tempStr.Substring(0, tempStr.Length) + relElementXPath.Substring(3);
+            return absFormElementXPath.Substring(0, formNodePosition).Trim() + relElementXPath.Substring(3);
         }
 
 		public IMellaTorHTMLElement GetElementByAbsoluteXPath(IMellaTorHTMLDocument theHTMLDoc, string theElementXPath)
@@ -167,12 +165,11 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 
 		public IMellaTorHTMLElement GetElementByRelativeXPath(IMellaTorHTMLDocument theHTMLDoc, string theFormElementXPath, string theElementXPath)
 		{
-			IMellaTorHTMLElement retVal = null;
-			retVal = GetElementFormByXPath(theHTMLDoc, theFormElementXPath);
+			IMellaTorHTMLElement formElement = GetElementFormByXPath(theHTMLDoc, theFormElementXPath);
 
-			if (retVal != null)
+			if (formElement != null)
 			{
-                IMellaTorHTMLElement element = GetElementByXPath(retVal, theElementXPath);
+                IMellaTorHTMLElement element = GetElementByXPath(formElement, theElementXPath);
 				if (element != null)
 				{
 					return element;
@@ -247,8 +244,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 				{
                     if (currentElement.TagName.ToLower() != "form" && bFormFound == false)
 					{
-                        string str1 = PreparePathAttributes(currentElement, out hasAttributes, bIsLeafElement);
-                        _sbXFormPath.Insert(0, str1);
+                        string step = PreparePathAttributes(currentElement, out hasAttributes, bIsLeafElement);
+                        _sbXFormPath.Insert(0, step);
 
                         currentElement = currentElement.ParentElement;
 					}
@@ -262,17 +259,17 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 
                             // The form step uses its id if present, otherwise its name, otherwise
                             // a bare \FORM. It never uses both.
-                            string str5 = currentElement.GetAttribute("id", 0) as string;
-                            string str6 = currentElement.GetAttribute("name", 0) as string;
-                            if (!string.IsNullOrEmpty(str5))
+                            string formId = currentElement.GetAttribute("id", 0) as string;
+                            string formName = currentElement.GetAttribute("name", 0) as string;
+                            if (!string.IsNullOrEmpty(formId))
                             {
-                                _sbXFormPath.Insert(0, "\\FORM[@id='" + str5 + "']");
+                                _sbXFormPath.Insert(0, "\\FORM[@id='" + formId + "']");
                             }
                             else
                             {
-                                if (!string.IsNullOrEmpty(str6) && string.IsNullOrEmpty(str5))
+                                if (!string.IsNullOrEmpty(formName) && string.IsNullOrEmpty(formId))
                                 {
-                                    _sbXFormPath.Insert(0, "\\FORM[@name='" + str6 + "']");
+                                    _sbXFormPath.Insert(0, "\\FORM[@name='" + formName + "']");
                                 }
                                 else
                                 {
@@ -293,9 +290,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
                             currentElement = currentElement.ParentElement;
                         }
 
-                        string str = PreparePathAttributes(currentElement, out hasAttributes, bIsLeafElement);
+                        string formStep = PreparePathAttributes(currentElement, out hasAttributes, bIsLeafElement);
 
-                        strRetVal = str + strRetVal;
+                        strRetVal = formStep + strRetVal;
 
                         currentElement = currentElement.ParentElement;
 					}
@@ -624,25 +621,23 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 		/// <param name="e">HTML element to describe as a path step</param>
         private string PreparePathAttributes(IMellaTorHTMLElement e, out bool hasAttributes, bool IsLeafElement)
 		{
-            IMellaTorHTMLElement ele = e;
-
             _sbElementPath.Length = 0;
 
             _sbElementPath.Append(@"\");
-            _sbElementPath.Append(ele.TagName);
+            _sbElementPath.Append(e.TagName);
 
-            string strOuterHTMLLower = ele.OuterHTML.ToLower();
-            string strId = ele.GetAttribute("id", 0) as string;
+            string strOuterHTMLLower = e.OuterHTML.ToLower();
+            string strId = e.GetAttribute("id", 0) as string;
             strId = strId ?? "";
-            string strName = ele.GetAttribute("name", 0) as string;
+            string strName = e.GetAttribute("name", 0) as string;
             strName = strName ?? "";
-            string strSrc = ele.GetAttribute("src", 0) as string;
+            string strSrc = e.GetAttribute("src", 0) as string;
             strSrc = strSrc ?? "";
             // The flag 1 passed here is different from the 0 used for the other attributes. The
             // OuterHTML check below adds type only when the markup itself contains " type".
-            string strType = ele.GetAttribute("type", 1) as string;
+            string strType = e.GetAttribute("type", 1) as string;
             strType = strType ?? "";
-            string strHref = ele.GetAttribute("href", 0) as string;
+            string strHref = e.GetAttribute("href", 0) as string;
             strHref = strHref ?? "";
 
 			hasAttributes = false;
@@ -658,21 +653,21 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 					hasAttributes = true;
 				}
 				else
-					if (ele.TagName.ToLower() == "td" && IsLeafElement != false)
+					if (e.TagName.ToLower() == "td" && IsLeafElement != false)
 					{
 						int leafElementIndex = GetLeafElementIndex(e);
 						_sbElementPath.AppendFormat("[TD='{0}'", leafElementIndex);
 						hasAttributes = true;
 					}
 					else
-						if (ele.TagName.ToLower() == "div" && IsLeafElement != false)
+						if (e.TagName.ToLower() == "div" && IsLeafElement != false)
 						{
 							int leafElementIndex = GetLeafElementIndex(e);
 							_sbElementPath.AppendFormat("[DIV='{0}'", leafElementIndex);
 							hasAttributes = true;
 						}
 						else
-							if (ele.TagName.ToLower() == "span")
+							if (e.TagName.ToLower() == "span")
 							{
 								if (IsLeafElement)
 								{
@@ -792,7 +787,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
         /// </summary>
         private IMellaTorHTMLElement GetElementFormByXPath(IMellaTorHTMLDocument theHTMLDoc, string theElementXPath)
 		{
-            IMellaTorHTMLElement arr = null;
+            IMellaTorHTMLElement formElement = null;
 			if (theElementXPath.IndexOf("FORM") != -1)
 			{
 				string snippet = theElementXPath.Substring(0, theElementXPath.IndexOf("FORM"));
@@ -832,20 +827,15 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 				// A relative form path has no root to resolve against, so null is returned.
 				if (!snippet.StartsWith(".."))
 				{
-					arr = GetElementByAbsoluteXPath(theHTMLDoc, snippet);
+					formElement = GetElementByAbsoluteXPath(theHTMLDoc, snippet);
 				}
 			}
 			else
 			{
-				arr = GetElementByAbsoluteXPath(theHTMLDoc, theElementXPath);
+				formElement = GetElementByAbsoluteXPath(theHTMLDoc, theElementXPath);
 			}
 
-			if (arr != null)
-			{
-				return arr;
-			}
-
-			return null;
+			return formElement;
 		}
 
         private static bool CheckFoundObjectAgainstFinalPath(IMellaTorHTMLElement elementHtml, string finalPath)
@@ -941,13 +931,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 				return retVal;
 			}
 
-            IMellaTorHTMLElement currentElement = null;
-            IMellaTorHTMLElementCollection col = null;
-
             foreach (IMellaTorHTMLElement element in ElementArray)
             {
-                currentElement = element;
-                col = currentElement.GetElementsByTagName(nodeType);
+                IMellaTorHTMLElementCollection col = element.GetElementsByTagName(nodeType);
 
                 foreach (IMellaTorHTMLElement match in col)
                 {
@@ -1099,12 +1085,12 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 			}
 			else
 			{
-				string v = value.ToLower().Replace("{%}", "");
+				string fragment = value.ToLower().Replace("{%}", "");
 				string strData = elementMatch.GetAttribute(attribute, 0) as string;
                 if (strData != null)
 				{
 					strData = strData.Replace("'", "");
-					if (strData.ToLower().IndexOf(v) != -1)
+					if (strData.ToLower().IndexOf(fragment) != -1)
 					{
 						return true;
 					}
@@ -1178,9 +1164,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.XPath.MSIE {
 			}
 			else
 			{
-				string v = value.ToLower().Replace("{%}", "");
+				string fragment = value.ToLower().Replace("{%}", "");
 				string strData = match.InnerText;
-				if (strData != null && strData.ToLower().IndexOf(v) != -1)
+				if (strData != null && strData.ToLower().IndexOf(fragment) != -1)
 				{
 					return true;
 				}
