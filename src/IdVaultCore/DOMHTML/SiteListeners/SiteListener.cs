@@ -1,5 +1,6 @@
 using MellaTor.IdVaultCore.Browser;
 using MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML;
+using MellaTor.IdVaultCore.DOMHTML.XPath.MSIE.MSIEPathRecording;
 using MellaTor.IdVaultCore.FavoriteInfoNS;
 
 namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
@@ -14,14 +15,14 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
     /// </summary>
     internal class SiteListener
     {
-        MellaTor.IdVaultCore.Browser.IMellaTorBrowser m_Browser;
+        IMellaTorBrowser m_Browser;
         SiteListenerInfo m_siteListenerInfo;
-        MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument m_HtmlDocument;
+        IMellaTorHTMLDocument m_HtmlDocument;
         States listenerState;
 
         public event RecordedDelegate OnRecorded;
 
-        public SiteListener(MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser)
+        public SiteListener(IMellaTorBrowser browser)
         {
             m_Browser = browser;
         }
@@ -53,8 +54,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
             {
                 //ignore
             }
-            this.m_Browser.BeforeNavigate += new MellaTor.IdVaultCore.Browser.BrowserNavigationEventHandler<MellaTor.IdVaultCore.Browser.IMellaTorBrowserNavigation, MellaTor.IdVaultCore.Browser.BeforeNavigateEventArgs>(Browser_BeforeNavigate);
-            this.m_Browser.PostDocumentCompletedPollingDone += new MellaTor.IdVaultCore.Browser.BrowserNavigationEventHandler<MellaTor.IdVaultCore.Browser.IMellaTorBrowserNavigation, MellaTor.IdVaultCore.Browser.PostDocumentCompletedPollingEventArgs>(Browser_PostDocumentCompletedPollingDone);
+            this.m_Browser.BeforeNavigate += Browser_BeforeNavigate;
+            this.m_Browser.PostDocumentCompletedPollingDone += Browser_PostDocumentCompletedPollingDone;
         }
 
         private void UnWireEvents()
@@ -63,8 +64,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
             {
                 if (this.m_Browser != null)
                 {
-                    this.m_Browser.BeforeNavigate -= new MellaTor.IdVaultCore.Browser.BrowserNavigationEventHandler<MellaTor.IdVaultCore.Browser.IMellaTorBrowserNavigation, MellaTor.IdVaultCore.Browser.BeforeNavigateEventArgs>(Browser_BeforeNavigate);
-                    this.m_Browser.PostDocumentCompletedPollingDone -= new MellaTor.IdVaultCore.Browser.BrowserNavigationEventHandler<MellaTor.IdVaultCore.Browser.IMellaTorBrowserNavigation, MellaTor.IdVaultCore.Browser.PostDocumentCompletedPollingEventArgs>(Browser_PostDocumentCompletedPollingDone);
+                    this.m_Browser.BeforeNavigate -= Browser_BeforeNavigate;
+                    this.m_Browser.PostDocumentCompletedPollingDone -= Browser_PostDocumentCompletedPollingDone;
                 }
             }
             catch
@@ -134,8 +135,8 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
                 // This cast expects an MSIE document; any other document type throws here.
                 MSIEHTML.MSIEHTMLDocument msieDoc = (MSIEHTML.MSIEHTMLDocument)doc;
 
-                MellaTor.IdVaultCore.DOMHTML.XPath.MSIE.MSIEPathRecording.DHTMLEventHandler msieHandler = new MellaTor.IdVaultCore.DOMHTML.XPath.MSIE.MSIEPathRecording.DHTMLEventHandler(msieDoc.HTMLNativeObject2);
-                msieHandler.Handler = new MellaTor.IdVaultCore.DOMHTML.XPath.MSIE.MSIEPathRecording.DHTMLEvent(OnClick_EventHandler);
+                DHTMLEventHandler msieHandler = new DHTMLEventHandler(msieDoc.HTMLNativeObject2);
+                msieHandler.Handler = OnClick_EventHandler;
 
                 element.OnClick = msieHandler;
             }

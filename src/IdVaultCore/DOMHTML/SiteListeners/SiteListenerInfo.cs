@@ -36,9 +36,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners
                     // alone.
                     foreach (FormInfo fi in ElementsToRecord)
 	                {
-		                if (fi is MellaTor.IdVaultCore.FavoriteInfoNS.PasswordFormInfo)
+		                if (fi is PasswordFormInfo)
                         {
-                            ((MellaTor.IdVaultCore.FavoriteInfoNS.PasswordFormInfo)fi).Dispose();
+                            ((PasswordFormInfo)fi).Dispose();
                         }
 	                }
                     PasswordFormInfo pfi = this.EndRecordElement as PasswordFormInfo;

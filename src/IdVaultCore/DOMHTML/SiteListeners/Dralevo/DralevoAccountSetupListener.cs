@@ -14,10 +14,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
     class DralevoAccountSetupListener
     {
         FavoriteInfo m_favoriteInfo;
-        SiteListener m_siteListner;
+        SiteListener m_siteListener;
         public event EventHandler OnChanged;
 
-        public void Start(FavoriteInfo favoriteInfo, MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser, bool bNavigate)
+        public void Start(FavoriteInfo favoriteInfo, IMellaTorBrowser browser, bool bNavigate)
         {
             m_favoriteInfo = favoriteInfo;
 
@@ -40,16 +40,16 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
             FormInfo lastRecordField = new SubmitFormInfo(favoriteInfo.CurrentPage.SubmitFormInfo.ElementXPath, String.Empty);
             
             SiteListenerInfo listenerInfo = new SiteListenerInfo(recordFields.ToArray(), lastRecordField);
-            m_siteListner = new SiteListener(browser);
-            m_siteListner.OnRecorded += siteListner_OnRecorded;
-            m_siteListner.StartListening(listenerInfo);
+            m_siteListener = new SiteListener(browser);
+            m_siteListener.OnRecorded += siteListener_OnRecorded;
+            m_siteListener.StartListening(listenerInfo);
             if (bNavigate)
             {
                 browser.Navigate(favoriteInfo.SignOnUri);
             }
         }
        
-        private void siteListner_OnRecorded(SiteListenerInfo values)
+        private void siteListener_OnRecorded(SiteListenerInfo values)
         {
             foreach (FormInfo fi in values.ElementsToRecord)
             {
@@ -69,7 +69,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
 
         public void Finish()
         {
-            m_siteListner.EndListening();
+            m_siteListener.EndListening();
         }
     }
 }

@@ -79,9 +79,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
             
             if (IsDralevoUrl(document.Url.ToString()))
             {
-                IMellaTorHTMLElement SubmitButton = null;
+                IMellaTorHTMLElement submitButton = null;
 
-                Dictionary<object, object> Mapping = new Dictionary<object, object>();
+                Dictionary<FormInfo, IMellaTorHTMLElement> mapping = new Dictionary<FormInfo, IMellaTorHTMLElement>();
                 foreach (FormInfo info in this.fav.CurrentPage.Infos)
                 {
                     IMellaTorHTMLDocument fieldDocument;
@@ -97,7 +97,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                     {
                         return;
                     }
-                    Mapping.Add(info, element);
+                    mapping.Add(info, element);
                 }
                 
                 if (this.fav.CurrentPage.SubmitFormInfo != null)
@@ -107,13 +107,13 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                         GetElementByAbsoluteXPathWithContainingDocument(document, this.fav.CurrentPage.SubmitFormInfo.ElementXPath, out submitDocument);
                     if (submitElement != null && IsDralevoUrl(submitDocument.Url.ToString()))
                     {
-                        SubmitButton = submitElement;
+                        submitButton = submitElement;
                     }
                 }
 
-                foreach (FormInfo info in Mapping.Keys)
+                foreach (FormInfo info in mapping.Keys)
                 {
-                    IMellaTorHTMLElement child = Mapping[info] as IMellaTorHTMLElement;
+                    IMellaTorHTMLElement child = mapping[info];
                     if (child != null)
                     {
                         child.SetAttribute("value", info.ElementValue, 0);
@@ -121,10 +121,10 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Dralevo
                 }
                 // Submission is clicked only after all values are set, and only once, so a sign-on
                 // form shown again after wrong credentials is not submitted over and over.
-                if (SubmitButton != null)
+                if (submitButton != null)
                 {
                     ReleaseHook();
-                    SubmitButton.Click();
+                    submitButton.Click();
                 }
             }
         }

@@ -16,12 +16,12 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
     public class AccountSetupListener
     {
         FavoriteInfo m_favoriteInfo;
-        SiteListener m_siteListner;
+        SiteListener m_siteListener;
         public event EventHandler OnChanged;
 
         
 
-        public void Start(FavoriteInfo favoriteInfo, MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser, int partnerID, string tokenID, bool bNavigate)
+        public void Start(FavoriteInfo favoriteInfo, IMellaTorBrowser browser, int partnerID, string tokenID, bool bNavigate)
         {
             m_favoriteInfo = favoriteInfo;
             HTTPServiceOperationAldeVioConfig oper = new HTTPServiceOperationAldeVioConfig(partnerID, tokenID);
@@ -41,9 +41,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             FormInfo lastRecordField = new SubmitFormInfo(config.RegistrationPageEndRecordingElementXPath, String.Empty);
 
             SiteListenerInfo listenerInfo = new SiteListenerInfo(recordFields, lastRecordField);
-            m_siteListner = new SiteListener(browser);
-            m_siteListner.OnRecorded += siteListner_OnRecorded;
-            m_siteListner.StartListening(listenerInfo);
+            m_siteListener = new SiteListener(browser);
+            m_siteListener.OnRecorded += siteListener_OnRecorded;
+            m_siteListener.StartListening(listenerInfo);
             if (bNavigate)
             {
                 // Navigation happens after listening starts so the first page load is observed.
@@ -51,7 +51,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             }
         }
 
-        private void siteListner_OnRecorded(SiteListenerInfo values)
+        private void siteListener_OnRecorded(SiteListenerInfo values)
         {
             foreach (FormInfo fi in values.ElementsToRecord)
             {
@@ -69,9 +69,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
         public void Finish()
         {
             // Start creates no listener when the configuration is missing or incomplete.
-            if (m_siteListner != null)
+            if (m_siteListener != null)
             {
-                m_siteListner.EndListening();
+                m_siteListener.EndListening();
             }
         }
     }

@@ -16,12 +16,12 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
     public class ChangePasswordListener : IDisposable
     {
         FavoriteInfo m_favoriteInfo;
-        SiteListener m_siteListner;
+        SiteListener m_siteListener;
         public event EventHandler OnChanged;
 
         private bool disposed = false;
 
-        public void Start(FavoriteInfo favoriteInfo, MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser, int partnerID, string tokenID)
+        public void Start(FavoriteInfo favoriteInfo, IMellaTorBrowser browser, int partnerID, string tokenID)
         {
             m_favoriteInfo = favoriteInfo;
             HTTPServiceOperationAldeVioConfig oper = new HTTPServiceOperationAldeVioConfig(partnerID, tokenID);
@@ -41,12 +41,12 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             FormInfo lastRecordField = new SubmitFormInfo(config.PasswordPageEndRecordingElementXPath, String.Empty);
             
             SiteListenerInfo listenerInfo = new SiteListenerInfo(recordFields, lastRecordField);
-            m_siteListner = new SiteListener(browser);
-            m_siteListner.OnRecorded += siteListner_OnRecorded;
-            m_siteListner.StartListening(listenerInfo);
+            m_siteListener = new SiteListener(browser);
+            m_siteListener.OnRecorded += siteListener_OnRecorded;
+            m_siteListener.StartListening(listenerInfo);
         }
 
-        private void siteListner_OnRecorded(SiteListenerInfo values)
+        private void siteListener_OnRecorded(SiteListenerInfo values)
         {
             foreach (FormInfo fi in values.ElementsToRecord)
             {
@@ -68,9 +68,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
         public void Finish()
         {
             // Start creates no listener when the configuration is missing or incomplete.
-            if (m_siteListner != null)
+            if (m_siteListener != null)
             {
-                m_siteListner.EndListening();
+                m_siteListener.EndListening();
             }
         }
 
@@ -109,7 +109,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
         IMellaTorBrowser m_Browser;
         string cbXPath;
 
-        public void Start(MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser, int partnerID, string tokenID)
+        public void Start(IMellaTorBrowser browser, int partnerID, string tokenID)
         {
             HTTPServiceOperationAldeVioConfig oper = new HTTPServiceOperationAldeVioConfig(partnerID, tokenID);
             AldeVioServiceConfig config = oper.GetConfig();
@@ -122,7 +122,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
 
         void browser_PostDocumentCompletedPollingDone(IMellaTorBrowserNavigation eventSource, PostDocumentCompletedPollingEventArgs eventArgs)
         {
-            MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument doc;
+            IMellaTorHTMLDocument doc;
             IMellaTorHTMLElement cb = m_Browser.HTMLDocument.XPathProcessor.GetElementByAbsoluteXPathWithContainingDocument(m_Browser.HTMLDocument, cbXPath, out doc);
             if (null == cb)
             {

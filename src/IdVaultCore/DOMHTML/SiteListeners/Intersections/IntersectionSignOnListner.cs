@@ -15,12 +15,12 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
     public class IntersectionSignOnListner : IDisposable
     {
         FavoriteInfo m_favoriteInfo;
-        SiteListener m_siteListner;
+        SiteListener m_siteListener;
         public event EventHandler OnChanged;
 
         private bool disposed = false;
 
-        public void Start(FavoriteInfo favoriteInfo, MellaTor.IdVaultCore.Browser.IMellaTorBrowser browser, int partnerID, string tokenID, bool bNavigate)
+        public void Start(FavoriteInfo favoriteInfo, IMellaTorBrowser browser, int partnerID, string tokenID, bool bNavigate)
         {
             m_favoriteInfo = favoriteInfo;
             HTTPServiceOperationAldeVioConfig oper = new HTTPServiceOperationAldeVioConfig(partnerID, tokenID);
@@ -39,9 +39,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             FormInfo lastRecordField = new SubmitFormInfo(config.SignOnPageEndRecordingElementXPath, String.Empty);
 
             SiteListenerInfo listenerInfo = new SiteListenerInfo(recordFields, lastRecordField);
-            m_siteListner = new SiteListener(browser);
-            m_siteListner.OnRecorded += siteListner_OnRecorded;
-            m_siteListner.StartListening(listenerInfo);
+            m_siteListener = new SiteListener(browser);
+            m_siteListener.OnRecorded += siteListener_OnRecorded;
+            m_siteListener.StartListening(listenerInfo);
             if (bNavigate)
             {
                 // Listening is set up before navigating so the sign-on page load is not missed.
@@ -49,7 +49,7 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
             }
         }
 
-        private void siteListner_OnRecorded(SiteListenerInfo values)
+        private void siteListener_OnRecorded(SiteListenerInfo values)
         {
             foreach (FormInfo fi in values.ElementsToRecord)
             {
@@ -67,9 +67,9 @@ namespace MellaTor.IdVaultCore.DOMHTML.SiteListeners.Intersections
         public void Finish()
         {
             // Start creates no listener when the configuration is missing or incomplete.
-            if (m_siteListner != null)
+            if (m_siteListener != null)
             {
-                m_siteListner.EndListening();
+                m_siteListener.EndListening();
             }
         }
 
