@@ -389,7 +389,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                 m_lastDatabaseIdCreated = null;
 
                 if (cryptoToken == null)
-                    throw new TokenModel.Devices.TokenNotPresentException("Create Secure Favorite - Token Not Present");
+                    throw new TokenNotPresentException("Create Secure Favorite - Token Not Present");
 
                 // If we're called by Open logic, then "option" will be null, and we need to encode an 
                 // unsuccessful partially logged in state into that field so that we can identify it at the
@@ -446,7 +446,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                                     optionsField // Options the user desires to associate with this account.
                                     );
 
-                TokenDataItem Data = siteElement.ToTokenDataItem();
+                TokenDataItem dataItem = siteElement.ToTokenDataItem();
 
                 // When we create the data, save the current favorites list
                 // so that we can rollback the favorites list on a failed create
@@ -463,7 +463,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                 {
                     // The private element is written before the public triad. dataCreated tells
                     // which of the two writes ran out of room.
-                    cryptoToken.CreateData(Data);
+                    cryptoToken.CreateData(dataItem);
                     dataCreated = true;
 
                     // The account is marked partial when option was null or holds the partial
@@ -489,9 +489,9 @@ namespace MellaTor.IdVaultCore.AccountManager
 
                     throw new InsufficientMemoryException("Create Secure Favorite - Insufficient Private Memory");
                 }
-                catch (MellaTor.IdVaultCore.TokenModel.Devices.TokenNotPresentException)
+                catch (TokenNotPresentException)
                 {
-                    throw new TokenModel.Devices.TokenNotPresentException("Create Secure Favorite - Token Not Present");
+                    throw new TokenNotPresentException("Create Secure Favorite - Token Not Present");
                 }
             } // End lock( this )
         }
@@ -580,9 +580,9 @@ namespace MellaTor.IdVaultCore.AccountManager
                         // fires.
                         UpdateTokenIdTriads(); // This function fires an event, too.
                     }
-                    catch (TokenModel.Devices.TokenNotPresentException)
+                    catch (TokenNotPresentException)
                     {
-                        throw new TokenModel.Devices.TokenNotPresentException("Rollback Secure Favorite - Token Not Present");
+                        throw new TokenNotPresentException("Rollback Secure Favorite - Token Not Present");
                     }
                 } // End lock (this)
             }
@@ -644,7 +644,7 @@ namespace MellaTor.IdVaultCore.AccountManager
             {
                 // Check out the token
                 if( cryptoToken == null )
-                    throw new MellaTor.IdVaultCore.TokenModel.Devices.TokenNotPresentException("Change Secure Favorite - Token Not Present");
+                    throw new TokenNotPresentException("Change Secure Favorite - Token Not Present");
 
                 byte[] siteElementsBytes = cryptoToken.GetSecureData(TokenDataType.idSiteElements, did.ToString());
                 
@@ -717,9 +717,9 @@ namespace MellaTor.IdVaultCore.AccountManager
 
                     UpdateTokenIdTriads(fireFavoritesChangedEvent);
                 }
-                catch (TokenModel.Devices.TokenNotPresentException)
+                catch (TokenNotPresentException)
                 {
-                    throw new TokenModel.Devices.TokenNotPresentException("Delete Secure Favorite - Token Not Present");
+                    throw new TokenNotPresentException("Delete Secure Favorite - Token Not Present");
                 }
             }
         }
@@ -896,7 +896,7 @@ namespace MellaTor.IdVaultCore.AccountManager
             {
                 // Check out the token
                 if (cryptoToken == null)
-                    throw new TokenModel.Devices.TokenNotPresentException("Token Not Present");
+                    throw new TokenNotPresentException("Token Not Present");
 
                 byte[] source = fromToken ? null : backupData;
 
@@ -1058,12 +1058,12 @@ namespace MellaTor.IdVaultCore.AccountManager
                 return string.Empty;
             }
 
-            TokenDataItem SOPIN = null;
+            TokenDataItem soPinItem = null;
             foreach (TokenDataItem item in items)
             {
                 if (item.DataType == TokenDataType.idSOPIN)
                 {
-                    SOPIN = item;
+                    soPinItem = item;
                     break;
                 }
             }
@@ -1071,7 +1071,7 @@ namespace MellaTor.IdVaultCore.AccountManager
             string serialNumber = string.Empty;
             try
             {
-                serialNumber = System.Text.Encoding.ASCII.GetString(SOPIN.DataValue);
+                serialNumber = System.Text.Encoding.ASCII.GetString(soPinItem.DataValue);
             }
             catch (Exception) { }
             return serialNumber;
@@ -1412,8 +1412,8 @@ namespace MellaTor.IdVaultCore.AccountManager
                             {
                                 ++retries;
 
-                                TokenDataItem Data = favorites.ToTokenDataItem();
-                                cryptoToken.CreateData(Data); // token should have been deleted above
+                                TokenDataItem tokenItem = favorites.ToTokenDataItem();
+                                cryptoToken.CreateData(tokenItem); // token should have been deleted above
 
                                 created = true;
                                 repaired = true;
@@ -1422,7 +1422,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                             {
                                 // Only these two exact exception types lead to freeing space. Any
                                 // other exception, including subclasses, goes to the caller.
-                                if (ex.GetType() == typeof(TokenModel.Devices.DataFailedException) ||
+                                if (ex.GetType() == typeof(DataFailedException) ||
                                     ex.GetType() == typeof(System.InsufficientMemoryException))
                                 {
                                     // If we had to repair the  triads but we can't save because the private store
@@ -1516,7 +1516,7 @@ namespace MellaTor.IdVaultCore.AccountManager
                                         // Do nothing, we have no financial logins
                                         break;
                                     }
-                                } // End if (ex.GetType() == typeof(TokenModel.Devices.DataFailedException) ||
+                                } // End if (ex.GetType() == typeof(DataFailedException) ||
                                 else
                                 {
                                     throw;

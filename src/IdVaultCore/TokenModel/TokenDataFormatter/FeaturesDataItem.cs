@@ -92,8 +92,8 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
         /// <returns>true if the hash is valid</returns>
         public bool IsValidHash()
         {
-            byte[] saiToken = GetSaltFromGuid();
-            byte[] checkHash = EncryptionUtil.ComputeHash(featuresData, hashType, saiToken);
+            byte[] salt = GetSaltFromGuid();
+            byte[] checkHash = EncryptionUtil.ComputeHash(featuresData, hashType, salt);
             return Misc.ByteArraysMatch(hash, checkHash);
         }
         #endregion
@@ -120,8 +120,8 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
         {
             if (featuresData!=null)
             {
-                byte[] saiToken = GetSaltFromGuid();
-                hash = EncryptionUtil.ComputeHash(featuresData, hashType, saiToken);
+                byte[] salt = GetSaltFromGuid();
+                hash = EncryptionUtil.ComputeHash(featuresData, hashType, salt);
             }
             else
             {
@@ -215,8 +215,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
                 stream.Write(featuresLength, 0, featuresLength.Length);
                 stream.Write(featuresData, 0, featuresData.Length);
 
-                byte[] retVal = stream.ToArray();
-                return retVal;
+                return stream.ToArray();
             }
             catch (Exception ex)
             {

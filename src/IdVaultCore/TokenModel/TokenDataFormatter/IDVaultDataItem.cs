@@ -16,10 +16,9 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenDataFormatter
         
         public TokenDataItem ToTokenDataItem()
         {
-            bool flag = true;
-            string editFlag = "MellaTor";
-            TokenDataItem retVal = new TokenDataItem(IsSecure, flag, SearchAttribute, editFlag, type, DataAsBytes());
-            return retVal;
+            bool modifiable = true;
+            string application = "MellaTor";
+            return new TokenDataItem(IsSecure, modifiable, SearchAttribute, application, type, DataAsBytes());
         }
 
         public virtual void Dispose() {}

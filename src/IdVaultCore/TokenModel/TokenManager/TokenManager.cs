@@ -294,9 +294,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenManager
             {
                 this.m_rwToken.AcquireReaderLock(-1);
 
-                CryptoToken cryptoToken = null;
-
-                cryptoToken = m_cryptoToken;
+                CryptoToken cryptoToken = m_cryptoToken;
 
                 this.m_rwToken.ReleaseReaderLock();
 

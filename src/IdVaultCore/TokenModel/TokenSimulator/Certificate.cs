@@ -40,7 +40,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
                 0,
                 false,
                 (storeName == CertificateStoreName.MY) ? MY : TrustedPeople,
-                (storeLoc == CertificateStoreLocation.LocalMachine) ? true : false,
+                storeLoc == CertificateStoreLocation.LocalMachine,
                 backup,
                 fileName
                 );
@@ -77,7 +77,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
         }
 
         /// <summary>
-        /// Remome a certificate
+        /// Remove a certificate
         /// </summary>
         public static bool RemoveCertificate(string name)
         {
@@ -118,9 +118,8 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
         public static bool ImportCertificate(string filePath)
         {
             // importing the certificate into MY store and MACHINE scope with private keys
-            bool retVal = MellaTorWin32Imports.ImportCertificate(filePath, false,
+            return MellaTorWin32Imports.ImportCertificate(filePath, false,
                 MY, true);
-            return retVal;
         }
     }
     #endregion

@@ -595,10 +595,10 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
             // A copy of the list, since removing nodes from the live list would skip some.
             foreach (XmlNode node in tokenDataItems.Cast<XmlNode>().ToList())
             {
-                bool b = Boolean.Parse(node.Attributes[Attribute.Private].Value);
-                if (b.ToString() == secure.ToString())
+                bool isPrivate = Boolean.Parse(node.Attributes[Attribute.Private].Value);
+                if (isPrivate == secure)
                 {
-                    CheckSecureDataAvailable(b);
+                    CheckSecureDataAvailable(isPrivate);
                     node.ParentNode.RemoveChild(node);
                 }
             }
@@ -697,8 +697,7 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
             {
                 throw new Exception("could not find label attribute." + e);
             }
-            PasswordDeriveBytes passWd;
-            passWd = new PasswordDeriveBytes(label, iv);
+            PasswordDeriveBytes passWd = new PasswordDeriveBytes(label, iv);
             return passWd.GetBytes(128 / 8);
         }
 
@@ -764,7 +763,6 @@ namespace MellaTor.IdVaultCore.TokenModel.TokenSimulator
                 {
                     close();
                     Utils.CopyFile(m_fileName);
-                    m_xmlDoc = null;
                     m_xmlDoc = new XmlDocument();
                     m_xmlDoc.Load(m_fileName);
                 }
