@@ -129,7 +129,6 @@ namespace MellaTor.IdVaultCore.Utils
             int minor = Environment.OSVersion.Version.Minor;
             uint pdwReturnedProductType;
             int major = Environment.OSVersion.Version.Major;
-            uint pdwReturnedProductTypeCopy;
             switch (major)
             {
                 case 6:
@@ -146,9 +145,9 @@ namespace MellaTor.IdVaultCore.Utils
 
                     if (IdVaultCore.PInvoke.Win32.GetVersionEx(ref osv))
                     {
-                        // 1 is VER_NT_WORKSTATION. Any other product type replaces the Vista, 7 or
+                        // Any product type other than a workstation replaces the Vista, 7 or
                         // 8 name with the server name, whatever the minor version.
-                        if (osv.wProductType != 1)
+                        if (osv.wProductType != VER_NT_WORKSTATION)
                         {
                             ret = "Windows Server 2008 ";
                         }
@@ -157,7 +156,6 @@ namespace MellaTor.IdVaultCore.Utils
                         // type that no case below handles adds nothing, so ret keeps its trailing
                         // space, for example "Windows 7 ".
                         IdVaultCore.PInvoke.Win32.GetProductInfo(6, (uint)Environment.OSVersion.Version.Minor, 0, 0, out pdwReturnedProductType);
-                        pdwReturnedProductTypeCopy = pdwReturnedProductType;
                         // Professional and Professional N both map to "Professional" here.
                         // GetShortOSVersion tells them apart as "Pro" and "Pron".
                         switch (pdwReturnedProductType)
@@ -317,8 +315,6 @@ namespace MellaTor.IdVaultCore.Utils
             }
 
             // Calling assembly architecture
-            System.Reflection.Assembly app = System.Reflection.Assembly.GetCallingAssembly();
-            System.Reflection.AssemblyName appName = app.GetName();
             System.Reflection.ProcessorArchitecture appProcArch = callerName.ProcessorArchitecture;
             // The suffix follows the architecture the calling assembly was built for, not the OS.
             // X86 and MSIL add nothing, so a 32-bit build on a 64-bit OS shows no suffix.
@@ -366,7 +362,7 @@ namespace MellaTor.IdVaultCore.Utils
 
                     if (IdVaultCore.PInvoke.Win32.GetVersionEx(ref osv))
                     {
-                        if (osv.wProductType != 1)
+                        if (osv.wProductType != VER_NT_WORKSTATION)
                         {
                             ret = "Ws2008 ";
                         }
@@ -374,7 +370,6 @@ namespace MellaTor.IdVaultCore.Utils
                         // Same call as in GetOSVersion. An unmatched product type leaves a
                         // trailing space, for example "Win7  64B".
                         IdVaultCore.PInvoke.Win32.GetProductInfo(6, (uint)Environment.OSVersion.Version.Minor, 0, 0, out pdwReturnedProductType);
-                        uint pdwReturnedProductTypeCopy = pdwReturnedProductType;
                         switch (pdwReturnedProductType)
                         {
                             case PRODUCT_ULTIMATE:
@@ -548,9 +543,9 @@ namespace MellaTor.IdVaultCore.Utils
             osv.dwOSVersionInfoSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(osv);
             if ((Environment.OSVersion.Version.Major == 6) && (IdVaultCore.PInvoke.Win32.GetVersionEx(ref osv)))
             {
-                uint tmp;
-                IdVaultCore.PInvoke.Win32.GetProductInfo(6, (uint)Environment.OSVersion.Version.Minor, 0, 0, out tmp);
-                return tmp;
+                uint productType;
+                IdVaultCore.PInvoke.Win32.GetProductInfo(6, (uint)Environment.OSVersion.Version.Minor, 0, 0, out productType);
+                return productType;
             }
             return 0;
         }
@@ -674,20 +669,20 @@ namespace MellaTor.IdVaultCore.Utils
                                     // Check for special subkeys
                                     if (subKey.Contains("v3.0"))
                                     {
-                                        Microsoft.Win32.RegistryKey microsoftRegistryKey = adSubKey.OpenSubKey("Setup");
+                                        Microsoft.Win32.RegistryKey setupKey = adSubKey.OpenSubKey("Setup");
                                         try
                                         {
-                                            if (microsoftRegistryKey != null)
+                                            if (setupKey != null)
                                             {
                                                 sb.Append("<v3.0 SubKeys>");
-                                                sb.Append(getVersionDetails(microsoftRegistryKey));
+                                                sb.Append(getVersionDetails(setupKey));
                                                 sb.Append("</> ");
                                             }
                                         }
                                         finally
                                         {
-                                            if (microsoftRegistryKey != null)
-                                                ((IDisposable)microsoftRegistryKey).Dispose();
+                                            if (setupKey != null)
+                                                setupKey.Dispose();
                                         }
                                     }
 
@@ -699,7 +694,7 @@ namespace MellaTor.IdVaultCore.Utils
                                 // Each subkey handle is disposed even when reading it throws,
                                 // before the next subkey is opened.
                                 if (adSubKey != null)
-                                    ((IDisposable)adSubKey).Dispose();
+                                    adSubKey.Dispose();
                             }
                         }
                     }

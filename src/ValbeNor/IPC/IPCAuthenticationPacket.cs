@@ -18,31 +18,30 @@ namespace MellaTor.ValbeNor.IPC
 
 		static char separator = '\t';
 
-		static public string Serialize(IPCAuthenticationPacket obj)
+		static public string Serialize(IPCAuthenticationPacket packet)
 		{
-			if (obj == null)
+			if (packet == null)
 			{
 				return null;
 			}
 
-			string serializedData = obj.ProcessId.ToString() + separator +
-								   obj.ProcessHandle + separator +
-								   obj.ProcessName + separator +
-								   obj.WindowMessengerHandle + separator +
-								   obj.BrowserWindowHandle  + separator +
-								   obj.SessionId;
-			return serializedData;
+			return packet.ProcessId.ToString() + separator +
+				   packet.ProcessHandle + separator +
+				   packet.ProcessName + separator +
+				   packet.WindowMessengerHandle + separator +
+				   packet.BrowserWindowHandle  + separator +
+				   packet.SessionId;
 		}
 
-		static public IPCAuthenticationPacket DeSerialize(string stream)
+		static public IPCAuthenticationPacket DeSerialize(string serializedData)
 		{
-			if (stream == null || String.IsNullOrEmpty(stream))
+			if (String.IsNullOrEmpty(serializedData))
 			{
 				return null;
 			}
 
 			IPCAuthenticationPacket retVal = new IPCAuthenticationPacket();
-			string[] words = stream.Split(separator);
+			string[] words = serializedData.Split(separator);
 			retVal.ProcessId = Int32.Parse(words[0]);
 			retVal.ProcessHandle = Int32.Parse(words[1]);
 			retVal.ProcessName = words[2];

@@ -18,23 +18,23 @@ namespace MellaTor.ValbeNor.IPC
 
 		static private int GetNthPrimeNumber(int primePosition)
 		{
-			int foundCoutPrimes = 0;
-			int num = 0;
+			int foundPrimes = 0;
+			int candidate = 0;
 			while (true)
 			{
-				if (IsPrimeNumber(num))
+				if (IsPrimeNumber(candidate))
 				{
-					foundCoutPrimes++;
+					foundPrimes++;
 				}
-				if (foundCoutPrimes == primePosition)
+				if (foundPrimes == primePosition)
 				{
-					return num;
+					return candidate;
 				}
-				if (num > 1000)
+				if (candidate > 1000)
 				{
-					return num;
+					return candidate;
 				}
-				num++;
+				candidate++;
 			}
 		}
 
