@@ -186,7 +186,7 @@ namespace MellaTor.IdVaultCore.Utils
                     // The first query passes no buffer, so it returns only the value's type and
                     // its size in bytes.
                     int result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, IntPtr.Zero, ref size);
-                    if (result == 0)
+                    if (result == Success)
                     {
                         // https://learn.microsoft.com/en-us/windows/win32/sysinfo/registry-value-types
                         // REG_SZ: 1 => A null-terminated string.
@@ -233,7 +233,7 @@ namespace MellaTor.IdVaultCore.Utils
                     // First call with no buffer, to learn the type and byte size before
                     // allocating.
                     int result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, IntPtr.Zero, ref size);
-                    if (result != 0)
+                    if (result != Success)
                         return defaultValue;
 
                     // https://learn.microsoft.com/en-us/windows/win32/sysinfo/registry-value-types
@@ -286,7 +286,7 @@ namespace MellaTor.IdVaultCore.Utils
                 if (hKey != IntPtr.Zero)
                 {
                     int result = Win32.RegQueryValueEx(hKey, valueName, IntPtr.Zero, ref valueKind, IntPtr.Zero, ref size);
-                    if (result != 0)
+                    if (result != Success)
                     {
                         Win32.RegCloseKey(hKey);
                         return defaultValue;
