@@ -189,23 +189,23 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
                     var onMouseUp = ele.GetAttribute("onmouseup");
                     if (onMouseUp != null)
                     {
-                        object o = null;
-                        var eventObj = doc.CreateEventObject(ref o);
+                        object nativeEventObj = null;
+                        var eventObj = doc.CreateEventObject(ref nativeEventObj);
                         ele.FireEvent("onmouseup", ref eventObj);
                     }
                 }
             }
         }
 
-        public string GetPassword(IMellaTorHTMLDocument m_HtmlDocument, DOMHTML.XPath.IXPath exPath, string submitButtonXpath, IMellaTorHTMLElement passwordFieldElement)
+        public string GetPassword(IMellaTorHTMLDocument htmlDocument, DOMHTML.XPath.IXPath exPath, string submitButtonXpath, IMellaTorHTMLElement passwordFieldElement)
         {
-            var Numbers = new System.Collections.Generic.Dictionary<int, IMellaTorHTMLElement>();
+            var numbers = new System.Collections.Generic.Dictionary<int, IMellaTorHTMLElement>();
             // Collects the ten pad images in key order 0 to 9, so a position found by the loop
             // below equals the digit key.
             for (int i = 0; i < 10; i++)
             {
-                Numbers.Add(i,
-                    exPath.GetElementByRelativeXPath(m_HtmlDocument, submitButtonXpath, ElementXPath.Replace("{num}", i.ToString())));
+                numbers.Add(i,
+                    exPath.GetElementByRelativeXPath(htmlDocument, submitButtonXpath, ElementXPath.Replace("{num}", i.ToString())));
             }
             string password = (string)passwordFieldElement.GetAttribute("value");
             string convertedPassword = "";
@@ -215,7 +215,7 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
             foreach (char c in password.ToCharArray())
             {
                 int index = 0;
-                foreach (var element in Numbers.Values)
+                foreach (var element in numbers.Values)
                 {
                     string callWithParam = "\"" + c.ToString() + "\"";
                     string outerHTML = element.OuterHTML;
@@ -245,10 +245,9 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
         /// </summary>
         public override bool ProcessRecordingInfo(IMellaTorHTMLDocument htmlDocument, PageInfo pi, DOMHTML.XPath.IXPath exPath)
         {
-            IMellaTorHTMLElement passwordFieldElement = null;
             // We use the first element on the page info as the password element for
             // the image pad.
-            passwordFieldElement = exPath.GetElementByRelativeXPath(htmlDocument, pi.SubmitFormInfo.ElementXPath, pi.Infos[0].ElementValue);
+            IMellaTorHTMLElement passwordFieldElement = exPath.GetElementByRelativeXPath(htmlDocument, pi.SubmitFormInfo.ElementXPath, pi.Infos[0].ElementValue);
             if (passwordFieldElement != null)
             {
                 string password = GetPassword(htmlDocument, exPath, pi.SubmitFormInfo.ElementXPath, passwordFieldElement);

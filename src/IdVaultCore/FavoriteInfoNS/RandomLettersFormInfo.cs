@@ -188,8 +188,7 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
                 }
                 catch (FormatException)
                 {
-                    string w = matches[i].Value;
-                    answers[i] = ordinals.IndexOf(w);
+                    answers[i] = ordinals.IndexOf(matches[i].Value);
                     if (answers[i] == 0)
                         answers[i] = numMemorableWordLetters;
                 }

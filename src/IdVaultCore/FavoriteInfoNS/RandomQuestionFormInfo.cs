@@ -38,8 +38,7 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
             if (retVal == null)
                 return false;
             
-            var q = retVal as string;
-            ElementValue = q;
+            ElementValue = retVal as string;
             return true;
         }
 

@@ -73,12 +73,12 @@ namespace MellaTor.IdVaultCore.FavoriteInfoNS
         /// Needs a document, because the choices come from the page.
         /// </summary>
         public override bool Request(IMellaTorHTMLDocument doc, string submitFormXPath, RemoteElementUI remoteUI,
-                                    IWin32Window remoteUIOwner, string favoirteDisplayName)
+                                    IWin32Window remoteUIOwner, string favoriteDisplayName)
         {
             if (doc == null)
                 throw new HTMLDocumentRequiredException("HTML Document required");
 
-            return base.Request(doc, submitFormXPath, remoteUI, remoteUIOwner, favoirteDisplayName);
+            return base.Request(doc, submitFormXPath, remoteUI, remoteUIOwner, favoriteDisplayName);
         }
 
 

@@ -100,8 +100,7 @@ namespace MellaTor.IdVaultCore.SignOn
                     // type.
                     if (ex is SignOnOptionNotOnFormException)
                     {
-                        string text = ex.Message;
-                        SignOnException = new SignOnOptionNotOnFormException(text);
+                        SignOnException = new SignOnOptionNotOnFormException(ex.Message);
                         return;
                     }
                     
@@ -122,10 +121,10 @@ namespace MellaTor.IdVaultCore.SignOn
             {
                 // Tags that are not real buttons. When one of these is the submit element, it is
                 // re-resolved relative to the password field's XPath.
-                string[] ElementTagNames = { "td", "div", "span", "fieldset" };
+                string[] elementTagNames = { "td", "div", "span", "fieldset" };
 
                 // The tag comparison is case-insensitive because the tag list is lower case.
-                if (Array.IndexOf(ElementTagNames, submitElement.TagName.ToLower()) >= 0)
+                if (Array.IndexOf(elementTagNames, submitElement.TagName.ToLower()) >= 0)
                 {
                     FormInfo pswdInfo = page.Infos.Find(e => e is PasswordFormInfo);
 
@@ -471,8 +470,8 @@ namespace MellaTor.IdVaultCore.SignOn
 				{
 					// When the form has no submit controls, the form itself becomes the submit
 					// element, which selects the direct form-submit branch later.
-					submitElement = (IMellaTorHTMLElement)submitForm;
-					page.SubmitFormInfo = new SubmitFormInfo(doc.XPathProcessor.GetXPathFromElement((IMellaTorHTMLElement)submitForm), "");
+					submitElement = submitForm;
+					page.SubmitFormInfo = new SubmitFormInfo(doc.XPathProcessor.GetXPathFromElement(submitForm), "");
 					return;
 				}
 
@@ -576,17 +575,17 @@ namespace MellaTor.IdVaultCore.SignOn
 
             try
             {
-                string[] SubmitInfoSplit = page.SubmitFormInfo.ElementXPath.Split(@"\".ToCharArray());
-                if (SubmitInfoSplit != null && SubmitInfoSplit.Length > 0)
+                string[] submitInfoSplit = page.SubmitFormInfo.ElementXPath.Split(@"\".ToCharArray());
+                if (submitInfoSplit != null && submitInfoSplit.Length > 0)
                 {
                     // need to reverse direction because T:/HTML/BODY/FORM[@name='_XXX']/...
-                    string FormNamePath = String.Empty;
+                    string formNamePath = String.Empty;
                     // Scans from the end down to index 1, overwriting as it goes. The kept value
                     // is the first FORM segment after the root, so index 0 is never considered.
-                    for (int i = SubmitInfoSplit.Length - 1; i > 0; i--)
+                    for (int i = submitInfoSplit.Length - 1; i > 0; i--)
                     {
-                        if (SubmitInfoSplit[i].ToUpper().StartsWith("FORM"))
-                            FormNamePath = SubmitInfoSplit[i];
+                        if (submitInfoSplit[i].ToUpper().StartsWith("FORM"))
+                            formNamePath = submitInfoSplit[i];
                     }
 
                     // Walks up from the submit element until a form tag or a node matching the
@@ -594,7 +593,7 @@ namespace MellaTor.IdVaultCore.SignOn
                     // occurs.
                     while (element != null && element.TagName.ToLower() != "form")
                     {
-                        List<IMellaTorHTMLElement> formNames = doc.XPathProcessor.GetElementsByNode(element, FormNamePath);
+                        List<IMellaTorHTMLElement> formNames = doc.XPathProcessor.GetElementsByNode(element, formNamePath);
                         if (formNames != null && formNames.Count > 0)
                         {
                             element = formNames[0];
@@ -617,9 +616,9 @@ namespace MellaTor.IdVaultCore.SignOn
             }
         }
 
-        public SiteSignOn(FavoriteInfo favoiriteInfo)
+        public SiteSignOn(FavoriteInfo favoriteInfo)
         {
-            fi = favoiriteInfo;
+            fi = favoriteInfo;
         }
 
         public Uri SignOnUri
