@@ -41,7 +41,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
         /// </summary>
         private readonly Dictionary<int, FormFiller> _formFillerDelegateList = new Dictionary<int, FormFiller>();
 
-        private static MellaTor.IdVaultCore.IPC.IdVaultIPC _idvaultIpc;
+        private static IdVaultIPC _idvaultIpc;
         private static CreditCardData _ccData = new CreditCardData();
         private static FormFillMatch _cardTypeMatch;
         private static FormFillMatch _cardCodeMatch;        
@@ -107,7 +107,7 @@ namespace MellaTor.IdVaultCore.FormFillManager
         /// <summary>
         /// The IPC object is static, so each new filler replaces the one used by every instance.
         /// </summary>
-        public CCardFillerByKeyword(MellaTor.IdVaultCore.IPC.IdVaultIPC idVaultIpc)
+        public CCardFillerByKeyword(IdVaultIPC idVaultIpc)
         {
             _idvaultIpc = idVaultIpc;
 

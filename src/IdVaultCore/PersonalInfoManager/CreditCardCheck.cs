@@ -43,7 +43,7 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
                 lock (synchLock)
                 {
                     creditcardPromptExceptionSiteList = new List<string>();
-                    string[] prefilterSiteURIs = MellaTor.IdVaultCore.Properties.Settings.Default.CreditCardPromptExceptionSiteList.Split(new char[] { ',' });
+                    string[] prefilterSiteURIs = Properties.Settings.Default.CreditCardPromptExceptionSiteList.Split(new char[] { ',' });
                     foreach (String siteURI in prefilterSiteURIs)
                     {
                         creditcardPromptExceptionSiteList.Add(new SiteHash(new Uri(siteURI)).ToString());
@@ -55,7 +55,7 @@ namespace MellaTor.IdVaultCore.PersonalInfoManager
     }
 
 
-    static public bool PromptAndFillSelection(MellaTor.IdVaultCore.IPC.IdVaultIPC idVault, MellaTor.IdVaultCore.DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB, bool bAsync)
+    static public bool PromptAndFillSelection(IdVaultIPC idVault, DOMHTML.IMellaTorHTML.IMellaTorHTMLDocument htmlDoc, CreditCardFilloutCB progressCB, bool bAsync)
     {
         if (!string.IsNullOrEmpty(htmlDoc.Url.ToString()))
         {
