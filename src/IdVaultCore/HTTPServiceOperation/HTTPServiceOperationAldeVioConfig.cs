@@ -60,7 +60,7 @@ namespace MellaTor.IdVaultCore.HTTPServiceOperation
             // null.
             if (response != null && string.IsNullOrEmpty(response.ResponseErrorException) && !string.IsNullOrEmpty(response.ResponseObjectString))
             {
-                MellaTor.CommonDotNET.HTTPServiceOperation.AldeVioServiceConfig config = MellaTor.CommonDotNET.Utils.Serialization.DeSerializeXML<MellaTor.CommonDotNET.HTTPServiceOperation.AldeVioServiceConfig>(response.GetDecrytpedResponseObjectString());
+                AldeVioServiceConfig config = Serialization.DeSerializeXML<AldeVioServiceConfig>(response.GetDecrytpedResponseObjectString());
                 response.DigestedResponseObject = config;
             }
 
@@ -70,7 +70,7 @@ namespace MellaTor.IdVaultCore.HTTPServiceOperation
         /// <summary>
         /// Returns null on any service failure, error response or empty body, instead of throwing.
         /// </summary>
-        public MellaTor.CommonDotNET.HTTPServiceOperation.AldeVioServiceConfig GetConfig()
+        public AldeVioServiceConfig GetConfig()
         {
             HTTPServiceOperationResponse response = CallService();
 
@@ -79,7 +79,7 @@ namespace MellaTor.IdVaultCore.HTTPServiceOperation
                 return null;
             }
 
-            return (MellaTor.CommonDotNET.HTTPServiceOperation.AldeVioServiceConfig)response.DigestedResponseObject;
+            return (AldeVioServiceConfig)response.DigestedResponseObject;
         }
     }
 }

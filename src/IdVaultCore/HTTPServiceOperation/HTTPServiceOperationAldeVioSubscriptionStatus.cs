@@ -19,7 +19,7 @@ namespace MellaTor.IdVaultCore.HTTPServiceOperation
         {
             this.TokenId = tokenID;
             // Three seconds, because Status makes this call while the caller waits.
-            this.OperationTimeoutSec = 3;
+            this.OperationTimeoutSec = DefaultTimeoutSec;
         }
 
         /// <summary>

@@ -68,9 +68,9 @@ namespace MellaTor.IdVaultCore.Tracking
             private System.Threading.Timer _heartbeatTimer;
 
             /// <summary>
-            /// Lock for _startHeatbeatTimerLock.
+            /// Lock for _startHeartbeatTimerLock.
             /// </summary>
-            private readonly object _startHeatbeatTimerLock;
+            private readonly object _startHeartbeatTimerLock;
 
             /// <summary>
             /// Tracking heartbeat must be sent within 60 mins of start time. This timer makes sure this happens. 
@@ -82,7 +82,7 @@ namespace MellaTor.IdVaultCore.Tracking
             /// </summary>
             public GenericTrackingService()
             {
-                _startHeatbeatTimerLock = new object();
+                _startHeartbeatTimerLock = new object();
                 Trace.WriteLine("Instantiating GenericTrackingService...");
                 _forcefulHeartbeatStartTimer = new Timer
                     (
@@ -164,7 +164,7 @@ namespace MellaTor.IdVaultCore.Tracking
             /// <param name="state"></param>
             public void StartTrackingHeartbeats(object state)
             {
-                lock (_startHeatbeatTimerLock)
+                lock (_startHeartbeatTimerLock)
                 {
                     //Send the header, but only if the heartbeat hasn't been sent yet in the allowed period. We use literal TRUE so we don't ignore the HB threshhold.
                     SubmitHeartbeat(true);

@@ -101,8 +101,7 @@ namespace MellaTor.ValbeNor.MessageQueue.PlainHTTP
 				using (Stream responseStream = response.GetResponseStream())
 				using (var streamreader = new StreamReader(responseStream))
 				{
-					string result = streamreader.ReadToEnd();
-					return result;
+					return streamreader.ReadToEnd();
 				}
 			}
 		}
